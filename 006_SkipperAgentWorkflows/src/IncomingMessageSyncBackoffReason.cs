@@ -1,0 +1,10 @@
+namespace Skipper.Agent.Workflows
+{
+    public enum IncomingMessageSyncBackoffReason
+    {
+        None,
+        EventBurst,
+        OlderReceivedTime,
+        AlreadyPaused
+    }
+}

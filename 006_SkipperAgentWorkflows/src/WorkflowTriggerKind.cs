@@ -1,0 +1,9 @@
+namespace Skipper.Agent.Workflows
+{
+    public enum WorkflowTriggerKind
+    {
+        ReceivedMessage,
+        SentMessage,
+        Timer
+    }
+}
