@@ -1,8 +1,31 @@
 using System.Collections.Generic;
 using System.Net.Http;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Skipper.Agent.Core
 {
+    /// <summary>
+    /// One tool call asked for by the model; the JSON names are the agent-turn wire format.
+    /// </summary>
+    public sealed class AgentToolCall
+    {
+        [JsonProperty("call_id")]
+        public string CallId { get; set; }
+
+        [JsonProperty("tool")]
+        public string Tool { get; set; }
+
+        [JsonProperty("arguments")]
+        public JObject Arguments { get; set; }
+
+        [JsonProperty("display_text")]
+        public string DisplayText { get; set; }
+
+        [JsonProperty("purpose")]
+        public string Purpose { get; set; }
+    }
+
     public sealed class AgentToolApprovalRequest
     {
         public string ApprovalId { get; set; }

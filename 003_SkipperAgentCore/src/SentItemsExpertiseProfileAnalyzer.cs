@@ -446,7 +446,7 @@ namespace Skipper.Agent.Core
             }
 
             // no_change is only valid once a profile exists.
-            if (response.Action == SentItemsExpertiseProfileUpdateAction.NoChange)
+            if (response.Action == SentItemsLearningUpdateAction.NoChange)
             {
                 if (isInitialChunk || string.IsNullOrWhiteSpace(existingMarkdown))
                 {
@@ -501,7 +501,7 @@ namespace Skipper.Agent.Core
                 return null;
             }
 
-            if (response.Action == SentItemsExpertiseProfileUpdateAction.NoChange)
+            if (response.Action == SentItemsLearningUpdateAction.NoChange)
             {
                 if (isInitialChunk || string.IsNullOrWhiteSpace(existingPromptContextText))
                 {

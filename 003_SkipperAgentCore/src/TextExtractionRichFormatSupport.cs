@@ -11,6 +11,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml.Wordprocessing;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using Page = UglyToad.PdfPig.Content.Page;
 using HtmlAgilityPack;
 using MsgReader.Mime;
 using MsgReader.Mime.Header;
