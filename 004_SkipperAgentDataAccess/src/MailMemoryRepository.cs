@@ -355,6 +355,11 @@ namespace Skipper.Agent.DataAccess
             }
         }
 
+        public IReadOnlyList<MailMemoryRecord> Search(string query, string? origin, int limit, string? retrievalMode)
+        {
+            return Search(query, origin, limit, null, null, null, null, null, retrievalMode);
+        }
+
         public IReadOnlyList<MailMemoryRecord> Search(string query, string origin, int limit, DateTime? dateFromUtc, DateTime? dateToUtc, IReadOnlyList<string>? storeIds, IReadOnlyList<string>? folderIds)
         {
             return Search(query, origin, limit, dateFromUtc, dateToUtc, storeIds, folderIds, KeywordSearchMode);

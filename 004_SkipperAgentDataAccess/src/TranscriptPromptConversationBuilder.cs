@@ -109,7 +109,7 @@ namespace Skipper.Agent.DataAccess
                 case TranscriptEventKind.ContextUpdate:
                     return new AgentConversationItem
                     {
-                        Kind = AgentConversationItemKind.HiddenInstruction,
+                        Kind = AgentConversationItemKind.DeveloperMessage,
                         UserHiddenInstruction = record.TranscriptEventId == latestContextTranscriptEventId
                             ? BuildCurrentContextInstruction(record)
                             : BuildArchivedContextInstruction(record)
@@ -183,8 +183,8 @@ namespace Skipper.Agent.DataAccess
 
             return new AgentConversationItem
             {
-                Kind = AgentConversationItemKind.AssistantMessage,
-                AssistantKind = AgentTurnKind.DirectReply,
+                Kind = AgentConversationItemKind.AssistantResponse,
+                AssistantKind = AgentTurnKind.FinalAnswer,
                 VisibleText = assistantText
             };
         }
@@ -301,7 +301,7 @@ namespace Skipper.Agent.DataAccess
                 IsRecentArchivedReferenceIndex = true,
                 Message = new AgentConversationItem
                 {
-                    Kind = AgentConversationItemKind.HiddenInstruction,
+                    Kind = AgentConversationItemKind.DeveloperMessage,
                     UserHiddenInstruction = referenceInstruction
                 }
             };
@@ -358,7 +358,7 @@ namespace Skipper.Agent.DataAccess
                         IsConversationMemory = true,
                         Message = new AgentConversationItem
                         {
-                            Kind = AgentConversationItemKind.HiddenInstruction,
+                            Kind = AgentConversationItemKind.DeveloperMessage,
                             UserHiddenInstruction = conversationMemoryInstruction
                         }
                     });
@@ -402,7 +402,7 @@ namespace Skipper.Agent.DataAccess
                 IsCurrentLocalTime = true,
                 Message = new AgentConversationItem
                 {
-                    Kind = AgentConversationItemKind.HiddenInstruction,
+                    Kind = AgentConversationItemKind.DeveloperMessage,
                     UserHiddenInstruction = BuildCurrentLocalTimeInstruction(options.CurrentLocalTimeText)
                 }
             };
@@ -684,7 +684,7 @@ namespace Skipper.Agent.DataAccess
                 return false;
             }
 
-            if (response.AssistantKind != AgentTurnKind.DirectReply)
+            if (response.AssistantKind != AgentTurnKind.FinalAnswer)
             {
                 return false;
             }
@@ -705,8 +705,8 @@ namespace Skipper.Agent.DataAccess
         {
             return new AgentConversationItem
             {
-                Kind = AgentConversationItemKind.AssistantMessage,
-                AssistantKind = AgentTurnKind.DirectReply,
+                Kind = AgentConversationItemKind.AssistantResponse,
+                AssistantKind = AgentTurnKind.FinalAnswer,
                 CompactSummary = response.CompactSummary,
                 VisibleText =
                     "[Compacted earlier assistant reply]\n" +
@@ -873,7 +873,7 @@ namespace Skipper.Agent.DataAccess
             AgentTurnScope turnScope = NormalizeTurnScope(record.TurnScope);
             // GeneralAction turns apply regardless of the open item, so they are never filtered by
             // item identity.
-            if (turnScope == AgentTurnScope.GeneralAction)
+            if (turnScope == AgentTurnScope.Global)
             {
                 return false;
             }
@@ -903,17 +903,17 @@ namespace Skipper.Agent.DataAccess
             // identity.
             if (!turnScope.HasValue)
             {
-                return AgentTurnScope.CurrentItem;
+                return AgentTurnScope.Item;
             }
 
             switch (turnScope.Value)
             {
-                case AgentTurnScope.GeneralAction:
-                    return AgentTurnScope.GeneralAction;
-                case AgentTurnScope.Internal:
-                    return AgentTurnScope.Internal;
+                case AgentTurnScope.Global:
+                    return AgentTurnScope.Global;
+                case AgentTurnScope.Mixed:
+                    return AgentTurnScope.Mixed;
                 default:
-                    return AgentTurnScope.CurrentItem;
+                    return AgentTurnScope.Item;
             }
         }
 
