@@ -33,7 +33,7 @@ namespace Skipper.Agent.Core
             try
             {
                 GeminiFileUploadResponse startResponse;
-                using (var start = new HttpRequestMessage(HttpMethod.Post, StartUploadUri))
+                using (var start = new HttpRequestMessage(HttpMethod.Post, HttpJsonApiTransport.ResolveRequestUri(StartUploadUri)))
                 {
                     start.Headers.TryAddWithoutValidation("x-goog-api-key", request.ApiKey?.Trim());
                     start.Headers.TryAddWithoutValidation("X-Goog-Upload-Protocol", "resumable");
@@ -54,7 +54,7 @@ namespace Skipper.Agent.Core
                     return startResponse;
                 }
 
-                using (var upload = new HttpRequestMessage(HttpMethod.Post, uploadUrl))
+                using (var upload = new HttpRequestMessage(HttpMethod.Post, HttpJsonApiTransport.ResolveRequestUri(uploadUrl)))
                 {
                     upload.Headers.TryAddWithoutValidation("X-Goog-Upload-Offset", "0");
                     upload.Headers.TryAddWithoutValidation("X-Goog-Upload-Command", "upload, finalize");

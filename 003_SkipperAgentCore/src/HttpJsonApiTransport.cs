@@ -51,6 +51,22 @@ namespace Skipper.Agent.Core
         /// </summary>
         private static readonly HttpClient Client = new HttpClient();
 
+        /// <summary>
+        /// When SKIPPER_AGENT_PROVIDER_ENDPOINT is set (e.g. http://127.0.0.1:5000), it replaces the
+        /// scheme, host and port of every provider request; unset, the URI is sent as the caller built it.
+        /// </summary>
+        internal static string ResolveRequestUri(string requestUri)
+        {
+            var endpoint = Environment.GetEnvironmentVariable("SKIPPER_AGENT_PROVIDER_ENDPOINT");
+            if (string.IsNullOrWhiteSpace(endpoint) || string.IsNullOrEmpty(requestUri))
+            {
+                return requestUri;
+            }
+
+            var target = new Uri(endpoint);
+            return new UriBuilder(requestUri) { Scheme = target.Scheme, Host = target.Host, Port = target.Port }.Uri.AbsoluteUri;
+        }
+
         public async Task<JsonApiResponse> SendAsync(JsonApiRequest request, CancellationToken cancellationToken)
         {
             if (request == null)
@@ -58,7 +74,7 @@ namespace Skipper.Agent.Core
                 throw new ArgumentNullException(nameof(request));
             }
 
-            using (var message = new HttpRequestMessage(HttpMethod.Post, request.RequestUri))
+            using (var message = new HttpRequestMessage(HttpMethod.Post, ResolveRequestUri(request.RequestUri)))
             {
                 // A null body is sent as an empty string with a JSON content type, not as a
                 // request without content.
@@ -105,7 +121,7 @@ namespace Skipper.Agent.Core
                 throw new ArgumentNullException(nameof(request));
             }
 
-            using (var message = new HttpRequestMessage(HttpMethod.Post, request.RequestUri))
+            using (var message = new HttpRequestMessage(HttpMethod.Post, ResolveRequestUri(request.RequestUri)))
             {
                 message.Content = new StringContent(request.JsonBody ?? string.Empty, Encoding.UTF8, "application/json");
                 foreach (var header in request.Headers)

@@ -36,7 +36,7 @@ namespace Skipper.Agent.Core
                 throw new ArgumentNullException(nameof(request));
             }
 
-            using (var message = new HttpRequestMessage(HttpMethod.Post, request.RequestUri))
+            using (var message = new HttpRequestMessage(HttpMethod.Post, HttpJsonApiTransport.ResolveRequestUri(request.RequestUri)))
             using (var content = new MultipartFormDataContent())
             {
                 foreach (var field in request.Fields)
