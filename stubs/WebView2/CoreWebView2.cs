@@ -1,0 +1,312 @@
+// Stand-in for Microsoft.Web.WebView2.Core (the WebView2 browser engine), which cannot run here.
+// The "page" is the HTML last given to NavigateToString. Messages posted to it and scripts run in
+// it are recorded; script results come from answer functions a caller registers; a caller can
+// deliver a message as the page's script would. PrintToPdfAsync hands the HTML to Debian's
+// headless chromium.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+
+namespace Microsoft.Web.WebView2.Core
+{
+    public class CoreWebView2Environment
+    {
+        private CoreWebView2Environment(string browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions options)
+        {
+            this.BrowserExecutableFolder = browserExecutableFolder;
+            this.UserDataFolder = userDataFolder;
+            this.Options = options;
+        }
+
+        public string BrowserExecutableFolder { get; }
+
+        public string UserDataFolder { get; }
+
+        internal CoreWebView2EnvironmentOptions Options { get; }
+
+        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
+        {
+            if (!string.IsNullOrEmpty(userDataFolder))
+            {
+                Directory.CreateDirectory(userDataFolder);
+            }
+
+            return Task.FromResult(new CoreWebView2Environment(browserExecutableFolder, userDataFolder, options));
+        }
+
+        public CoreWebView2PrintSettings CreatePrintSettings()
+        {
+            return new CoreWebView2PrintSettings();
+        }
+    }
+
+    public class CoreWebView2EnvironmentOptions
+    {
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null, string language = null, string targetCompatibleBrowserVersion = null, bool allowSingleSignOnUsingOSPrimaryAccount = false)
+        {
+            this.AdditionalBrowserArguments = additionalBrowserArguments;
+            this.Language = language;
+            this.TargetCompatibleBrowserVersion = targetCompatibleBrowserVersion;
+            this.AllowSingleSignOnUsingOSPrimaryAccount = allowSingleSignOnUsingOSPrimaryAccount;
+        }
+
+        public string AdditionalBrowserArguments { get; set; }
+
+        public string Language { get; set; }
+
+        public string TargetCompatibleBrowserVersion { get; set; }
+
+        public bool AllowSingleSignOnUsingOSPrimaryAccount { get; set; }
+    }
+
+    public class CoreWebView2PrintSettings
+    {
+        internal CoreWebView2PrintSettings()
+        {
+        }
+
+        public bool ShouldPrintBackgrounds { get; set; }
+
+        public bool ShouldPrintHeaderAndFooter { get; set; }
+    }
+
+    public class CoreWebView2Settings
+    {
+        internal CoreWebView2Settings()
+        {
+        }
+
+        public bool AreDevToolsEnabled { get; set; } = true;
+
+        public bool AreDefaultContextMenusEnabled { get; set; } = true;
+
+        public bool AreDefaultScriptDialogsEnabled { get; set; } = true;
+
+        public bool AreBrowserAcceleratorKeysEnabled { get; set; } = true;
+
+        public bool AreHostObjectsAllowed { get; set; } = true;
+
+        public bool IsStatusBarEnabled { get; set; } = true;
+
+        public bool IsZoomControlEnabled { get; set; } = true;
+
+        public bool IsScriptEnabled { get; set; } = true;
+
+        public bool IsWebMessageEnabled { get; set; } = true;
+
+        public bool IsBuiltInErrorPageEnabled { get; set; } = true;
+
+        public bool IsPasswordAutosaveEnabled { get; set; }
+
+        public bool IsGeneralAutofillEnabled { get; set; } = true;
+    }
+
+    /// <summary>
+    /// The real controller is held privately by the WinForms control (field _coreWebView2Controller).
+    /// </summary>
+    public class CoreWebView2Controller
+    {
+        internal CoreWebView2Controller(CoreWebView2 coreWebView2)
+        {
+            this.CoreWebView2 = coreWebView2;
+        }
+
+        public CoreWebView2 CoreWebView2 { get; }
+
+        public bool IsVisible { get; set; } = true;
+
+        public event EventHandler<CoreWebView2AcceleratorKeyPressedEventArgs> AcceleratorKeyPressed;
+
+        internal bool RaiseAcceleratorKeyPressed(CoreWebView2KeyEventKind kind, uint virtualKey)
+        {
+            var args = new CoreWebView2AcceleratorKeyPressedEventArgs(kind, virtualKey);
+            this.AcceleratorKeyPressed?.Invoke(this, args);
+            return args.Handled;
+        }
+    }
+
+    public class CoreWebView2
+    {
+        private readonly CoreWebView2Environment environment;
+        private ulong lastNavigationId;
+
+        internal CoreWebView2(CoreWebView2Environment environment)
+        {
+            this.environment = environment;
+        }
+
+        public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
+
+        public string Source { get; private set; } = "about:blank";
+
+        /// <summary>Stand-in: the HTML of the current page (null after Navigate to a URI).</summary>
+        public string Html { get; private set; }
+
+        /// <summary>Stand-in: each message posted to the page, as the JSON of the page's event.data.</summary>
+        public List<string> PostedWebMessages { get; } = new List<string>();
+
+        /// <summary>Stand-in: each script run in the page, in order.</summary>
+        public List<string> ExecutedScripts { get; } = new List<string>();
+
+        /// <summary>
+        /// Stand-in: functions that answer a script with its JSON-encoded result, or null to pass.
+        /// The first non-null answer wins; a script nobody answers gives "null".
+        /// </summary>
+        public List<Func<string, string>> ScriptAnswerers { get; } = new List<Func<string, string>>();
+
+        public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
+
+        public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
+
+        public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
+
+        public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
+
+        public void NavigateToString(string htmlContent)
+        {
+            this.NavigateCore("about:blank", htmlContent ?? string.Empty);
+        }
+
+        public void Navigate(string uri)
+        {
+            this.NavigateCore(uri, null);
+        }
+
+        public void PostWebMessageAsJson(string webMessageAsJson)
+        {
+            this.PostedWebMessages.Add(webMessageAsJson);
+        }
+
+        public void PostWebMessageAsString(string webMessageAsString)
+        {
+            this.PostedWebMessages.Add(JsonConvert.ToString(webMessageAsString));
+        }
+
+        public Task<string> ExecuteScriptAsync(string javaScript)
+        {
+            this.ExecutedScripts.Add(javaScript);
+            foreach (Func<string, string> answerer in this.ScriptAnswerers.ToArray())
+            {
+                string answer = answerer(javaScript);
+                if (answer != null)
+                {
+                    return Task.FromResult(answer);
+                }
+            }
+
+            return Task.FromResult("null");
+        }
+
+        /// <summary>
+        /// Stand-in: delivers a message as the page's window.chrome.webview.postMessage(value) would;
+        /// the argument is the JSON of value.
+        /// </summary>
+        public void DeliverWebMessage(string webMessageAsJson)
+        {
+            this.WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(this.Source, webMessageAsJson));
+        }
+
+        /// <summary>Stand-in: the page asks for a new window (window.open or a target=_blank link).</summary>
+        public CoreWebView2NewWindowRequestedEventArgs RequestNewWindow(string uri)
+        {
+            var args = new CoreWebView2NewWindowRequestedEventArgs(uri);
+            this.NewWindowRequested?.Invoke(this, args);
+            return args;
+        }
+
+        /// <summary>
+        /// Prints the held HTML with headless chromium; true when the PDF file exists afterwards.
+        /// </summary>
+        public async Task<bool> PrintToPdfAsync(string ResultFilePath, CoreWebView2PrintSettings printSettings)
+        {
+            string html = this.Html ?? string.Empty;
+            if (printSettings != null && printSettings.ShouldPrintBackgrounds)
+            {
+                html = "<style>*{-webkit-print-color-adjust:exact;print-color-adjust:exact}</style>" + html;
+            }
+
+            string workFolder = Path.Combine(Path.GetTempPath(), "webview2-print-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(workFolder);
+            try
+            {
+                string htmlPath = Path.Combine(workFolder, "page.html");
+                File.WriteAllText(htmlPath, html);
+                string userDataFolder = string.IsNullOrEmpty(this.environment?.UserDataFolder)
+                    ? Path.Combine(workFolder, "profile")
+                    : this.environment.UserDataFolder;
+                string arguments = "--headless --no-sandbox --disable-gpu"
+                    + (printSettings != null && printSettings.ShouldPrintHeaderAndFooter ? string.Empty : " --no-pdf-header-footer")
+                    + " --user-data-dir=\"" + userDataFolder + "\""
+                    + " --print-to-pdf=\"" + Path.GetFullPath(ResultFilePath) + "\""
+                    + " \"" + new Uri(htmlPath).AbsoluteUri + "\"";
+                await Task.Run(() => RunChromium(arguments)).ConfigureAwait(true);
+                return File.Exists(ResultFilePath);
+            }
+            finally
+            {
+                try
+                {
+                    Directory.Delete(workFolder, true);
+                }
+                catch (IOException)
+                {
+                }
+            }
+        }
+
+        private static void RunChromium(string arguments)
+        {
+            var startInfo = new ProcessStartInfo("chromium", arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (Process process = Process.Start(startInfo))
+            {
+                process.OutputDataReceived += (sender, e) => { };
+                process.ErrorDataReceived += (sender, e) => { };
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                if (!process.WaitForExit(120000))
+                {
+                    process.Kill();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Raises NavigationStarting at once and NavigationCompleted later on the caller's
+        /// synchronization context (the UI thread), as the browser does.
+        /// </summary>
+        private void NavigateCore(string uri, string html)
+        {
+            ulong navigationId = ++this.lastNavigationId;
+            var starting = new CoreWebView2NavigationStartingEventArgs(uri, navigationId);
+            this.NavigationStarting?.Invoke(this, starting);
+            if (!starting.Cancel)
+            {
+                this.Source = uri;
+                this.Html = html;
+            }
+
+            var completed = new CoreWebView2NavigationCompletedEventArgs(
+                !starting.Cancel,
+                starting.Cancel ? CoreWebView2WebErrorStatus.OperationCanceled : CoreWebView2WebErrorStatus.Unknown,
+                navigationId);
+            SynchronizationContext context = SynchronizationContext.Current;
+            if (context != null)
+            {
+                context.Post(state => this.NavigationCompleted?.Invoke(this, completed), null);
+            }
+            else
+            {
+                ThreadPool.QueueUserWorkItem(state => this.NavigationCompleted?.Invoke(this, completed));
+            }
+        }
+    }
+}
