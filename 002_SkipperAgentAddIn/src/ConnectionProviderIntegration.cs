@@ -63,7 +63,7 @@ namespace Skipper.Agent.AddIn
         {
             switch (provider)
             {
-                case ConnectionProvider.OpenAi:
+                case ConnectionProvider.OpenAI:
                     return _openAi;
                 case ConnectionProvider.OpenAiCodexLocal:
                     return _openAiCodexLocal;
@@ -197,7 +197,7 @@ namespace Skipper.Agent.AddIn
                 {
                     Model = requestedModel,
                     ProviderReply = ConnectionProviderIntegrationShared.ResolveProbeDisplayDetail(probeResult),
-                    FailureKind = ProviderConnectionFailureKind.Connection
+                    FailureKind = ProviderConnectionFailureKind.RequestFailed
                 };
             }
 
@@ -243,7 +243,7 @@ namespace Skipper.Agent.AddIn
 
             switch (voiceRoute.SpeechProvider.Value)
             {
-                case ConnectionProvider.OpenAi:
+                case ConnectionProvider.OpenAI:
                     return this._service.OpenAiSpeechClient;
                 case ConnectionProvider.Gemini:
                     return this._service.GeminiSpeechClient;
@@ -308,7 +308,7 @@ namespace Skipper.Agent.AddIn
 
             switch (voiceRoute.SpeechProvider.Value)
             {
-                case ConnectionProvider.OpenAi:
+                case ConnectionProvider.OpenAI:
                     return this._service.OpenAiSpeechClient;
                 case ConnectionProvider.Gemini:
                     return this._service.GeminiSpeechClient;
@@ -439,7 +439,7 @@ namespace Skipper.Agent.AddIn
 
             // The result is downgraded only when the text check passed and the speech check alone
             // failed. Any other failure, or a failed text check, is reported as is.
-            if (result.FailureKind != ProviderConnectionFailureKind.SpeechNotValidated || !result.TextValidationSucceeded)
+            if (result.FailureKind != ProviderConnectionFailureKind.SpeechTestFailed || !result.TextValidationSucceeded)
             {
                 return result;
             }

@@ -330,7 +330,7 @@ namespace Skipper.Agent.AddIn.Forms
             this.cmbProvider.SelectedIndex = this.ProviderToIndex(this.currentProvider);
             this.SetSelectedReasoningProfile(this.ConnectionSettings.DefaultReasoningProfile);
             this.txtApiKey.Text = this.GetPendingApiKey(this.currentProvider) ?? string.Empty;
-            this.LoadModelChoices(this.currentProvider, this.GetPendingModel(this.currentProvider));
+            this.LoadModelChoicesAsync(this.currentProvider, this.GetPendingModel(this.currentProvider));
             this.LoadSpeechModelChoices(this.currentProvider);
             this.LoadAdvancedLimitsControls(this.currentProvider);
             this.LoadConnectionUsageGrid();
@@ -342,7 +342,7 @@ namespace Skipper.Agent.AddIn.Forms
         {
             // The mode combo holds two items in a fixed order: index 0 is Default and index 1 is
             // FullAccess. Any mode other than FullAccess shows as Default.
-            this.cmbPermissionMode.SelectedIndex = this.PermissionSettings.DefaultMode == Agent.DataAccess.PermissionMode.FullAccess ? 1 : 0;
+            this.cmbPermissionMode.SelectedIndex = this.PermissionSettings.DefaultMode == Agent.Core.PermissionMode.FullAccess ? 1 : 0;
             this.chkProviderBuiltInWebSearch.Checked = this.PermissionSettings.AllowProviderBuiltInWebSearch;
             // Row indexes match the order the rows are added in InitializePermissionGrid.
             // Reordering those rows without changing these indexes would apply a behaviour to the
@@ -372,7 +372,7 @@ namespace Skipper.Agent.AddIn.Forms
 
         private void LoadLearningsSettings()
         {
-            this.txtManualSelfDescription.Text = this.NormalizeMultilineTextForEditing(this.ProfileSettings.ManualSelfDescription);
+            this.txtManualSelfDescription.Text = NormalizeMultilineTextForEditing(this.ProfileSettings.ManualSelfDescription);
             this.EnsureProfileLearningsList();
             this.ReloadLearningsList();
             this.chkAnalyzeSentItems.Checked = this.ProfileSettings.AnalyzeSentItemsToImproveStyle;
@@ -497,7 +497,7 @@ namespace Skipper.Agent.AddIn.Forms
             this.currentProvider = this.GetSelectedProvider();
             this.suppressConnectionEvents = true;
             this.txtApiKey.Text = this.GetPendingApiKey(this.currentProvider) ?? string.Empty;
-            this.LoadModelChoices(this.currentProvider, this.GetPendingModel(this.currentProvider));
+            this.LoadModelChoicesAsync(this.currentProvider, this.GetPendingModel(this.currentProvider));
             this.LoadSpeechModelChoices(this.currentProvider);
             this.LoadAdvancedLimitsControls(this.currentProvider);
             this.suppressConnectionEvents = false;
@@ -674,10 +674,10 @@ namespace Skipper.Agent.AddIn.Forms
                     // A local Codex provider may only list its models once it is reachable. If the
                     // model list is still empty after a successful test, it is filled with the
                     // model the test reported, or with the pending one if none was reported.
-                    if (this.currentProvider == Agent.DataAccess.ConnectionProvider.OpenAiCodex &&
+                    if (this.currentProvider == Agent.Core.ConnectionProvider.OpenAiCodexLocal &&
                         this.cmbModel.Items.Count == 0)
                     {
-                        this.LoadModelChoices(this.currentProvider, result.Model ?? this.pendingModelIds[this.currentProvider]);
+                        this.LoadModelChoicesAsync(this.currentProvider, result.Model ?? this.pendingModelIds[this.currentProvider]);
                     }
 
                     Agent.DataAccess.ResolvedVoiceInputRoute resolvedSpeech = Agent.DataAccess.ConnectionVoiceInputResolver.Resolve(
@@ -692,7 +692,7 @@ namespace Skipper.Agent.AddIn.Forms
                     {
                         Provider = this.currentProvider,
                         Model = this.pendingModelIds[this.currentProvider],
-                        SpeechProvider = speechValidated && resolvedSpeech.IsAvailable ? resolvedSpeech.SpeechProvider : (Agent.DataAccess.ConnectionProvider?)null,
+                        SpeechProvider = speechValidated && resolvedSpeech.IsAvailable ? resolvedSpeech.SpeechProvider : (Agent.Core.ConnectionProvider?)null,
                         SpeechModel = speechValidated && resolvedSpeech.IsAvailable ? resolvedSpeech.SpeechModel : null,
                         SpeechApiKeyFingerprint = speechValidated && resolvedSpeech.IsAvailable
                             ? Agent.DataAccess.ConnectionStateEvaluator.ComputeApiKeyFingerprint(resolvedSpeech.ApiKey)

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
+using Skipper.Agent.Core;
 using Skipper.Agent.DataAccess;
 using Skipper.Agent.AddIn.Utils;
 
@@ -512,7 +513,7 @@ namespace Skipper.Agent.AddIn.Forms
         {
             switch (provider)
             {
-                case ConnectionProvider.CodexCli:
+                case ConnectionProvider.OpenAiCodexLocal:
                     return 1;
                 case ConnectionProvider.Anthropic:
                     return 2;
@@ -533,7 +534,7 @@ namespace Skipper.Agent.AddIn.Forms
             switch (index)
             {
                 case 1:
-                    return ConnectionProvider.CodexCli;
+                    return ConnectionProvider.OpenAiCodexLocal;
                 case 2:
                     return ConnectionProvider.Anthropic;
                 case 3:
@@ -541,7 +542,7 @@ namespace Skipper.Agent.AddIn.Forms
                 case 4:
                     return ConnectionProvider.Qwen;
                 default:
-                    return ConnectionProvider.OpenAi;
+                    return ConnectionProvider.OpenAI;
             }
         }
 
@@ -588,7 +589,7 @@ namespace Skipper.Agent.AddIn.Forms
         {
             switch (provider)
             {
-                case ConnectionProvider.CodexCli:
+                case ConnectionProvider.OpenAiCodexLocal:
                     return "https://developers.openai.com/codex/cli";
                 case ConnectionProvider.Anthropic:
                     return "https://platform.claude.com/settings/keys";

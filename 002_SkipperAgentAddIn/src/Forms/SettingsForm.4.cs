@@ -305,7 +305,7 @@ namespace Skipper.Agent.AddIn.Forms
             {
                 case WorkflowTriggerKind.SentMessage:
                     return GetString("Options.Workflows.TriggerSent");
-                case WorkflowTriggerKind.OnSchedule:
+                case WorkflowTriggerKind.Timer:
                     return GetString("Options.Workflows.TriggerTimer");
                 default:
                     return GetString("Options.Workflows.TriggerReceived");
@@ -415,7 +415,7 @@ namespace Skipper.Agent.AddIn.Forms
         {
             switch (provider)
             {
-                case ConnectionProvider.ChatGPT:
+                case ConnectionProvider.OpenAI:
                     return "OpenAI";
                 case ConnectionProvider.Gemini:
                     return "Gemini";

@@ -53,7 +53,7 @@ namespace Skipper.Agent.AddIn.Forms
             progressConnectionValidation.MarqueeAnimationSpeed = visible ? 24 : 0;
         }
 
-        private void SetConnectionStatus(string statusText, bool? passed)
+        private void SetConnectionStatus(string statusText, bool? passed = null)
         {
             labelConnectionStatus.Text = statusText;
             SetConnectionTestResult(passed);
@@ -313,7 +313,7 @@ namespace Skipper.Agent.AddIn.Forms
                 return;
             }
 
-            var apiKey = textBoxApiKey.Text?.Trim() ?? string.Empty;
+            var apiKey = txtApiKey.Text?.Trim() ?? string.Empty;
             // Without an API key the runtime catalog cannot be queried. The list stays empty, but
             // the typed model text is kept.
             if (string.IsNullOrEmpty(apiKey))
@@ -333,9 +333,9 @@ namespace Skipper.Agent.AddIn.Forms
                     httpClient,
                     provider,
                     apiKey,
-                    textBoxBaseUrl.Text?.Trim() ?? string.Empty,
-                    textBoxDeploymentName?.Text?.Trim() ?? string.Empty,
-                    textBoxApiVersion?.Text?.Trim() ?? string.Empty);
+                    string.Empty,
+                    string.Empty,
+                    string.Empty);
 
                 // The await can resume after the dialog has closed. Filling the combo then would
                 // touch a destroyed control.
@@ -561,7 +561,7 @@ namespace Skipper.Agent.AddIn.Forms
         {
             var windowTitle = string.IsNullOrWhiteSpace(caption) ? Text : caption.Trim();
             var primaryLabel = string.IsNullOrWhiteSpace(fieldLabel) ? windowTitle : fieldLabel.Trim();
-            return LargeTextEditorForm.TryEdit(this, windowTitle, primaryLabel, initialText, out editedText, isCompositionCapable: true);
+            return LargeTextEditorForm.TryEdit(this, windowTitle, primaryLabel, initialText, out editedText, wordWrap: true);
         }
 
         private bool TryEditLargeText(string fieldLabel, string initialText, out string editedText)

@@ -96,7 +96,7 @@ namespace Skipper.Agent.AddIn.Forms
                     return AppendConnectionStatusDetail(
                         GetString("Options.Connection.Status.TestFailedIncorrectSum"),
                         GetBestConnectionStatusDetail(result));
-                case ProviderConnectionFailureKind.SpeechRequestFailed:
+                case ProviderConnectionFailureKind.SpeechTestFailed:
                     return AppendConnectionStatusDetail(
                         GetString("Options.Connection.Status.TestFailedSpeech"),
                         GetBestConnectionStatusDetail(result));
@@ -184,13 +184,13 @@ namespace Skipper.Agent.AddIn.Forms
         {
             // A provider whose metadata supports a speech model is always tested with speech. Only
             // otherwise is voice input capability resolved from the pending settings.
-            ConnectionProviderMetadata providerMetadata = ConnectionProviderMetadataResolver.Resolve(currentProvider);
+            IConnectionProviderMetadata providerMetadata = ConnectionProviderMetadataResolver.Resolve(currentProvider);
             if (providerMetadata.SupportsSpeechModel())
             {
                 return true;
             }
 
-            ConnectionVoiceInputCapability capability = ConnectionVoiceInputResolver.Resolve(
+            ResolvedVoiceInputRoute capability = ConnectionVoiceInputResolver.Resolve(
                 pendingSettings ?? new ConnectionSettings(),
                 currentProvider);
             return capability.IsAvailable;

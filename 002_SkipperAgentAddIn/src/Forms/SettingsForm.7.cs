@@ -1,21 +1,7 @@
 using System;
 using System.Drawing;
-using Skipper.Agent.Core.Common;
 using Newtonsoft.Json.Linq;
-using Skipper.Agent.DataAccess.Common;
-using Skipper.Agent.DataAccess.PermissionRules;
-using Skipper.Agent.DataAccess.Security;
-using Skipper.Agent.DataAccess.Settings;
-using Skipper.Agent.Core.Compression;
-using Skipper.Agent.Core.Factories;
-using Skipper.Agent.Core.FileSystem;
-using Skipper.Agent.Core.Outlook;
-using Skipper.Agent.Core.Outlook.Validation;
 using Skipper.Agent.Localization;
-using Skipper.Agent.Localization.Helpers;
-using Skipper.Agent.AddIn.Common;
-using Skipper.Agent.AddIn.Properties;
-using Skipper.Agent.AddIn.Services;
 using Skipper.Agent.AddIn.Workflows;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using System.Collections.Generic;
@@ -26,7 +12,6 @@ using Microsoft.Win32;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using Skipper.Agent.AddIn.Tools;
 using Timer = System.Windows.Forms.Timer;
 
 namespace Skipper.Agent.AddIn.Forms

@@ -1,5 +1,6 @@
 using Skipper.Agent.AddIn.Utils;
 using Skipper.Agent.AddIn.Workflows;
+using Skipper.Agent.Core;
 using Skipper.Agent.DataAccess;
 using Skipper.Agent.Workflows;
 using System;

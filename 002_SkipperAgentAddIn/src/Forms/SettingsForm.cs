@@ -353,7 +353,7 @@ namespace Skipper.Agent.AddIn.Forms
             pendingApiKeys = new Dictionary<ConnectionProvider, string>
             {
                 { ConnectionProvider.OpenAI, ConnectionSettings.OpenAiApiKey },
-                { ConnectionProvider.ChatGptSubscription, null },
+                { ConnectionProvider.OpenAiCodexLocal, null },
                 { ConnectionProvider.Anthropic, ConnectionSettings.AnthropicApiKey },
                 { ConnectionProvider.Gemini, ConnectionSettings.GeminiApiKey },
                 { ConnectionProvider.Qwen, ConnectionSettings.QwenApiKey }
@@ -362,8 +362,8 @@ namespace Skipper.Agent.AddIn.Forms
             {
                 { ConnectionProvider.OpenAI, ConnectionSettings.GetModel(ConnectionProvider.OpenAI) },
                 {
-                    ConnectionProvider.ChatGptSubscription,
-                    ConnectionSettings.GetModel(ConnectionProvider.ChatGptSubscription)
+                    ConnectionProvider.OpenAiCodexLocal,
+                    ConnectionSettings.GetModel(ConnectionProvider.OpenAiCodexLocal)
                 },
                 {
                     ConnectionProvider.Anthropic,
@@ -382,8 +382,8 @@ namespace Skipper.Agent.AddIn.Forms
                     ConnectionSettings.GetSpeechModel(ConnectionProvider.OpenAI)
                 },
                 {
-                    ConnectionProvider.ChatGptSubscription,
-                    ConnectionSettings.GetSpeechModel(ConnectionProvider.ChatGptSubscription)
+                    ConnectionProvider.OpenAiCodexLocal,
+                    ConnectionSettings.GetSpeechModel(ConnectionProvider.OpenAiCodexLocal)
                 },
                 {
                     ConnectionProvider.Anthropic,
@@ -405,8 +405,8 @@ namespace Skipper.Agent.AddIn.Forms
                     ConnectionSettings.GetSpeechProvider(ConnectionProvider.OpenAI)
                 },
                 {
-                    ConnectionProvider.ChatGptSubscription,
-                    ConnectionSettings.GetSpeechProvider(ConnectionProvider.ChatGptSubscription)
+                    ConnectionProvider.OpenAiCodexLocal,
+                    ConnectionSettings.GetSpeechProvider(ConnectionProvider.OpenAiCodexLocal)
                 },
                 {
                     ConnectionProvider.Anthropic,
@@ -428,8 +428,8 @@ namespace Skipper.Agent.AddIn.Forms
                     ConnectionSettings.GetAdvancedLimits(ConnectionProvider.OpenAI)
                 },
                 {
-                    ConnectionProvider.ChatGptSubscription,
-                    ConnectionSettings.GetAdvancedLimits(ConnectionProvider.ChatGptSubscription)
+                    ConnectionProvider.OpenAiCodexLocal,
+                    ConnectionSettings.GetAdvancedLimits(ConnectionProvider.OpenAiCodexLocal)
                 },
                 {
                     ConnectionProvider.Anthropic,

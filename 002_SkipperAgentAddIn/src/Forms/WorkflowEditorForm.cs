@@ -166,8 +166,8 @@ namespace Skipper.Agent.AddIn.Forms
     {
       this.cmbWorkflowTrigger.Items.Clear();
       this.cmbWorkflowTrigger.Items.Add(new TriggerChoice(
-        WorkflowTriggerKind.IncomingMessageReceived,
-        this.GetTriggerLabel(WorkflowTriggerKind.IncomingMessageReceived)));
+        WorkflowTriggerKind.ReceivedMessage,
+        this.GetTriggerLabel(WorkflowTriggerKind.ReceivedMessage)));
       this.cmbWorkflowTrigger.Items.Add(new TriggerChoice(
         WorkflowTriggerKind.SentMessage,
         this.GetTriggerLabel(WorkflowTriggerKind.SentMessage)));
@@ -728,7 +728,7 @@ namespace Skipper.Agent.AddIn.Forms
     {
       return readiness switch
       {
-        WorkflowEditorReadiness.Review => this.GetString("Options.Workflows.Editor.NeedsReview"),
+        WorkflowEditorReadiness.NeedsReview => this.GetString("Options.Workflows.Editor.NeedsReview"),
         WorkflowEditorReadiness.Ready => this.GetString("Options.Workflows.Editor.Ready"),
         _ => this.GetString("Options.Workflows.Editor.NotReady")
       };
@@ -738,7 +738,7 @@ namespace Skipper.Agent.AddIn.Forms
     {
       return readiness switch
       {
-        WorkflowEditorReadiness.Review => "review",
+        WorkflowEditorReadiness.NeedsReview => "review",
         WorkflowEditorReadiness.Ready => "ready",
         _ => "blocked"
       };
@@ -748,7 +748,7 @@ namespace Skipper.Agent.AddIn.Forms
     {
       return readiness switch
       {
-        WorkflowEditorReadiness.Review => this.GetString("Options.Workflows.Editor.NeedsReviewMessage"),
+        WorkflowEditorReadiness.NeedsReview => this.GetString("Options.Workflows.Editor.NeedsReviewMessage"),
         WorkflowEditorReadiness.Ready => this.GetString("Options.Workflows.Editor.ReadyMessage"),
         _ => this.GetString("Options.Workflows.Editor.NotReadyMessage")
       };
@@ -758,8 +758,8 @@ namespace Skipper.Agent.AddIn.Forms
     {
       return question switch
       {
-        WorkflowEditorOpenQuestionKind.ReceivedOnly => this.GetString("Options.Workflows.Editor.QuestionReceivedOnly"),
-        WorkflowEditorOpenQuestionKind.CreationPolicy => this.GetString("Options.Workflows.Editor.QuestionCategoryCreationPolicy"),
+        WorkflowEditorOpenQuestionKind.ReceivedMessagesOnly => this.GetString("Options.Workflows.Editor.QuestionReceivedOnly"),
+        WorkflowEditorOpenQuestionKind.CategoryCreationPolicy => this.GetString("Options.Workflows.Editor.QuestionCategoryCreationPolicy"),
         WorkflowEditorOpenQuestionKind.CategoryMultiplicity => this.GetString("Options.Workflows.Editor.QuestionCategoryMultiplicity"),
         _ => this.GetString("Options.Workflows.Editor.QuestionNeedGoal")
       };
@@ -1048,7 +1048,7 @@ namespace Skipper.Agent.AddIn.Forms
     {
       return readiness switch
       {
-        WorkflowEditorReadiness.Review => Color.FromArgb(182, 120, 40),
+        WorkflowEditorReadiness.NeedsReview => Color.FromArgb(182, 120, 40),
         WorkflowEditorReadiness.Ready => Color.FromArgb(46, 125, 79),
         _ => Color.FromArgb(181, 79, 67)
       };

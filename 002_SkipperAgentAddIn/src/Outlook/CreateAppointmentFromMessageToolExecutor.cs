@@ -186,7 +186,7 @@ namespace Skipper.Agent.AddIn.Outlook
                     {
                         new AgentConversationItem
                         {
-                            Kind = AgentConversationItemKind.User,
+                            Kind = AgentConversationItemKind.UserMessage,
                             VisibleText = CreateAppointmentFromMessagePromptComposer.ComposeUserPrompt(
                                 messageContext,
                                 currentLocalTime)

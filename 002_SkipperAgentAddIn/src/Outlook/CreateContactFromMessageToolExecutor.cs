@@ -231,7 +231,7 @@ namespace Skipper.Agent.AddIn.Outlook
             ConnectionProvider provider = settings.CurrentProvider;
             string apiKey = settings.GetApiKey(provider);
             string model = settings.GetModel(provider);
-            ConnectionProviderMetadata metadata = ConnectionProviderMetadataResolver.Resolve(provider);
+            IConnectionProviderMetadata metadata = ConnectionProviderMetadataResolver.Resolve(provider);
             // This throws instead of returning a result. The outer catch in ExecuteAsync turns it
             // into a failed tool result.
             if (!metadata.IsConfigured(settings))
@@ -259,7 +259,7 @@ namespace Skipper.Agent.AddIn.Outlook
                     {
                         new AgentConversationItem
                         {
-                            Kind = AgentConversationItemKind.User,
+                            Kind = AgentConversationItemKind.UserMessage,
                             VisibleText = userPrompt,
                         },
                     },

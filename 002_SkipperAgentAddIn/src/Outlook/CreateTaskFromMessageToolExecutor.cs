@@ -148,7 +148,7 @@ namespace Skipper.Agent.AddIn.Outlook
                     {
                         new AgentConversationItem
                         {
-                            Kind = AgentConversationItemKind.User,
+                            Kind = AgentConversationItemKind.UserMessage,
                             VisibleText = CreateTaskFromMessagePromptComposer.ComposeUserPrompt(messageContext, currentLocalTime)
                         }
                     },

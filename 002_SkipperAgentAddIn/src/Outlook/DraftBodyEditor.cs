@@ -393,7 +393,7 @@ namespace Skipper.Agent.AddIn.Outlook
                 oldText.Length,
                 newText?.Length ?? 0);
 
-            if (plan.Mode == DraftExactReplaceRangeMode.NoRange)
+            if (plan.Mode == DraftExactReplaceRangeMode.Unsupported)
             {
                 throw new InvalidOperationException("The active draft does not contain a Skipper-generated content range or a quoted-reply boundary for a safe exact replacement.");
             }
@@ -402,13 +402,13 @@ namespace Skipper.Agent.AddIn.Outlook
             var searchRangeEnd = plan.FallbackEnd;
             // Without generated bookmarks, the search starts at the top of the document and stops
             // at the quoted-reply boundary.
-            var searchStart = plan.Mode == DraftExactReplaceRangeMode.GeneratedBookmark ? GetGeneratedContentStart(document) : 0;
+            var searchStart = plan.Mode == DraftExactReplaceRangeMode.GeneratedRange ? GetGeneratedContentStart(document) : 0;
 
             while (true)
             {
                 // In bookmark mode the end is read again on every pass, because replacing text
                 // inside the generated range moves the end bookmark.
-                var currentRangeEnd = plan.Mode == DraftExactReplaceRangeMode.GeneratedBookmark ? GetGeneratedContentEnd(document) : searchRangeEnd;
+                var currentRangeEnd = plan.Mode == DraftExactReplaceRangeMode.GeneratedRange ? GetGeneratedContentEnd(document) : searchRangeEnd;
                 // When the start passes the end, the scope is used up. A zero-length range is
                 // still searched once when the two are equal.
                 if (searchStart > currentRangeEnd)
@@ -441,7 +441,7 @@ namespace Skipper.Agent.AddIn.Outlook
 
                     searchRange.Text = newText;
                     replacementCount++;
-                    if (plan.Mode == DraftExactReplaceRangeMode.LeadingComposeContent)
+                    if (plan.Mode == DraftExactReplaceRangeMode.LeadingComposeBlockBeforeQuotedContent)
                     {
                         // In the fallback mode the end is a fixed offset, so it moves by the
                         // length change of each replacement. For example, an old text of 5

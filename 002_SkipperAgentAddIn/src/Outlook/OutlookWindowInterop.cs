@@ -24,6 +24,12 @@ namespace Skipper.Agent.AddIn.Outlook
 				return handle;
 			}
 
+			// Managed windows (the stand-in Outlook) expose their handle through IWin32Window.
+			if (outlookWindow is IWin32Window win32Window)
+			{
+				return win32Window.Handle;
+			}
+
 			return IntPtr.Zero;
 		}
 	}

@@ -277,7 +277,7 @@ namespace Skipper.Agent.AddIn.Outlook
             var resolution = this.resolver.Resolve(allowedCommands, request, response.Value);
             // When the resolver leaves the surface as None, it defaults to the primary surface so
             // the wire value and display name stay meaningful.
-            if (resolution.Surface == Skipper.Agent.Core.OutlookUiCommandSurfaceKind.None && surfaceSelection.PrimarySurface.HasValue)
+            if (!Enum.IsDefined(typeof(Skipper.Agent.Core.OutlookUiCommandSurfaceKind), resolution.Surface) && surfaceSelection.PrimarySurface.HasValue)
             {
                 resolution.Surface = surfaceSelection.PrimarySurface.Value;
             }
@@ -405,7 +405,7 @@ namespace Skipper.Agent.AddIn.Outlook
             if (selection != null && selection.UsedScopedPaneWindow && selection.WindowHandle != IntPtr.Zero)
             {
                 if (selection.InvocationWindowKind == Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.Explorer
-                    || selection.InvocationWindowKind == Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.ExplorerInlineCompose)
+                    || selection.InvocationWindowKind == Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.MailComposeInlineExplorer)
                 {
                     var scopedExplorer = FindExplorerByHandle(selection.WindowHandle);
                     return SafeGet(() => scopedExplorer?.CommandBars);
@@ -496,28 +496,28 @@ namespace Skipper.Agent.AddIn.Outlook
                 // An unsent mail item is treated as a draft being composed, and a sent one as a
                 // message opened for reading.
                 return mailItem.Sent
-                    ? Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.OpenedMessage
-                    : Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.OpenedDraft;
+                    ? Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.MailReadInspector
+                    : Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.MailComposeInspector;
             }
 
             if (currentItem is Microsoft.Office.Interop.Outlook.ContactItem)
             {
-                return Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.OpenedContact;
+                return Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.ContactInspector;
             }
 
             if (currentItem is Microsoft.Office.Interop.Outlook.AppointmentItem)
             {
-                return Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.OpenedAppointment;
+                return Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.AppointmentInspector;
             }
 
             if (currentItem is Microsoft.Office.Interop.Outlook.TaskItem)
             {
-                return Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.OpenedTask;
+                return Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.TaskInspector;
             }
 
             // Item types not listed here yield None. The surface selection is then left to
             // OutlookUiCommandScopePolicy.
-            return Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.None;
+            return Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.Unknown;
         }
 
         private static CurrentSurfaceSelection CreateExplorerSurfaceSelection(
@@ -526,7 +526,7 @@ namespace Skipper.Agent.AddIn.Outlook
             bool usedScopedPaneWindow)
         {
             var invocationWindowKind = HasActiveInlineCompose(explorer)
-                ? Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.ExplorerInlineCompose
+                ? Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.MailComposeInlineExplorer
                 : Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.Explorer;
             return CurrentSurfaceSelection.FromInvocationWindowKind(invocationWindowKind, windowHandle, usedScopedPaneWindow);
         }
@@ -736,7 +736,7 @@ namespace Skipper.Agent.AddIn.Outlook
                 null,
                 null,
                 IntPtr.Zero,
-                Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.None,
+                Skipper.Agent.Core.OutlookUiCommandInvocationWindowKind.Unknown,
                 false);
 
             public static CurrentSurfaceSelection FromInvocationWindowKind(

@@ -1122,7 +1122,7 @@ namespace Skipper.Agent.AddIn.Outlook
             ConnectionProvider provider = settings.CurrentProvider;
             string apiKey = settings.GetApiKey(provider);
             string model = settings.GetModel(provider);
-            ConnectionProviderMetadata providerMetadata = ConnectionProviderMetadataResolver.Resolve(provider);
+            IConnectionProviderMetadata providerMetadata = ConnectionProviderMetadataResolver.Resolve(provider);
 
             if (!providerMetadata.IsConfigured(settings))
             {
@@ -1146,7 +1146,7 @@ namespace Skipper.Agent.AddIn.Outlook
                         {
                             new AgentConversationItem
                             {
-                                Kind = AgentConversationItemKind.UserText,
+                                Kind = AgentConversationItemKind.UserMessage,
                                 VisibleText = prompt
                             }
                         },

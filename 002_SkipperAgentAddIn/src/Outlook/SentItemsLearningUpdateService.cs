@@ -141,7 +141,7 @@ namespace Skipper.Agent.AddIn.Outlook
             string effectiveApiKey = ResolveProviderApiKey(effectiveConnectionSettings, effectiveProvider);
             string effectiveModel = effectiveConnectionSettings.GetModel(effectiveProvider);
 
-            ConnectionProviderMetadata providerMetadata = ConnectionProviderMetadataResolver.Resolve(effectiveProvider);
+            IConnectionProviderMetadata providerMetadata = ConnectionProviderMetadataResolver.Resolve(effectiveProvider);
             if (!providerMetadata.IsConfigured(effectiveConnectionSettings)
                 || string.IsNullOrWhiteSpace(effectiveModel))
             {
@@ -168,7 +168,7 @@ namespace Skipper.Agent.AddIn.Outlook
                             promptBudgetPlan.InputTokenBudget)));
                 // ChatGpt gets the cl100k_base tokenizer for closer counts. Every other provider
                 // uses the injected default estimator.
-                PromptTokenEstimator tokenEstimator = effectiveProvider == ConnectionProvider.ChatGpt
+                PromptTokenEstimator tokenEstimator = effectiveProvider == ConnectionProvider.OpenAI
                     ? new PromptTokenEstimator("cl100k_base")
                     : defaultTokenEstimator;
                 // Each sub-analyzer gets its own client instance from the same provider switch.
@@ -228,7 +228,7 @@ namespace Skipper.Agent.AddIn.Outlook
         private static string ResolveProviderApiKey(ConnectionSettings settings, ConnectionProvider provider)
         {
             // The Local provider takes no API key, so null is passed on for it.
-            if (settings == null || provider == ConnectionProvider.Local)
+            if (settings == null || provider == ConnectionProvider.OpenAiCodexLocal)
             {
                 return null;
             }
@@ -302,7 +302,7 @@ namespace Skipper.Agent.AddIn.Outlook
                 persistedSettings = updatedSettings;
 
                 // After an initial import is saved, the import prompt is marked as shown.
-                if (updateMode == SentItemsLearningUpdateMode.InitialImport)
+                if (updateMode == SentItemsLearningUpdateMode.FullRebuild)
                 {
                     SentItemsLearningImporter.MarkInitialImportPromptShown(databasePath);
                 }
@@ -425,9 +425,9 @@ namespace Skipper.Agent.AddIn.Outlook
             {
                 transcriptEventRepository.Append(new TranscriptEventRecord
                 {
-                    EventKind = TranscriptEventKind.Message,
+                    EventKind = TranscriptEventKind.Tool,
                     Visibility = "Hidden",
-                    SurfaceKind = TranscriptSurfaceKind.Tool,
+                    SurfaceKind = TranscriptSurfaceKind.Learnings,
                     ItemIdentityKey = NormalizeText(transcriptContext?.ItemIdentityKey),
                     ItemEntryId = NormalizeText(transcriptContext?.ItemEntryId),
                     Subject = NormalizeText(transcriptContext?.Subject),
@@ -445,7 +445,7 @@ namespace Skipper.Agent.AddIn.Outlook
                     PayloadJson = JsonSerialization.Serialize(new
                     {
                         kind = "sent_items_learning",
-                        mode = updateMode == SentItemsLearningUpdateMode.InitialImport
+                        mode = updateMode == SentItemsLearningUpdateMode.FullRebuild
                             ? "full_rebuild"
                             : "incremental",
                         stepKind = telemetry.StepKind,
@@ -481,10 +481,10 @@ namespace Skipper.Agent.AddIn.Outlook
         {
             switch (provider)
             {
-                case ConnectionProvider.Local:
+                case ConnectionProvider.OpenAiCodexLocal:
                     return new CodexCliTextClient();
 
-                case ConnectionProvider.Claude:
+                case ConnectionProvider.Anthropic:
                     return new AnthropicMessagesClient(jsonTransport);
 
                 case ConnectionProvider.Gemini:
@@ -494,7 +494,7 @@ namespace Skipper.Agent.AddIn.Outlook
                     return new QwenResponsesClient(jsonTransport);
 
                 // Any provider without its own case falls through to the OpenAI responses client.
-                case ConnectionProvider.ChatGpt:
+                case ConnectionProvider.OpenAI:
                 default:
                     return new OpenAiResponsesClient(jsonTransport);
             }

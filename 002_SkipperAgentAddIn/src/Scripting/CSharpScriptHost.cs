@@ -53,17 +53,17 @@ internal sealed class CSharpScriptHost
         // was going to fail to compile anyway.
         var permSettings = PermissionSettingsStore.Load(API.DatabasePath);
         var permMode = API.CurrentPermissionMode;
-        var permDecision = PermissionPolicyEvaluator.Evaluate(permSettings, permMode, PermissionActionKind.ExecutePreRunScript);
+        var permDecision = PermissionPolicyEvaluator.Evaluate(permSettings, permMode, PermissionActionKind.RunGeneratedScripts);
 
         // Host "approve and run" — the user explicitly clicked to allow this specific batch.
         // Bypass both auto-allow and auto-deny policy for the duration of this tool call.
-        if (ScriptToolApprovalScope.IsGranted(PermissionActionKind.ExecutePreRunScript))
+        if (ScriptToolApprovalScope.IsGranted(PermissionActionKind.RunGeneratedScripts))
         {
             permDecision = new PermissionDecision
             {
                 IsAllowed = true,
                 RequiresApproval = false,
-                ActionKind = PermissionActionKind.ExecutePreRunScript,
+                ActionKind = PermissionActionKind.RunGeneratedScripts,
                 EffectiveBehavior = PermissionBehavior.Allow,
                 Reason = "Host-approved pre-run script execution is active for this tool batch."
             };
@@ -129,7 +129,7 @@ internal sealed class CSharpScriptHost
             ScriptExecutionResult executionResult;
             // Background scripts get no current item and no compose context, so
             // UpdateDraftBodyMarkdown always throws for them.
-            if (normalizedAffinity == ScriptThreadAffinity.BackgroundThreadSafe)
+            if (normalizedAffinity == ScriptThreadAffinity.BackgroundAllowed)
             {
                 executionResult = await Task.Run(async () =>
                 {
@@ -552,7 +552,7 @@ internal sealed class CSharpScriptHost
             return composeContext.Draft;
         }
 
-        return composeContext.WindowHandle.HasValue && new nint(composeContext.WindowHandle.Value) == windowHandle
+        return composeContext.WindowHandle.HasValue && new IntPtr(composeContext.WindowHandle.Value) == windowHandle
             ? composeContext.Draft
             : null;
     }

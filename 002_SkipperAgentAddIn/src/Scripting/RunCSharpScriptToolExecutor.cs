@@ -106,7 +106,7 @@ namespace Skipper.Agent.AddIn.Scripting
       if (toolCall == null || !string.Equals(toolCall.Tool, "run_csharp_script", StringComparison.OrdinalIgnoreCase))
         return null;
 
-      if (ScriptToolApprovalScope.IsGranted(PermissionActionKind.ScriptExecution))
+      if (ScriptToolApprovalScope.IsGranted(PermissionActionKind.RunGeneratedScripts))
         return null;
 
       if (!TryParseRequest(toolCall.Arguments, out var code, out var backgroundThreadSafe, out var mode, out _))
@@ -118,7 +118,7 @@ namespace Skipper.Agent.AddIn.Scripting
       // Settings are loaded from the database on every call, so permission changes apply to the
       // next script without a restart.
       var settings = PermissionSettingsStore.Load(API.DatabasePath);
-      var decision = PermissionPolicyEvaluator.Evaluate(settings, API.CurrentPermissionMode, PermissionActionKind.ScriptExecution);
+      var decision = PermissionPolicyEvaluator.Evaluate(settings, API.CurrentPermissionMode, PermissionActionKind.RunGeneratedScripts);
       if (!decision.RequiresApproval)
         return null;
 
@@ -127,7 +127,7 @@ namespace Skipper.Agent.AddIn.Scripting
       return new AgentToolApprovalRequest
       {
         ApprovalId = "script." + Guid.NewGuid().ToString("N"),
-        ActionKind = PermissionActionKind.ScriptExecution.ToString(),
+        ActionKind = PermissionActionKind.RunGeneratedScripts.ToString(),
         ApproveActionLabel = API.GetLocalizedString("Pane.Approval.ApproveOnce"),
         CancelActionLabel = API.GetLocalizedString("Options.Button.Cancel"),
         PromptMarkdown = BuildApprovalPrompt(toolCall, code, backgroundThreadSafe),

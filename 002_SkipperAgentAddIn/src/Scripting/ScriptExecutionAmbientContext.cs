@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Skipper.Agent.AddIn.Utils;
+using Skipper.Agent.Core;
 using Skipper.Agent.DataAccess;
 
 namespace Skipper.Agent.AddIn.Scripting

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using Skipper.Agent.AddIn.Utils;
+using Skipper.Agent.Core;
 using Skipper.Agent.DataAccess;
 
 namespace Skipper.Agent.AddIn.Scripting

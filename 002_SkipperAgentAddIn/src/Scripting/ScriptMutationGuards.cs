@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using Skipper.Agent.Core;
 using Skipper.Agent.DataAccess;
 
 namespace Skipper.Agent.AddIn.Scripting
@@ -13,7 +14,7 @@ namespace Skipper.Agent.AddIn.Scripting
     public static void GuardedDelete(this object target)
     {
       var context = GetRequiredContext();
-      context.Demand(PermissionActionKind.Delete, "Delete");
+      context.Demand(PermissionActionKind.DeleteOutlookItemsOrFolders, "Delete");
       InvokeInstanceMethod(target, "Delete");
       context.RecordSideEffect("Deleted an Outlook or Redemption item.");
     }
@@ -21,7 +22,7 @@ namespace Skipper.Agent.AddIn.Scripting
     public static void GuardedSend(this object target)
     {
       var context = GetRequiredContext();
-      context.Demand(PermissionActionKind.Send, "Send");
+      context.Demand(PermissionActionKind.SendOutlookItems, "Send");
       InvokeInstanceMethod(target, "Send");
       context.RecordSideEffect("Sent an Outlook or Redemption item.");
     }
@@ -29,7 +30,7 @@ namespace Skipper.Agent.AddIn.Scripting
     public static object GuardedMove(this object target, object destination)
     {
       var context = GetRequiredContext();
-      context.Demand(PermissionActionKind.Move, "Move");
+      context.Demand(PermissionActionKind.MoveOutlookItems, "Move");
       var result = InvokeInstanceMethod(target, "Move", destination);
       context.RecordSideEffect("Moved an Outlook or Redemption item.");
       return result;

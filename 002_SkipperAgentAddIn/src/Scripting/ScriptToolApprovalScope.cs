@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using Skipper.Agent.Core;
 using Skipper.Agent.DataAccess;
 
 namespace Skipper.Agent.AddIn.Scripting;

@@ -90,7 +90,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 					canSend = ConnectionStateEvaluator.CanSend(currentConnectionState),
 					supportsMicrophone = currentConnectionState?.SupportsMicrophone == true,
 					dictationBusyElsewhere = API.IsDictationActiveElsewhere(HostWindowHandle),
-					provider = ToClientProvider(currentConnectionState?.Provider ?? ConnectionProvider.OpenAi),
+					provider = ToClientProvider(currentConnectionState?.Provider ?? ConnectionProvider.OpenAI),
 					model = currentConnectionState?.Model ?? string.Empty
 				}
 			});
@@ -742,7 +742,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 					return "gemini";
 				case ConnectionProvider.Qwen:
 					return "qwen";
-				case ConnectionProvider.OpenAi:
+				case ConnectionProvider.OpenAI:
 				default:
 					return "openai";
 			}
@@ -761,7 +761,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 				CanSend = ConnectionStateEvaluator.CanSend(currentConnectionState),
 				SupportsMicrophone = currentConnectionState?.SupportsMicrophone == true,
 				DictationBusyElsewhere = API.IsDictationActiveElsewhere(HostWindowHandle),
-				Provider = ToClientProvider(currentConnectionState?.Provider ?? ConnectionProvider.OpenAi),
+				Provider = ToClientProvider(currentConnectionState?.Provider ?? ConnectionProvider.OpenAI),
 				Model = currentConnectionState?.Model ?? string.Empty,
 				PermissionMode = ToClientPermissionMode(currentPermissionMode),
 				ReasoningProfile = ToClientReasoningProfile(currentReasoningProfile),

@@ -212,16 +212,16 @@ namespace Skipper.Agent.AddIn.TaskPane
 		private static PermissionDecision EvaluateFileAccessPermission()
 		{
 			PermissionSettings settings = PermissionSettingsStore.Load(API.DatabasePath);
-			PermissionDecision decision = PermissionPolicyEvaluator.Evaluate(settings, API.CurrentPermissionMode, PermissionActionKind.LocalFileAccess);
+			PermissionDecision decision = PermissionPolicyEvaluator.Evaluate(settings, API.CurrentPermissionMode, PermissionActionKind.RunGeneratedScripts);
 			// An active host grant for this batch replaces the whole settings-based decision,
 			// including a blocked one, with an unconditional allow.
-			if (ScriptToolApprovalScope.IsGranted(PermissionActionKind.LocalFileAccess))
+			if (ScriptToolApprovalScope.IsGranted(PermissionActionKind.RunGeneratedScripts))
 			{
 				decision = new PermissionDecision
 				{
 					IsAllowed = true,
 					RequiresApproval = false,
-					ActionKind = PermissionActionKind.LocalFileAccess,
+					ActionKind = PermissionActionKind.RunGeneratedScripts,
 					EffectiveBehavior = PermissionBehavior.Allow,
 					Reason = "Host-approved local file access is active for this deferred tool batch."
 				};
@@ -261,7 +261,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 			return new AgentToolApprovalRequest
 			{
 				ApprovalId = "file-text." + Guid.NewGuid().ToString("N"),
-				ActionKind = PermissionActionKind.LocalFileAccess.ToString(),
+				ActionKind = PermissionActionKind.RunGeneratedScripts.ToString(),
 				ApproveActionLabel = API.GetLocalizedString("Pane.Approval.ApproveOnce"),
 				CancelActionLabel = API.GetLocalizedString("Options.Button.Cancel"),
 				PromptMarkdown = BuildApprovalPrompt(toolCall, requestedPath, parsedPath),

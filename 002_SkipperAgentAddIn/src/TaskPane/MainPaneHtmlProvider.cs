@@ -32,8 +32,8 @@ namespace Skipper.Agent.AddIn.TaskPane
       // microphone allowed, so the page always has a complete state to bind to.
       ConnectionStateSnapshot effectiveConnectionState = connectionState ?? new ConnectionStateSnapshot
       {
-        Provider = ConnectionProvider.OpenAi,
-        Model = ConnectionProviderMetadataResolver.Resolve(ConnectionProvider.OpenAi).GetDefaultModel(),
+        Provider = ConnectionProvider.OpenAI,
+        Model = ConnectionProviderMetadataResolver.Resolve(ConnectionProvider.OpenAI).GetDefaultModel(),
         StateKind = ConnectionStateKind.NotConfigured,
         SupportsMicrophone = true
       };

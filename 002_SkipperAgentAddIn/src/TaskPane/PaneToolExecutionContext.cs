@@ -1,4 +1,4 @@
-using Skipper.Agent.DataAccess;
+using Skipper.Agent.Core;
 using System;
 
 namespace Skipper.Agent.AddIn.TaskPane

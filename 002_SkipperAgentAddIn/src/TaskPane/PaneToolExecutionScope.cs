@@ -1,4 +1,4 @@
-using Skipper.Agent.DataAccess;
+using Skipper.Agent.Core;
 using System;
 using System.Threading;
 

@@ -22,7 +22,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 
         public string ApiKey { get; set; }
 
-        public Skipper.Agent.DataAccess.ConnectionProvider Provider { get; set; }
+        public Skipper.Agent.Core.ConnectionProvider Provider { get; set; }
 
         public AgentLoopRequest Request { get; set; }
 

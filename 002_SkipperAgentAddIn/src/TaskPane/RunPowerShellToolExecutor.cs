@@ -82,17 +82,17 @@ namespace Skipper.Agent.AddIn.TaskPane
             PermissionDecision permissionDecision = PermissionPolicyEvaluator.Evaluate(
                     PermissionSettingsStore.Load(API.DatabasePath),
                     API.CurrentPermissionMode,
-                    PermissionActionKind.PowerShell);
+                    PermissionActionKind.RunPowerShell);
 
             // An active host approval for this batch overrides the stored policy, including a
             // decision that would otherwise require approval.
-            if (ScriptToolApprovalScope.IsGranted(PermissionActionKind.PowerShell))
+            if (ScriptToolApprovalScope.IsGranted(PermissionActionKind.RunPowerShell))
             {
                 permissionDecision = new PermissionDecision
                 {
                     IsAllowed = true,
                     RequiresApproval = false,
-                    ActionKind = PermissionActionKind.PowerShell,
+                    ActionKind = PermissionActionKind.RunPowerShell,
                     EffectiveBehavior = PermissionBehavior.Allow,
                     Reason = "Host-approved PowerShell execution is active for this deferred tool batch."
                 };
@@ -180,7 +180,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 
             // No prompt is built while a host approval is already granted, matching the override
             // in ExecuteAsync.
-            if (ScriptToolApprovalScope.IsGranted(PermissionActionKind.PowerShell))
+            if (ScriptToolApprovalScope.IsGranted(PermissionActionKind.RunPowerShell))
             {
                 return null;
             }
@@ -194,7 +194,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             PermissionDecision permissionDecision = PermissionPolicyEvaluator.Evaluate(
                 PermissionSettingsStore.Load(API.DatabasePath),
                 API.CurrentPermissionMode,
-                PermissionActionKind.PowerShell);
+                PermissionActionKind.RunPowerShell);
 
             // Both allowed and outright blocked decisions return null, so only the
             // approval-required case prompts the user.
@@ -206,7 +206,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             return new AgentToolApprovalRequest
             {
                 ApprovalId = "powershell." + Guid.NewGuid().ToString("N"),
-                ActionKind = PermissionActionKind.PowerShell.ToString(),
+                ActionKind = PermissionActionKind.RunPowerShell.ToString(),
                 ApproveActionLabel = API.GetLocalizedString("Pane.Approval.ApproveOnce"),
                 CancelActionLabel = API.GetLocalizedString("Options.Button.Cancel"),
                 PromptMarkdown = BuildApprovalPrompt(toolCall, command, requestedWorkingDirectory),

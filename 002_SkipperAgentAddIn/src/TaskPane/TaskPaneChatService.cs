@@ -102,7 +102,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             return SendMessageAsync(
                 new AgentConversationItem
                 {
-                    Kind = AgentConversationItemKind.User,
+                    Kind = AgentConversationItemKind.UserMessage,
                     VisibleText = userMessage
                 },
                 priorConversation,
@@ -168,7 +168,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             long userTranscriptEventId = AppendTranscriptRecord(
                 new TranscriptEventRecord
                 {
-                    EventKind = TranscriptEventKind.UserTurn,
+                    EventKind = TranscriptEventKind.User,
                     SurfaceKind = surfaceKind,
                     WindowHandle = capturedContext?.WindowHandle,
                     ItemIdentityKey = capturedContext?.ItemIdentityKey,
@@ -647,7 +647,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                 // paused.
                 CaptureToolTraceItem(toolTrace, new AgentConversationItem
                 {
-                    Kind = AgentConversationItemKind.Assistant,
+                    Kind = AgentConversationItemKind.AssistantResponse,
                     AssistantKind = AgentTurnKind.ToolCalls,
                     ToolCalls = pendingApproval.PendingToolCalls
                 });
@@ -995,7 +995,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             var prefixed = new AgentConversationItem[baseMessages.Length + 1];
             prefixed[0] = new AgentConversationItem
             {
-                Kind = AgentConversationItemKind.UserInstruction,
+                Kind = AgentConversationItemKind.DeveloperMessage,
                 UserHiddenInstruction = developerInstruction
             };
             for (int index = 0; index < baseMessages.Length; index++)
@@ -1101,7 +1101,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 
             switch (provider)
             {
-                case ConnectionProvider.Codex:
+                case ConnectionProvider.OpenAiCodexLocal:
                     return new CodexCliTextClient();
                 case ConnectionProvider.Anthropic:
                     return new AnthropicMessagesClient(jsonTransport);
@@ -1109,7 +1109,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                     return new GeminiGenerateContentClient(jsonTransport);
                 case ConnectionProvider.Qwen:
                     return new QwenResponsesClient(jsonTransport);
-                case ConnectionProvider.OpenAi:
+                case ConnectionProvider.OpenAI:
                 default:
                     return new OpenAiResponsesClient(jsonTransport);
             }
@@ -1123,8 +1123,8 @@ namespace Skipper.Agent.AddIn.TaskPane
         {
             switch (provider)
             {
-                case ConnectionProvider.OpenAi:
-                case ConnectionProvider.Codex:
+                case ConnectionProvider.OpenAI:
+                case ConnectionProvider.OpenAiCodexLocal:
                     return new PromptTokenEstimator("cl100k_base");
                 case ConnectionProvider.Anthropic:
                 case ConnectionProvider.Gemini:
@@ -1195,13 +1195,25 @@ namespace Skipper.Agent.AddIn.TaskPane
         internal static string RenderAssistantMarkdown(AgentConversationItem assistantTurn)
         {
             if (assistantTurn == null ||
-                assistantTurn.Kind != AgentConversationItemKind.Assistant ||
+                assistantTurn.Kind != AgentConversationItemKind.AssistantResponse ||
                 !assistantTurn.AssistantKind.HasValue)
             {
                 return "I received an unsupported assistant reply shape.";
             }
 
             return ConversationMarkdownRenderer.RenderConversationItemMarkdown(assistantTurn, includeSuggestedActions: true);
+        }
+
+        /// <summary>
+        /// A user turn carrying only the visible text, as typed in the composer.
+        /// </summary>
+        internal static AgentConversationItem BuildUserConversationItem(string userText)
+        {
+            return new AgentConversationItem
+            {
+                Kind = AgentConversationItemKind.UserMessage,
+                VisibleText = userText
+            };
         }
 
         internal static string RenderConversationItemMarkdown(AgentConversationItem conversationItem)
@@ -1239,7 +1251,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 
             return new AgentConversationItem
             {
-                Kind = AgentConversationItemKind.User,
+                Kind = AgentConversationItemKind.UserMessage,
                 VisibleText = visibleText,
                 UserHiddenInstruction = hiddenInstruction
             };
@@ -1254,7 +1266,7 @@ namespace Skipper.Agent.AddIn.TaskPane
         /// </summary>
         private IReadOnlyList<TranscriptEventRecord> LoadPromptConversationRecords(TranscriptSurfaceKind surfaceKind, long? windowHandle, IReadOnlyList<AgentConversationItem> priorConversation)
         {
-            if (surfaceKind != TranscriptSurfaceKind.Pane)
+            if (surfaceKind != TranscriptSurfaceKind.Explorer && surfaceKind != TranscriptSurfaceKind.Inspector)
             {
                 return transcriptEventRepository.ListRecentPromptConversation(surfaceKind, PromptTranscriptScanLimit);
             }
@@ -1473,7 +1485,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                 return;
             }
 
-            if (conversationItem.Kind == AgentConversationItemKind.Assistant &&
+            if (conversationItem.Kind == AgentConversationItemKind.AssistantResponse &&
                 conversationItem.AssistantKind == AgentTurnKind.ToolCalls)
             {
                 IReadOnlyList<AgentToolCall> toolCalls = conversationItem.ToolCalls ?? Array.Empty<AgentToolCall>();
@@ -1605,7 +1617,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                 return;
             }
 
-            if ((conversationItem.Kind == AgentConversationItemKind.Assistant &&
+            if ((conversationItem.Kind == AgentConversationItemKind.AssistantResponse &&
                  conversationItem.AssistantKind == AgentTurnKind.ToolCalls) ||
                 conversationItem.Kind == AgentConversationItemKind.ToolResults)
             {
@@ -1664,7 +1676,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             for (int index = conversation.Count - 1; index >= 0; index--)
             {
                 AgentConversationItem conversationItem = conversation[index];
-                if (conversationItem == null || conversationItem.Kind != AgentConversationItemKind.User)
+                if (conversationItem == null || conversationItem.Kind != AgentConversationItemKind.UserMessage)
                 {
                     continue;
                 }
@@ -1767,7 +1779,7 @@ namespace Skipper.Agent.AddIn.TaskPane
         {
             return new AgentConversationItem
             {
-                Kind = AgentConversationItemKind.Assistant,
+                Kind = AgentConversationItemKind.AssistantResponse,
                 AssistantKind = AgentTurnKind.FinalAnswer,
                 VisibleText = approvalRequest.PromptMarkdown,
                 PaneFooterHtml = approvalRequest.PromptFooterHtml,
@@ -1832,7 +1844,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 
             return new AgentConversationItem
             {
-                Kind = AgentConversationItemKind.UserInstruction,
+                Kind = AgentConversationItemKind.DeveloperMessage,
                 UserHiddenInstruction = builder.ToString().TrimEnd()
             };
         }
@@ -2090,7 +2102,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             for (int index = conversationHistory.Count - 1; index >= 0; index--)
             {
                 AgentConversationItem item = conversationHistory[index];
-                if (item != null && item.Kind == AgentConversationItemKind.ClearBoundary)
+                if (item != null && item.Kind == AgentConversationItemKind.Boundary)
                 {
                     return item.TranscriptEventId ?? 0;
                 }
@@ -2101,7 +2113,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 
         /// <summary>
         /// Copies the request with new messages. Missing values fall back to defaults: 1024 tokens,
-        /// 3 parse attempts, 7 tool iterations and ReasoningProfile.None. A null request yields a
+        /// 3 parse attempts, 7 tool iterations and ReasoningProfile.Auto. A null request yields a
         /// request made only of defaults.
         /// </summary>
         private static AgentLoopRequest CloneLoopRequest(AgentLoopRequest request, IReadOnlyList<AgentConversationItem> messages)
@@ -2112,7 +2124,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                 SystemPrompt = request?.SystemPrompt,
                 Messages = messages ?? Array.Empty<AgentConversationItem>(),
                 EnableWebSearch = request?.EnableWebSearch == true,
-                ReasoningProfile = request?.ReasoningProfile ?? ReasoningProfile.None,
+                ReasoningProfile = request?.ReasoningProfile ?? ReasoningProfile.Auto,
                 MaxTokens = request?.MaxTokens ?? 1024,
                 MaxParseAttempts = request?.MaxParseAttempts ?? 3,
                 MaxToolIterations = request?.MaxToolIterations ?? 7,
@@ -2151,7 +2163,7 @@ namespace Skipper.Agent.AddIn.TaskPane
         {
             AgentConversationItem errorItem = new AgentConversationItem
             {
-                Kind = AgentConversationItemKind.Assistant,
+                Kind = AgentConversationItemKind.AssistantResponse,
                 AssistantKind = AgentTurnKind.Error,
                 ErrorMessage = markdown,
                 PaneFooterHtml = string.IsNullOrWhiteSpace(footerHtml) ? null : footerHtml
@@ -2159,7 +2171,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 
             long transcriptEventId = AppendTranscriptRecord(new TranscriptEventRecord
             {
-                EventKind = TranscriptEventKind.AssistantTurn,
+                EventKind = TranscriptEventKind.Assistant,
                 SurfaceKind = surfaceKind,
                 DisplayText = markdown,
                 ContentText = string.IsNullOrWhiteSpace(details)
@@ -2195,7 +2207,7 @@ namespace Skipper.Agent.AddIn.TaskPane
         {
             long transcriptEventId = AppendTranscriptRecord(new TranscriptEventRecord
             {
-                EventKind = TranscriptEventKind.AssistantTurn,
+                EventKind = TranscriptEventKind.Assistant,
                 SurfaceKind = surfaceKind,
                 DisplayText = renderedMarkdown,
                 ContentText = string.IsNullOrWhiteSpace(rawResponseText)
@@ -2236,7 +2248,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 
             long transcriptEventId = AppendTranscriptRecord(new TranscriptEventRecord
             {
-                EventKind = TranscriptEventKind.ToolConversation,
+                EventKind = TranscriptEventKind.Tool,
                 SurfaceKind = surfaceKind,
                 DisplayText = BuildToolConversationDisplayText(conversationItem),
                 ContentText = renderedMarkdown,
@@ -2315,7 +2327,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                 });
             }
 
-            if (conversationItem.Kind != AgentConversationItemKind.Assistant ||
+            if (conversationItem.Kind != AgentConversationItemKind.AssistantResponse ||
                 conversationItem.AssistantKind == null)
             {
                 return null;
@@ -2406,15 +2418,15 @@ namespace Skipper.Agent.AddIn.TaskPane
 
             switch (failurePresentation?.RemediationKind ?? PaneProviderFailureRemediationKind.None)
             {
-                case PaneProviderFailureRemediationKind.CheckCredentials:
+                case PaneProviderFailureRemediationKind.Unauthorized:
                     return API.GetLocalizedString("Pane.ProviderFailure.UnauthorizedRemediation");
-                case PaneProviderFailureRemediationKind.BillingOrCredits:
+                case PaneProviderFailureRemediationKind.BillingRequired:
                     return API.GetLocalizedString("Pane.ProviderFailure.BillingRequiredRemediation");
-                case PaneProviderFailureRemediationKind.WaitAndRetry:
+                case PaneProviderFailureRemediationKind.RateLimited:
                     return API.GetLocalizedString("Pane.ProviderFailure.RateLimitedRemediation");
-                case PaneProviderFailureRemediationKind.UsageOrQuota:
+                case PaneProviderFailureRemediationKind.QuotaExceeded:
                     return API.GetLocalizedString("Pane.ProviderFailure.QuotaExceededRemediation");
-                case PaneProviderFailureRemediationKind.ReduceInputSize:
+                case PaneProviderFailureRemediationKind.ContextBudgetExceeded:
                     return API.GetLocalizedString("Pane.ProviderFailure.ContextBudgetExceededRemediation");
                 default:
                     return "The provider did not return a usable reply.";
@@ -2469,7 +2481,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                 return null;
             }
 
-            if (conversationItem.Kind == AgentConversationItemKind.Assistant &&
+            if (conversationItem.Kind == AgentConversationItemKind.AssistantResponse &&
                 conversationItem.AssistantKind == AgentTurnKind.ToolCalls)
             {
                 return BuildToolCallDisplayText(conversationItem.ToolCalls);

@@ -75,7 +75,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             try
             {
                 TranscriptEventRecord transcriptEvent = new TranscriptEventRecord();
-                transcriptEvent.EventKind = TranscriptEventKind.FinalAnswer;
+                transcriptEvent.EventKind = TranscriptEventKind.Assistant;
                 transcriptEvent.SurfaceKind = wrapper.SurfaceKind;
                 transcriptEvent.Visibility = "Visible";
                 transcriptEvent.DisplayText = approvalConversationItem.VisibleText;
@@ -116,7 +116,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             API.Logger?.Info("Task-pane stop-run requested. Cancellation was signaled for the active pane run.");
             string text = addin.ResolveCurrentLocale();
             // The status task is not awaited or observed.
-            source.ShowTransientStatusAsync(localizationCatalog.GetString(text, "Pane.Status.StoppingTitle"), localizationCatalog.GetString(text, "Pane.Status.StoppingBody"), important: true);
+            source.ShowTransientStatusAsync(localizationCatalog.GetString(text, "Pane.Status.StoppingTitle"), localizationCatalog.GetString(text, "Pane.Status.StoppingBody"), allowThinkingFallback: true);
         }
 
         /// <summary>
@@ -169,8 +169,8 @@ namespace Skipper.Agent.AddIn.TaskPane
                 API.Logger?.Info("Task-pane operation canceled. Operation={0}.", string.IsNullOrWhiteSpace(operationName) ? "<null>" : operationName);
                 AgentConversationItem cancellationItem = new AgentConversationItem
                 {
-                    Kind = AgentConversationItemKind.Message,
-                    AssistantKind = AgentTurnKind.Answer,
+                    Kind = AgentConversationItemKind.AssistantResponse,
+                    AssistantKind = AgentTurnKind.FinalAnswer,
                     VisibleText = "Cancelled."
                 };
                 wrapper.ConversationHistory.Add(cancellationItem);
@@ -402,7 +402,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                     // invitation that has already been answered.
                     if (ShouldSuppressMeetingFallbackAfterDirectAction(toolCall.Tool))
                     {
-                        SuggestedMessageActionsPropertyStore.WriteMeetingFallbackSuppressed(item, suppress: true);
+                        SuggestedMessageActionsPropertyStore.WriteMeetingFallbackSuppressed(item, suppressed: true);
                     }
                     // On success the cleared state is left as it is. No restore or pane refresh
                     // follows.
@@ -696,7 +696,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             SuggestedMessageActionsPropertyStore.ReplaceSuggestedActions(item, actions ?? Array.Empty<SuggestedMessageActionDescriptor>());
             // Clears suppression so that a failed meeting response shows the host meeting
             // fallbacks again.
-            SuggestedMessageActionsPropertyStore.WriteMeetingFallbackSuppressed(item, suppress: false);
+            SuggestedMessageActionsPropertyStore.WriteMeetingFallbackSuppressed(item, suppressed: false);
             string entryId = identity?.EntryId;
             string searchKeyHex = identity?.SearchKeyHex;
             this.suggestedMessageActionStateCache.Set(entryId, searchKeyHex, actions);

@@ -26,8 +26,8 @@ namespace Skipper.Agent.AddIn.TaskPane
 
             var failureItem = new AgentConversationItem
             {
-                Kind = AgentConversationItemKind.Assistant,
-                AssistantKind = AgentTurnKind.Answer,
+                Kind = AgentConversationItemKind.AssistantResponse,
+                AssistantKind = AgentTurnKind.FinalAnswer,
                 VisibleText = ReadDirectSuggestedActionFailureText(result)
             };
             // The item is added to the history before it is rendered, so it is kept even if
@@ -97,8 +97,8 @@ namespace Skipper.Agent.AddIn.TaskPane
 
             return new AgentConversationItem
             {
-                Kind = AgentConversationItemKind.Assistant,
-                AssistantKind = AgentTurnKind.Answer,
+                Kind = AgentConversationItemKind.AssistantResponse,
+                AssistantKind = AgentTurnKind.FinalAnswer,
                 VisibleText = approvalRequest.PromptMarkdown,
                 PaneFooterHtml = approvalRequest.PromptFooterHtml,
                 SuggestedActions = new[]
@@ -179,13 +179,13 @@ namespace Skipper.Agent.AddIn.TaskPane
                 case "accept_meeting":
                 case "tentatively_accept_meeting":
                 case "decline_meeting":
-                    return PermissionActionKind.ChangeMeetingResponse;
+                    return PermissionActionKind.SendOutlookItems;
                 case "delete_item":
                 case "decline_meeting_without_response":
                 case "remove_meeting_from_calendar":
-                    return PermissionActionKind.HardDelete;
+                    return PermissionActionKind.DeleteOutlookItemsOrFolders;
                 default:
-                    return PermissionActionKind.ChangeMeetingResponse;
+                    return PermissionActionKind.SendOutlookItems;
             }
         }
 
@@ -242,7 +242,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 
             // The preamble always shows the localized "thinking" title, whatever its text.
             // Activity events show their own text. Every other event produces no status.
-            if (streamEvent.Kind == ProviderStreamEventKind.Preamble)
+            if (streamEvent.Kind == ProviderStreamEventKind.Lifecycle)
             {
                 return localizationCatalog.GetString(
                     addin.ResolveCurrentLocale(),
@@ -250,7 +250,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             }
 
             if (!string.IsNullOrWhiteSpace(streamEvent.Text) &&
-                streamEvent.Kind == ProviderStreamEventKind.Activity)
+                streamEvent.Kind == ProviderStreamEventKind.StatusText)
             {
                 return streamEvent.Text;
             }
@@ -331,7 +331,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                     !inspectorWrapper.ConversationHistory.Contains(conversationItem))
                 {
                     inspectorWrapper.ConversationHistory.Add(conversationItem);
-                    await AppendInspectorTranscriptIdsAsync(inspectorWrapper, conversationItem).ConfigureAwait(false);
+                    await PersistInspectorTranscriptIdAsync(inspectorWrapper, conversationItem).ConfigureAwait(false);
                     await AppendConversationItemToPaneAsync(
                         inspectorWrapper.TaskPaneControl,
                         conversationItem).ConfigureAwait(false);
@@ -355,7 +355,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             for (var index = conversationHistory.Count - 1; index >= 0; index--)
             {
                 var item = conversationHistory[index];
-                if (item != null && item.Kind == AgentConversationItemKind.User)
+                if (item != null && item.Kind == AgentConversationItemKind.UserMessage)
                 {
                     turnStartIndex = index;
                     break;
@@ -447,7 +447,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 
             if (wrappers.TryGetValue(inspectorHandle, out var wrapper))
             {
-                return InitializePaneConversationAsync(wrapper);
+                return EnsureConversationHistoryLoadedAsync(wrapper);
             }
 
             return Task.CompletedTask;
@@ -748,7 +748,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             for (var index = 0; index < conversationHistory.Count; index++)
             {
                 var item = conversationHistory[index];
-                if (item == null || item.Kind != AgentConversationItemKind.User)
+                if (item == null || item.Kind != AgentConversationItemKind.UserMessage)
                 {
                     continue;
                 }

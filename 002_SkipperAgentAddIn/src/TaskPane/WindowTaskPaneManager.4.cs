@@ -92,7 +92,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 		private void HandlePermissionModeCommand(global::Skipper.Agent.Core.AddinCommand command)
 		{
 			string source;
-			global::Skipper.Agent.DataAccess.PermissionMode source2;
+			global::Skipper.Agent.Core.PermissionMode source2;
 			// A null command, a missing "value" parameter or an unknown mode are all logged and
 			// ignored, so the stored setting is left unchanged.
 			if (command == null || !command.Parameters.TryGetValue("value", out source) || !TryParsePermissionMode(source, out source2))
@@ -112,20 +112,20 @@ namespace Skipper.Agent.AddIn.TaskPane
 			}
 		}
 
-		private static bool TryParsePermissionMode(string value, out global::Skipper.Agent.DataAccess.PermissionMode permissionMode)
+		private static bool TryParsePermissionMode(string value, out global::Skipper.Agent.Core.PermissionMode permissionMode)
 		{
 			// Matching trims the value and ignores case. Null is treated as empty, so it fails the
 			// parse while still setting the out value to DefaultPermissions.
 			switch ((value ?? string.Empty).Trim().ToLowerInvariant())
 			{
 			case "full_access":
-				permissionMode = global::Skipper.Agent.DataAccess.PermissionMode.FullAccess;
+				permissionMode = global::Skipper.Agent.Core.PermissionMode.FullAccess;
 				return true;
 			case "default_permissions":
-				permissionMode = global::Skipper.Agent.DataAccess.PermissionMode.DefaultPermissions;
+				permissionMode = global::Skipper.Agent.Core.PermissionMode.DefaultPermissions;
 				return true;
 			default:
-				permissionMode = global::Skipper.Agent.DataAccess.PermissionMode.DefaultPermissions;
+				permissionMode = global::Skipper.Agent.Core.PermissionMode.DefaultPermissions;
 				return false;
 			}
 		}
@@ -287,7 +287,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 			{
 				// The export starts from the UI thread, and its task is handed to
 				// ObserveBackgroundTask instead of being awaited here.
-				ObserveBackgroundTask(ExportChatAsync(source), "ExportPaneChat");
+				ObserveBackgroundTask(ExportConversationAsync(source), "ExportPaneChat");
 			}, "ExportPaneChatFromTaskPane");
 		}
 
@@ -379,7 +379,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 					}
 					// Compose inspectors do not append a clear marker. Their conversation is reset
 					// to the seed items instead.
-					if (wrapper.SurfaceKind == global::Skipper.Agent.DataAccess.TranscriptSurfaceKind.InspectorCompose)
+					if (wrapper.SurfaceKind == global::Skipper.Agent.Core.TranscriptSurfaceKind.Inspector)
 					{
 						chatService.ResetPaneToolDefinitionWarmup(wrapper.SurfaceKind, wrapper.WindowHandle, wrapper.ConversationHistory);
 						ObserveBackgroundTask(ResetInspectorConversationToSeedAsync(source, wrapper), "ResetInspectorComposeConversation");
@@ -388,7 +388,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 					chatService.ResetPaneToolDefinitionWarmup(wrapper.SurfaceKind, wrapper.WindowHandle, wrapper.ConversationHistory);
 					global::Skipper.Agent.DataAccess.TranscriptEventRecord record = new global::Skipper.Agent.DataAccess.TranscriptEventRecord
 					{
-						EventKind = global::Skipper.Agent.DataAccess.TranscriptEventKind.Clear,
+						EventKind = global::Skipper.Agent.Core.TranscriptEventKind.Clear,
 						SurfaceKind = wrapper.SurfaceKind,
 						Visibility = "Visible",
 						DisplayText = localizationCatalog.GetString(addin.ResolveCurrentLocale(), "Pane.ClearBoundary.Title"),
@@ -419,7 +419,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 					// The pane reloads the whole history, which now holds only the boundary item,
 					// or nothing if both of its texts were blank.
 					ObserveBackgroundTask(source.LoadConversationAsync(wrapper.ConversationHistory), "ReloadPaneConversationAfterClearBoundary");
-					Skipper.Agent.AddIn.Utils.API.Logger?.Info<long, string, Skipper.Agent.DataAccess.TranscriptSurfaceKind>("Task-pane clear-current-context boundary appended. TranscriptEventId={0}, MarkerKind={1}, SurfaceKind={2}.", transcriptEventId, commandParameter, wrapper.SurfaceKind);
+					Skipper.Agent.AddIn.Utils.API.Logger?.Info<long, string, Skipper.Agent.Core.TranscriptSurfaceKind>("Task-pane clear-current-context boundary appended. TranscriptEventId={0}, MarkerKind={1}, SurfaceKind={2}.", transcriptEventId, commandParameter, wrapper.SurfaceKind);
 				}
 			}
 		}
@@ -435,13 +435,13 @@ namespace Skipper.Agent.AddIn.TaskPane
 			}
 			switch (record.EventKind)
 			{
-			case global::Skipper.Agent.DataAccess.TranscriptEventKind.Clear:
+			case global::Skipper.Agent.Core.TranscriptEventKind.Clear:
 				return MapClearTranscriptRecord(record);
-			case global::Skipper.Agent.DataAccess.TranscriptEventKind.User:
+			case global::Skipper.Agent.Core.TranscriptEventKind.User:
 				return MapUserTranscriptRecord(record);
-			case global::Skipper.Agent.DataAccess.TranscriptEventKind.Assistant:
+			case global::Skipper.Agent.Core.TranscriptEventKind.Assistant:
 				return MapAssistantTranscriptRecord(record);
-			case global::Skipper.Agent.DataAccess.TranscriptEventKind.Tool:
+			case global::Skipper.Agent.Core.TranscriptEventKind.Tool:
 				return MapToolTranscriptRecord(record);
 			default:
 				return null;
@@ -475,7 +475,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 			return new global::Skipper.Agent.Core.AgentConversationItem
 			{
 				TranscriptEventId = record.TranscriptEventId,
-				Kind = global::Skipper.Agent.Core.AgentConversationItemKind.User,
+				Kind = global::Skipper.Agent.Core.AgentConversationItemKind.UserMessage,
 				VisibleText = text,
 				UserHiddenInstruction = userHiddenInstruction
 			};
@@ -495,7 +495,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 			return new global::Skipper.Agent.Core.AgentConversationItem
 			{
 				TranscriptEventId = record.TranscriptEventId,
-				Kind = global::Skipper.Agent.Core.AgentConversationItemKind.Clear,
+				Kind = global::Skipper.Agent.Core.AgentConversationItemKind.Boundary,
 				VisibleText = text
 			};
 		}
@@ -523,8 +523,8 @@ namespace Skipper.Agent.AddIn.TaskPane
 			return new global::Skipper.Agent.Core.AgentConversationItem
 			{
 				TranscriptEventId = record.TranscriptEventId,
-				Kind = global::Skipper.Agent.Core.AgentConversationItemKind.Assistant,
-				AssistantKind = global::Skipper.Agent.Core.AgentTurnKind.Outcome,
+				Kind = global::Skipper.Agent.Core.AgentConversationItemKind.AssistantResponse,
+				AssistantKind = global::Skipper.Agent.Core.AgentTurnKind.FinalAnswer,
 				VisibleText = text
 			};
 		}
@@ -553,7 +553,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 						return new global::Skipper.Agent.Core.AgentConversationItem
 						{
 							TranscriptEventId = record.TranscriptEventId,
-							Kind = global::Skipper.Agent.Core.AgentConversationItemKind.ToolResult,
+							Kind = global::Skipper.Agent.Core.AgentConversationItemKind.ToolResults,
 							ToolResults = serializedToolTranscriptPayload.tool_results
 						};
 					}
@@ -573,7 +573,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 			return new global::Skipper.Agent.Core.AgentConversationItem
 			{
 				TranscriptEventId = record.TranscriptEventId,
-				Kind = global::Skipper.Agent.Core.AgentConversationItemKind.ToolResult,
+				Kind = global::Skipper.Agent.Core.AgentConversationItemKind.ToolResults,
 				ToolResults = new global::Skipper.Agent.Core.AgentToolResult[1]
 				{
 					new global::Skipper.Agent.Core.AgentToolResult

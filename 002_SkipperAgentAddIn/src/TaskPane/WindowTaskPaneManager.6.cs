@@ -7,15 +7,10 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Office.Core;
-using Skipper.Agent.AddIn.ApplicationPanes;
-using Skipper.Agent.AddIn.Notifications;
 using Skipper.Agent.AddIn.Utils;
 using Skipper.Agent.Core;
 using Skipper.Agent.DataAccess;
 using Skipper.Agent.Localization;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.UI.WindowsAndMessaging;
 using Forms = System.Windows.Forms;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -166,6 +161,10 @@ namespace Skipper.Agent.AddIn.TaskPane
             }
         }
 
+#if LEGACY_PANE_PIPELINE
+        // Older copies of HandleRunSuggestedActionAsync and HandleSendMessageAsync from the
+        // camvas/screenshot pipeline (ThisAddIn.ProcessUserMessage), which the live handlers replace.
+        // Each member is compiled once, so these build only with LEGACY_PANE_PIPELINE.
         private async Task RunSuggestedActionAsync(BrowserTaskPaneControl source, AddinCommand command)
         {
             if (source == null || command == null)
@@ -772,5 +771,6 @@ namespace Skipper.Agent.AddIn.TaskPane
                     $"I couldn't complete that request because the provider call failed.{Environment.NewLine}{Environment.NewLine}`{ex.Message ?? "Unknown error."}`").ConfigureAwait(true);
             }
         }
+#endif
     }
 }

@@ -76,7 +76,7 @@ namespace Skipper.Agent.AddIn.TaskPane
         {
             try
             {
-                await this.AppendInspectorTranscriptIdsAsync(wrapper, conversationItem).ConfigureAwait(false);
+                await this.PersistInspectorTranscriptIdAsync(wrapper, conversationItem).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

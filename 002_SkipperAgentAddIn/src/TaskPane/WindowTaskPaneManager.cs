@@ -153,7 +153,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
             // without being awaited here.
             wrapper.TaskPaneControl.EnsureContentLoaded();
             chatService.WarmPromptContext();
-            InitializePaneConversationAsync(wrapper);
+            EnsureConversationHistoryLoadedAsync(wrapper);
             ObserveBackgroundTask(
                 RefreshSuggestedMessageActionsAsync(wrapper),
                 nameof(RefreshSuggestedMessageActions));
@@ -627,6 +627,9 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
             return;
         }
 
+#if LEGACY_PANE_PIPELINE
+    // The generated-script pipeline below belongs to the older suggested-action design; it is built
+    // only with LEGACY_PANE_PIPELINE.
         await RunExclusivePaneOperationAsync(
             source,
             wrapper,
@@ -771,6 +774,33 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                     cancellationToken,
                     hideBubbleWhileExecuting: false).ConfigureAwait(false);
             }).ConfigureAwait(false);
+#else
+        // Delete and the meeting replies run their tool directly. Any other action, including an
+        // answer to a question the model asked, becomes a user turn: the label is shown and the
+        // selection travels as the hidden instruction.
+        var actionLabel = GetCommandParameter(command, "label");
+        var agentInstruction = GetCommandParameter(command, "agentInstruction");
+        if (await TryHandleDirectSuggestedActionAsync(source, wrapper, actionLabel, agentInstruction).ConfigureAwait(false))
+        {
+            return;
+        }
+
+        if (string.IsNullOrWhiteSpace(actionLabel))
+        {
+            API.Logger?.Warn("Ignoring run-suggested-action because the label was missing. ActionId={0}.", actionId);
+            return;
+        }
+
+        var userTurn = TaskPaneChatService.BuildUserConversationItem(actionLabel.Trim());
+        userTurn.UserHiddenInstruction = UserConversationPayload.TryParseChoiceAnswer(agentInstruction, out _)
+            ? agentInstruction
+            : UserConversationPayload.CreateActionSelection(actionId, actionLabel, agentInstruction);
+        await RunExclusivePaneOperationAsync(
+            source,
+            wrapper,
+            "suggested-action",
+            cancellationToken => ExecuteUserTurnAsync(source, wrapper, userTurn, cancellationToken)).ConfigureAwait(false);
+#endif
     }
 
     private async Task HandleCopyMessageAsync(BrowserTaskPaneControl? source, AddinCommand command)
@@ -792,16 +822,14 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
 
         try
         {
-            var snapshot = await chatService.GetConversationItemAsync(messageId).ConfigureAwait(false);
-            if (snapshot is null)
+            // The page supplies the bubble's text and HTML; both go to the clipboard.
+            if (!await source.CopyMessageToClipboardAsync(messageIdText).ConfigureAwait(false))
             {
                 addin.DisplayNotification(
                     localizationCatalog.GetString(addin.ResolveCurrentLocale(), "Pane.Bubble.CopyFailed"));
                 return;
             }
 
-            // Copies the stored item content by ID, not the rendered bubble text.
-            SetClipboardText(snapshot.Content);
             addin.DisplayNotification(
                 localizationCatalog.GetString(addin.ResolveCurrentLocale(), "Pane.Bubble.CopyConfirmed"));
         }
@@ -926,7 +954,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
             source.ShowTransientStatusAsync(
                 localizationCatalog.GetString(addin.ResolveCurrentLocale(), "Pane.Status.ThinkingTitle"),
                 string.Empty,
-                showProgress: true),
+                allowThinkingFallback: true),
             "ShowPaneThinkingStatus");
 
         wrapper.ConversationHistory.Add(userTurn);
@@ -947,7 +975,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                 }
 
                 wrapper.ConversationHistory.Add(conversationItem);
-                await TrySyncComposeInspectorSessionsAsync(wrapper, activeComposeSessions, conversationItem).ConfigureAwait(false);
+                await CaptureInspectorPersistedItemAsync(wrapper, conversationItem, activeComposeSessions).ConfigureAwait(false);
                 await AppendConversationItemToPaneAsync(source, conversationItem).ConfigureAwait(false);
             },
             (streamEvent, callbackCancellationToken) =>
@@ -969,7 +997,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
         if (result.AssistantConversationItem is not null)
         {
             wrapper.ConversationHistory.Add(result.AssistantConversationItem);
-            await TrySyncComposeInspectorSessionsAsync(wrapper, activeComposeSessions, result.AssistantConversationItem).ConfigureAwait(false);
+            await CaptureInspectorPersistedItemAsync(wrapper, result.AssistantConversationItem, activeComposeSessions).ConfigureAwait(false);
             // This await has no ConfigureAwait(false), unlike the calls around it, so it resumes
             // on the captured context.
             await AppendConversationItemToPaneAsync(source, result.AssistantConversationItem);
@@ -1047,6 +1075,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                 source,
                 wrapper,
                 "approve-direct-suggested-action",
+#if LEGACY_PANE_PIPELINE
                 async cancellationToken => await ExecuteSuggestedActionScriptAsync(
                     source,
                     wrapper,
@@ -1057,6 +1086,14 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                     cancellationToken,
                     hideBubbleWhileExecuting: false,
                     allowExecutionEscalation: false).ConfigureAwait(false)).ConfigureAwait(false);
+#else
+                cancellationToken => ExecuteApprovedDirectSuggestedActionAsync(
+                    source,
+                    wrapper,
+                    pendingApproval.PendingToolCalls[0],
+                    grantPermissionOverride: true,
+                    cancellationToken)).ConfigureAwait(false);
+#endif
             return;
         }
 
@@ -1067,6 +1104,51 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
             source,
             wrapper,
             "approve-pending-tool",
+#if !LEGACY_PANE_PIPELINE
+            async cancellationToken =>
+            {
+                // The approved action kind is granted and the paused tool loop resumes where it
+                // stopped; its items reach the pane like those of a normal turn.
+                await MarkPendingApprovalConversationResolvedAsync(source, wrapper, pendingApproval, ApprovalStateApproved).ConfigureAwait(false);
+                var activeComposeSessions = new List<ComposeInspectorSessionState>();
+                var result = await chatService.ResumePendingApprovalAsync(
+                    pendingApproval,
+                    wrapper.SurfaceKind,
+                    wrapper.Window,
+                    async (conversationItem, callbackCancellationToken) =>
+                    {
+                        if (conversationItem is null)
+                        {
+                            return;
+                        }
+
+                        wrapper.ConversationHistory.Add(conversationItem);
+                        await CaptureInspectorPersistedItemAsync(wrapper, conversationItem, activeComposeSessions).ConfigureAwait(false);
+                        await AppendConversationItemToPaneAsync(source, conversationItem).ConfigureAwait(false);
+                    },
+                    (streamEvent, callbackCancellationToken) =>
+                    {
+                        ObserveBackgroundTask(ShowProviderStreamStatusAsync(source, streamEvent), "ShowProviderStreamStatus");
+                        return Task.CompletedTask;
+                    },
+                    cancellationToken).ConfigureAwait(false);
+                if (result.PendingApproval is not null && !string.IsNullOrWhiteSpace(result.PendingApproval.ApprovalId))
+                {
+                    wrapper.PendingScriptApprovals[result.PendingApproval.ApprovalId] = result.PendingApproval;
+                }
+
+                if (result.AssistantConversationItem is not null)
+                {
+                    wrapper.ConversationHistory.Add(result.AssistantConversationItem);
+                    await CaptureInspectorPersistedItemAsync(wrapper, result.AssistantConversationItem, activeComposeSessions).ConfigureAwait(false);
+                    await AppendConversationItemToPaneAsync(source, result.AssistantConversationItem).ConfigureAwait(false);
+                }
+                else if (!string.IsNullOrWhiteSpace(result.Markdown))
+                {
+                    await source.SetAssistantMarkdownAsync(result.Markdown).ConfigureAwait(false);
+                }
+            }).ConfigureAwait(false);
+#else
             async cancellationToken =>
             {
                 try
@@ -1153,7 +1235,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                     API.Logger?.Warn(exception, "Approved data-access tool call could not be executed.");
                     var outcomeItem = new AgentConversationItem
                     {
-                        Kind = AgentConversationItemKind.AssistantMessage,
+                        Kind = AgentConversationItemKind.AssistantResponse,
                         Text = BuildPendingApprovalOutcomeText(pendingApproval, "approved-but-failed", exception.Message)
                     };
                     wrapper.ConversationHistory.Add(outcomeItem);
@@ -1168,7 +1250,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                     API.Logger?.Error(exception, "Failed to execute approved data-access tool call.");
                     var outcomeItem = new AgentConversationItem
                     {
-                        Kind = AgentConversationItemKind.AssistantMessage,
+                        Kind = AgentConversationItemKind.AssistantResponse,
                         Text = BuildPendingApprovalOutcomeText(pendingApproval, "approved-but-failed", exception.Message)
                     };
                     wrapper.ConversationHistory.Add(outcomeItem);
@@ -1179,8 +1261,12 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                         false).ConfigureAwait(false);
                 }
             }).ConfigureAwait(false);
+#endif
     }
 
+#if LEGACY_PANE_PIPELINE
+    // Older copy of CaptureInspectorPersistedItemAsync (WindowTaskPaneManager.7.cs), which finds
+    // compose inspectors through transcript context keys; built only with LEGACY_PANE_PIPELINE.
     /// <summary>
     /// Opens or updates the compose inspector linked to an assistant message written for a compose
     /// surface. Only rows with a context key and a positive session ID qualify. Failures are logged
@@ -1193,7 +1279,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
     {
         if (wrapper is null ||
             activeComposeSessions is null ||
-            conversationItem?.Kind != AgentConversationItemKind.AssistantMessage)
+            conversationItem?.Kind != AgentConversationItemKind.AssistantResponse)
         {
             return;
         }
@@ -1208,7 +1294,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
         {
             var transcriptRow = await transcriptEventRepository.GetOrLoadByIdAsync(messageId.Value).ConfigureAwait(false);
             if (transcriptRow?.MessageContextKey is null ||
-                transcriptRow.SurfaceKind != TranscriptSurfaceKind.Compose ||
+                transcriptRow.SurfaceKind != TranscriptSurfaceKind.Inspector ||
                 transcriptRow.ComposeSessionId?.Value is not > 0)
             {
                 return;
@@ -1239,4 +1325,5 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                 messageId.Value);
         }
     }
+#endif
 }

@@ -58,7 +58,7 @@ namespace Skipper.Agent.AddIn.TaskPane
         /// <summary>
         /// Gets the resolved window object (Explorer or Inspector).
         /// </summary>
-        public object Window { get { return this.explorer ?? this.inspector; } }
+        public object Window { get { return (object)this.explorer ?? this.inspector; } }
 
         /// <summary>
         /// Gets the in-memory conversation history for this window.

@@ -117,7 +117,7 @@ namespace Skipper.Agent.AddIn.Utils
             {
                 lock (PermissionModeLock)
                 {
-                    return currentPermissionMode ?? PermissionMode.Ask;
+                    return currentPermissionMode ?? PermissionMode.DefaultPermissions;
                 }
             }
         }
@@ -206,7 +206,7 @@ namespace Skipper.Agent.AddIn.Utils
             {
                 lock (ReasoningProfileLock)
                 {
-                    return currentReasoningProfile ?? ReasoningProfile.Standard;
+                    return currentReasoningProfile ?? ReasoningProfile.Auto;
                 }
             }
         }
@@ -465,7 +465,7 @@ namespace Skipper.Agent.AddIn.Utils
             {
                 string databasePath = DatabasePath;
                 PermissionMode permissionMode = string.IsNullOrWhiteSpace(databasePath)
-                    ? PermissionMode.Ask
+                    ? PermissionMode.DefaultPermissions
                     : PermissionSettingsStore.Load(databasePath).DefaultMode;
 
                 SetPermissionMode(permissionMode);
@@ -507,7 +507,7 @@ namespace Skipper.Agent.AddIn.Utils
             {
                 string databasePath = DatabasePath;
                 ReasoningProfile reasoningProfile = string.IsNullOrWhiteSpace(databasePath)
-                    ? ReasoningProfile.Standard
+                    ? ReasoningProfile.Auto
                     : ConnectionSettingsStore.Load(databasePath).DefaultReasoningProfile;
 
                 SetReasoningProfile(reasoningProfile);
@@ -783,7 +783,7 @@ namespace Skipper.Agent.AddIn.Utils
         /// </summary>
         private static ConnectionStateSnapshot CreateDefaultConnectionState()
         {
-            ConnectionProvider provider = ConnectionProvider.Google;
+            ConnectionProvider provider = ConnectionProvider.Gemini;
             string model = ConnectionProviderMetadataResolver.Resolve(provider).GetDefaultModel();
 
             return new ConnectionStateSnapshot
@@ -793,7 +793,7 @@ namespace Skipper.Agent.AddIn.Utils
                 HasApiKey = false,
                 IsValidated = false,
                 SupportsMicrophone = ConnectionStateEvaluator.SupportsMicrophone(provider, model),
-                StateKind = ConnectionStateKind.MissingApiKey
+                StateKind = ConnectionStateKind.NotConfigured
             };
         }
 

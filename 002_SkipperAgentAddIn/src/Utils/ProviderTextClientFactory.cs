@@ -19,19 +19,19 @@ namespace Skipper.Agent.AddIn.Utils
 
             switch (provider)
             {
-                case ConnectionProvider.CodexCli:
+                case ConnectionProvider.OpenAiCodexLocal:
                     return new CodexCliTextClient();
 
-                case ConnectionProvider.AnthropicMessages:
+                case ConnectionProvider.Anthropic:
                     return new AnthropicMessagesClient(transport);
 
-                case ConnectionProvider.GoogleGeminiGenerateContent:
+                case ConnectionProvider.Gemini:
                     return new GeminiGenerateContentClient(transport);
 
-                case ConnectionProvider.AlibabaThinkingQwenMaxResponses:
+                case ConnectionProvider.Qwen:
                     return new QwenResponsesClient(transport);
 
-                case ConnectionProvider.OpenAiPlatform:
+                case ConnectionProvider.OpenAI:
                 // Unknown provider values fall back to the OpenAI Responses client.
                 default:
                     return new OpenAiResponsesClient(transport);

@@ -67,7 +67,7 @@ namespace Skipper.Agent.AddIn.Voice
                 // still vanish before waveInOpen, which then reports its own failure kind.
                 if (NativeMethods.waveInGetNumDevs() == 0)
                 {
-                    throw new VoiceCaptureException(VoiceCaptureFailureKind.NoInputDevice, "No microphone input device is available.");
+                    throw new VoiceCaptureException(VoiceCaptureFailureKind.NoDevice, "No microphone input device is available.");
                 }
             }
 
@@ -157,14 +157,14 @@ namespace Skipper.Agent.AddIn.Voice
 
             ThrowOnMmResult(
                 NativeMethods.waveInStop(handle),
-                VoiceCaptureFailureKind.Other,
+                VoiceCaptureFailureKind.Unknown,
                 "Failed to stop microphone capture.");
 
             // waveInReset marks every pending buffer done, including partly filled ones, so their
             // recorded bytes can be collected by the final drain below.
             ThrowOnMmResult(
                 NativeMethods.waveInReset(handle),
-                VoiceCaptureFailureKind.Other,
+                VoiceCaptureFailureKind.Unknown,
                 "Failed to flush the microphone buffers.");
 
             // Short pause so the driver can finish flagging buffers as done before the last drain;
@@ -217,7 +217,7 @@ namespace Skipper.Agent.AddIn.Voice
             if (failure != null)
             {
                 throw new VoiceCaptureException(
-                    VoiceCaptureFailureKind.Other,
+                    VoiceCaptureFailureKind.Unknown,
                     "Microphone capture ended with an internal buffer-processing failure.",
                     failure);
             }
@@ -367,7 +367,7 @@ namespace Skipper.Agent.AddIn.Voice
 
                         ThrowOnMmResult(
                             NativeMethods.waveInAddBuffer(waveInHandle, buffer.HeaderPointer, WaveInBuffer.HeaderSize),
-                            VoiceCaptureFailureKind.Other,
+                            VoiceCaptureFailureKind.Unknown,
                             "Failed to requeue a microphone buffer.");
                     }
                 }
@@ -471,10 +471,10 @@ namespace Skipper.Agent.AddIn.Voice
             {
                 case MMSYSERR_BADDEVICEID:
                 case MMSYSERR_NODRIVER:
-                    failureKind = VoiceCaptureFailureKind.NoInputDevice;
+                    failureKind = VoiceCaptureFailureKind.NoDevice;
                     break;
                 case MMSYSERR_ALLOCATED:
-                    failureKind = VoiceCaptureFailureKind.DeviceBusy;
+                    failureKind = VoiceCaptureFailureKind.StartFailed;
                     break;
                 case MMSYSERR_ERROR:
                 case MMSYSERR_NOMEM:

@@ -1219,7 +1219,7 @@ namespace Skipper.Agent.AddIn.Workflows
                             IsTestExecution = false
                         }
                     },
-                    parentCancellationToken: cancellationToken).GetAwaiter().GetResult();
+                    cancellationToken: cancellationToken).GetAwaiter().GetResult();
 
                 var batchResult = results.Count > 0 ? results[0] : null;
                 LogExecutionOutcome(workItem, discoverySource, batchResult);
@@ -1310,7 +1310,7 @@ namespace Skipper.Agent.AddIn.Workflows
                 var definition = definitions[index];
                 if (definition != null
                     && definition.IsEnabled
-                    && definition.TriggerKind == WorkflowTriggerKind.MessageReceived)
+                    && definition.TriggerKind == WorkflowTriggerKind.ReceivedMessage)
                 {
                     workflows.Add(definition);
                 }
@@ -1330,7 +1330,7 @@ namespace Skipper.Agent.AddIn.Workflows
             for (var index = 0; index < workflows.Count; index++)
             {
                 var workflow = workflows[index];
-                if (workflow != null && workflow.IsEnabled && workflow.TriggerKind == WorkflowTriggerKind.MessageReceived)
+                if (workflow != null && workflow.IsEnabled && workflow.TriggerKind == WorkflowTriggerKind.ReceivedMessage)
                 {
                     normalized.Add(workflow);
                 }

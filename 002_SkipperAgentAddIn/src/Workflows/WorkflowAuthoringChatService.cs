@@ -89,7 +89,7 @@ namespace Skipper.Agent.AddIn.Workflows
                 definition?.AuthoringState);
 
             string hostExecutionContractText = WorkflowRuntimeToolCatalog.GetPrompt(
-                definition?.TriggerKind ?? WorkflowTriggerKind.Unknown);
+                definition?.TriggerKind ?? WorkflowTriggerKind.ReceivedMessage);
             string systemPrompt = WorkflowAuthoringPromptBuilder.BuildSystemPrompt();
             string workflowHostContext = WorkflowAuthoringPromptBuilder.BuildHostContextInstruction(
                 definition,
@@ -104,12 +104,12 @@ namespace Skipper.Agent.AddIn.Workflows
                     // Host context travels as a hidden item ahead of the user's text. The model
                     // sees the workflow, the compilation, the history and the tool contract, but
                     // the user's visible message stays unchanged.
-                    Kind = AgentConversationItemKind.Hidden,
+                    Kind = AgentConversationItemKind.DeveloperMessage,
                     UserHiddenInstruction = workflowHostContext
                 },
                 new AgentConversationItem
                 {
-                    Kind = AgentConversationItemKind.User,
+                    Kind = AgentConversationItemKind.UserMessage,
                     VisibleText = normalizedLatestUserMessage
                 }
             };
@@ -136,7 +136,7 @@ namespace Skipper.Agent.AddIn.Workflows
                 provider,
                 string.IsNullOrWhiteSpace(model) ? "<null>" : model,
                 visibleHistory?.Count ?? 0,
-                definition?.TriggerKind ?? WorkflowTriggerKind.Unknown,
+                definition?.TriggerKind ?? WorkflowTriggerKind.ReceivedMessage,
                 budgetPlan.ResponseMaxTokens);
 
             StructuredResponseResult<WorkflowAuthoringAgentResponse> result =
@@ -230,7 +230,7 @@ namespace Skipper.Agent.AddIn.Workflows
             {
                 transcriptEventRepository.Append(new TranscriptEventRecord
                 {
-                    EventKind = TranscriptEventKind.TrustedWorkflow,
+                    EventKind = TranscriptEventKind.Assistant,
                     Visibility = "Hidden",
                     SurfaceKind = TranscriptSurfaceKind.Workflow,
                     DisplayText = NormalizeText(displayedText)
@@ -371,8 +371,8 @@ namespace Skipper.Agent.AddIn.Workflows
         /// </summary>
         private static PromptTokenEstimator CreateTokenEstimator(ConnectionProvider provider)
         {
-            if (provider == ConnectionProvider.Claude
-                || provider == ConnectionProvider.OpenAiApi)
+            if (provider == ConnectionProvider.Anthropic
+                || provider == ConnectionProvider.OpenAI)
             {
                 return new PromptTokenEstimator("cl100k_base");
             }

@@ -113,7 +113,7 @@ namespace Skipper.Agent.AddIn.Workflows
             string apiKey = connectionSettings.GetApiKey(provider);
             string model = connectionSettings.GetModel(provider);
 
-            ConnectionProviderMetadata providerMetadata =
+            IConnectionProviderMetadata providerMetadata =
                 ConnectionProviderMetadataResolver.Resolve(provider);
             // An unconfigured provider yields a localized failure before any context capture or
             // network work happens.
@@ -188,14 +188,14 @@ namespace Skipper.Agent.AddIn.Workflows
                 {
                     messages.Add(new AgentConversationItem
                     {
-                        Kind = AgentConversationItemKind.RuntimeContext,
+                        Kind = AgentConversationItemKind.DeveloperMessage,
                         UserHiddenInstruction = runtimeContextMessage
                     });
                 }
 
                 messages.Add(new AgentConversationItem
                 {
-                    Kind = AgentConversationItemKind.UserText,
+                    Kind = AgentConversationItemKind.UserMessage,
                     VisibleText = "Execute the saved workflow against the current trigger context now."
                 });
                 // A single array is shared by the token estimate, the snapshot and the loop
@@ -242,7 +242,7 @@ namespace Skipper.Agent.AddIn.Workflows
                             AllowedToolNames = allowedToolNames,
                             CanAttemptRunGeneratedScripts = CanAttemptToolFallback(
                                 permissionSettings,
-                                PermissionActionKind.RunKaveScripts),
+                                PermissionActionKind.RunGeneratedScripts),
                             CanAttemptRunPowerShell = CanAttemptToolFallback(
                                 permissionSettings,
                                 PermissionActionKind.RunPowerShell)
@@ -431,7 +431,7 @@ namespace Skipper.Agent.AddIn.Workflows
                 this.transcriptEventRepository.Append(
                     new TranscriptEventRecord
                     {
-                        EventKind = TranscriptEventKind.WorkflowRuntime,
+                        EventKind = TranscriptEventKind.System,
                         Visibility = "Hidden",
                         SurfaceKind = TranscriptSurfaceKind.Workflow,
                         ItemIdentityKey = NormalizeText(capturedContext?.ItemIdentityKey) ?? NormalizeText(item?.SourceSearchKey),
@@ -495,7 +495,7 @@ namespace Skipper.Agent.AddIn.Workflows
                 LearningCatalog = LearningCatalogFormatter.Format(
                     profileSettings.Learnings),
                 AvailableTools = WorkflowRuntimeToolCatalog.GetPrompt(
-                    definition?.TriggerKind ?? WorkflowTriggerKind.ManualRun,
+                    definition?.TriggerKind ?? WorkflowTriggerKind.ReceivedMessage,
                     preloadedToolNames),
                 LoadedToolDefinitions = preloadedToolNames == null || preloadedToolNames.Count == 0
                     ? null
@@ -569,7 +569,7 @@ namespace Skipper.Agent.AddIn.Workflows
             builder.AppendLine();
             builder.AppendLine("Workflow metadata");
             builder.AppendLine("- Display name: " + (NormalizeText(definition?.DisplayName) ?? "(unnamed workflow)"));
-            builder.AppendLine("- Trigger: " + (definition?.TriggerKind.ToString() ?? WorkflowTriggerKind.ManualRun.ToString()));
+            builder.AppendLine("- Trigger: " + (definition?.TriggerKind.ToString() ?? WorkflowTriggerKind.ReceivedMessage.ToString()));
             builder.AppendLine("- Built-in key: " + (NormalizeText(definition?.BuiltInDefinitionKey) ?? "(none)"));
             builder.AppendLine();
             builder.AppendLine("Saved machine instructions");
@@ -608,10 +608,10 @@ namespace Skipper.Agent.AddIn.Workflows
         private static bool IsToolTraceConversationItem(AgentConversationItem conversationItem)
         {
             return conversationItem != null &&
-                   ((conversationItem.Kind == AgentConversationItemKind.AssistantAction &&
+                   ((conversationItem.Kind == AgentConversationItemKind.AssistantResponse &&
                      conversationItem.ToolCalls != null &&
                      conversationItem.ToolCalls.Count > 0) ||
-                    conversationItem.Kind == AgentConversationItemKind.ToolResult);
+                    conversationItem.Kind == AgentConversationItemKind.ToolResults);
         }
 
         /// <summary>
@@ -786,8 +786,8 @@ namespace Skipper.Agent.AddIn.Workflows
         private static PromptTokenEstimator CreateTokenEstimator(
             ConnectionProvider provider)
         {
-            if (provider != ConnectionProvider.OpenAi &&
-                provider != ConnectionProvider.XAi)
+            if (provider != ConnectionProvider.OpenAI &&
+                provider != ConnectionProvider.OpenAiCodexLocal)
             {
                 return new PromptTokenEstimator();
             }
