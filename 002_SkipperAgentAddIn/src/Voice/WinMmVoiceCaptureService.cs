@@ -354,17 +354,16 @@ namespace Skipper.Agent.AddIn.Voice
                         pcmStream.Write(buffer.Data, 0, (int)header.dwBytesRecorded);
                     }
 
-                    // Requeue only while actively recording; after a stop request the buffer stays
-                    // done so the final drain does not read it twice or hand it back to a stopped
-                    // device.
+                    // WHDR_DONE is cleared once the data is read, otherwise the next pass (or the
+                    // final drain) would reread the same data.
+                    header.dwBytesRecorded = 0;
+                    header.dwFlags &= ~(uint)WHDR_DONE;
+                    buffer.WriteHeader(header);
+
+                    // Requeue only while actively recording, so a stopped device is not handed the
+                    // buffer back.
                     if (allowRequeue && isRecording && !stopRequested)
                     {
-                        header.dwBytesRecorded = 0;
-                        // WHDR_DONE must be cleared before the header is queued again, otherwise
-                        // the next pass would reread the same data.
-                        header.dwFlags &= ~(uint)WHDR_DONE;
-                        buffer.WriteHeader(header);
-
                         ThrowOnMmResult(
                             NativeMethods.waveInAddBuffer(waveInHandle, buffer.HeaderPointer, WaveInBuffer.HeaderSize),
                             VoiceCaptureFailureKind.Unknown,

@@ -1,0 +1,23 @@
+using System.Linq;
+using Skipper.Agent.Core;
+using Skipper.Agent.DataAccess;
+using Xunit;
+
+namespace SkipperAgent.Tests
+{
+    public class AddInChatTurnTests
+    {
+        [Fact]
+        public void SendMessage_AnswersInThePane_AndKeepsTheTurnInTheTranscript()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                addIn.Send("addin://composer-text-changed?text=What%20is%202%20%2B%203", "addin://send-message");
+
+                Assert.Contains(addIn.Posted("append-message"), message => message.ToString().Contains("5"));
+                Assert.Contains(new TranscriptEventRepository().ListRecentVisibleConversation(TranscriptSurfaceKind.Explorer, 50), record => record.ContentText != null && record.ContentText.Contains("What is 2 + 3"));
+            }
+        }
+    }
+}
