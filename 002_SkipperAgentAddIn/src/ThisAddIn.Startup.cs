@@ -567,6 +567,7 @@ namespace Skipper.Agent.AddIn
             }
 
             ForgetVoiceCaptureForWindow(lastVoiceCaptureWindowHandle);
+            await taskPaneManager.ClearVoiceCaptureOffersAsync().ConfigureAwait(true);
             dictationRoute = route;
             dictationTargetWindowHandle = targetHwnd;
             try

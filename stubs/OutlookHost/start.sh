@@ -35,7 +35,11 @@ done
 [ -n "$port" ] || { echo "The provider server did not print its port." >&2; exit 1; }
 echo "Provider server: http://127.0.0.1:$port" >&2
 export SKIPPER_AGENT_PROVIDER_ENDPOINT="http://127.0.0.1:$port"
-[ -d "$stubs/tools/bin" ] && export PATH="$stubs/tools/bin:$PATH"
+# PowerShell (powershell.exe) and the Codex CLI from stubs/tools/install-tools.sh; codex asks the same server.
+if [ -d "$stubs/tools/.local/bin" ]; then
+    export PATH="$stubs/tools/.local/bin:$PATH"
+    export CODEX_HOME="$(bash "$stubs/tools/codex-config.sh" "$port")" CODEX_STANDIN_API_KEY="${CODEX_STANDIN_API_KEY:-local}"
+fi
 
 host="$here/bin/Debug/OutlookHost.exe"
 status=0

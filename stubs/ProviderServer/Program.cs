@@ -558,9 +558,17 @@ namespace ProviderServer
             {
                 string wavPath = Path.Combine(folder, "speech.wav");
                 File.WriteAllBytes(wavPath, ToSpeechWav(audio) ?? audio);
-                if (IsOnPath("pocketsphinx_continuous"))
+                if (IsOnPath("pocketsphinx_batch"))
                 {
-                    return string.Join(" ", Run("pocketsphinx_continuous", "-infile \"" + wavPath + "\" -logfn /dev/null")).Trim();
+                    // The clip is one utterance, its cepstral mean taken over the whole clip
+                    // (pocketsphinx_continuous starts from a preset mean and mishears short clips);
+                    // -dither adds the half-bit noise that keeps digital silence from skewing it.
+                    string hypPath = Path.Combine(folder, "speech.hyp");
+                    File.WriteAllText(Path.Combine(folder, "speech.ctl"), "speech\n");
+                    Run("pocketsphinx_batch", "-adcin yes -cepdir \"" + folder + "\" -cepext .wav -ctl \"" + Path.Combine(folder, "speech.ctl")
+                        + "\" -hyp \"" + hypPath + "\" -dither yes -seed 1 -logfn /dev/null");
+                    // The hypothesis line is the words, then "(speech <score>)".
+                    return Regex.Replace(File.ReadAllText(hypPath), @"\(speech -?\d+\)\s*$", string.Empty).Trim();
                 }
 
                 if (IsOnPath("pocketsphinx"))

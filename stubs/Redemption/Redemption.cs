@@ -104,6 +104,7 @@ namespace Redemption
 
         public string EntryID => folder.EntryID;
         public string StoreID => folder.StoreID;
+        public string FolderPath => folder.FolderPath;
         public RDOItems Items => new RDOItems(folder);
     }
 
@@ -146,6 +147,7 @@ namespace Redemption
         }
 
         public string EntryID => item.EntryID;
+        public RDOFolder Parent => item.Parent is MAPIFolder folder ? new RDOFolder(folder) : null;
         public string MessageClass => item.MessageClass;
         public string Subject { get => item.Subject; set => item.Subject = value; }
         public string Body { get => item.Body; set => item.Body = value; }

@@ -95,7 +95,7 @@ namespace SkipperAgent.Tests
         public string DatabasePath { get; }
         public Application Application { get; }
         public Explorer Explorer { get; }
-        public ThisAddIn AddIn { get; }
+        public ThisAddIn AddIn { get; private set; }
 
         public CoreWebView2 Page =>
             AddIn.CustomTaskPanes.FirstOrDefault(pane => pane.Window == Explorer)?.Control.Controls.OfType<WebView2>().FirstOrDefault()?.CoreWebView2;
@@ -149,6 +149,18 @@ namespace SkipperAgent.Tests
                 return DateTime.UtcNow - quietSince > TimeSpan.FromSeconds(1) &&
                     (string)Posted("set-action-mode").LastOrDefault() != "stop";
             }, seconds);
+        }
+
+        /// <summary>Unloads the add-in, runs the action while it is unloaded, then loads a new one
+        /// on the same mailbox and profile, as when Outlook starts again.</summary>
+        public void Restart(Action whileUnloaded)
+        {
+            AddIn.Disconnect();
+            whileUnloaded();
+            AddIn = new ThisAddIn();
+            AddIn.Connect(Application);
+            Pump(() => Page?.Html != null, 20);
+            Settle();
         }
 
         public static bool Pump(Func<bool> done, double seconds)

@@ -289,6 +289,7 @@ internal sealed class CSharpScriptHost
         AddReference(references, referencePaths, typeof(Redemption.RDOSession).Assembly);
         AddReference(references, referencePaths, typeof(SkipperScriptGlobals).Assembly);
         AddReference(references, referencePaths, typeof(DocumentFormat.OpenXml.OpenXmlElement).Assembly);
+        AddReference(references, referencePaths, typeof(DocumentFormat.OpenXml.Packaging.WordprocessingDocument).Assembly);
         AddFacadeReferenceIfPresent(references, referencePaths, "netstandard.dll");
 
         return ScriptOptions.Default

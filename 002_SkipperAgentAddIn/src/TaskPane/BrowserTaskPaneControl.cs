@@ -75,6 +75,14 @@ namespace Skipper.Agent.AddIn.TaskPane
 
 		public event Action<BrowserTaskPaneControl, AddinCommand> CommandRequested;
 
+		/// <summary>
+		/// A copy of the suggested message actions last sent to the page.
+		/// </summary>
+		public IReadOnlyList<PaneConversationSuggestedAction> CurrentSuggestedMessageActions
+		{
+			get { return currentSuggestedMessageActions.ToArray(); }
+		}
+
 		public async Task SetConnectionStateAsync(ConnectionStateSnapshot connectionState)
 		{
 			// A null snapshot keeps the previous state, so the page is resent the last known

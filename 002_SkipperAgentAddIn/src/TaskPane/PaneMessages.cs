@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Skipper.Agent.Core;
 
 namespace Skipper.Agent.AddIn.TaskPane
 {
@@ -34,6 +35,21 @@ namespace Skipper.Agent.AddIn.TaskPane
         public string Description { get; set; }
 
         public string AgentInstruction { get; set; }
+
+        /// <summary>
+        /// The message-action kind of an id "suggested_message_action.&lt;kind&gt;"; null for other
+        /// actions, such as the model's follow-ups and question choices. Not sent to the page.
+        /// </summary>
+        [JsonIgnore]
+        public string CategoryKey
+        {
+            get
+            {
+                return Id != null && Id.StartsWith("suggested_message_action.", System.StringComparison.Ordinal)
+                    ? SuggestedMessageActionCatalog.NormalizeKind(Id.Substring("suggested_message_action.".Length))
+                    : null;
+            }
+        }
     }
 
     internal sealed class PaneMailMemoryCaptureStatus

@@ -51,6 +51,16 @@ namespace Skipper.Agent.AddIn.TaskPane
 
         public string ToolDefinitionWarmupKey { get; set; }
 
+        /// <summary>
+        /// Set for a suggested action's script that waits for approval: the action, the script
+        /// that reruns once approved, and the instructions it was generated from.
+        /// </summary>
+        public string ActionName { get; set; }
+
+        public string ScriptText { get; set; }
+
+        public string InstructionText { get; set; }
+
         public static string CreateApproveActionId(string approvalId)
         {
             // A null id becomes an empty suffix, which yields just the bare prefix rather than

@@ -84,7 +84,13 @@ namespace Skipper.Agent.AddIn.TaskPane
             this.promptTokenEstimator = promptTokenEstimator ?? throw new ArgumentNullException(nameof(promptTokenEstimator));
             this.conversationFormatter = conversationFormatter ?? throw new ArgumentNullException(nameof(conversationFormatter));
             this.toolExecutor = toolExecutor ?? throw new ArgumentNullException(nameof(toolExecutor));
+            SuggestedMessageActionGenerator = new SuggestedMessageActionGenerator(jsonTransport);
         }
+
+        /// <summary>
+        /// Writes the scripts of suggested actions that bring no instructions of their own.
+        /// </summary>
+        public SuggestedMessageActionGenerator SuggestedMessageActionGenerator { get; }
 
         /// <summary>
         /// Convenience overload that wraps plain text as a user turn with no hidden instruction.
@@ -127,7 +133,8 @@ namespace Skipper.Agent.AddIn.TaskPane
             object window,
             Func<AgentConversationItem, CancellationToken, Task> onIntermediateConversationItemAsync,
             Func<ProviderStreamEvent, CancellationToken, Task> onProviderStreamEventAsync,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken,
+            bool suppressUserMessagePersistence = false)
         {
             // NormalizeUserTurn accepts a turn that has only a hidden instruction, but the check
             // below still requires visible text. A hidden-only turn is therefore rejected with the
@@ -165,7 +172,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             // tool-definition warmup state.
             string toolDefinitionWarmupKey = BuildToolDefinitionWarmupKey(surfaceKind, paneWindowHandle, priorConversation);
 
-            long userTranscriptEventId = AppendTranscriptRecord(
+            long userTranscriptEventId = suppressUserMessagePersistence ? 0 : AppendTranscriptRecord(
                 new TranscriptEventRecord
                 {
                     EventKind = TranscriptEventKind.User,
@@ -278,6 +285,11 @@ namespace Skipper.Agent.AddIn.TaskPane
                         ConversationFormatter = conversationFormatter
                     });
                 promptConversation = PrependDeveloperMessage(promptConversation, runtimeContextMessage);
+                if (suppressUserMessagePersistence)
+                {
+                    // A turn kept out of the transcript has no row to load, so it is added last.
+                    promptConversation = promptConversation.Concat(new[] { normalizedUserTurn }).ToArray();
+                }
                 long buildPromptConversationMs = buildPromptConversationSw.ElapsedMilliseconds;
 
                 var estimatePromptTokensSw = Stopwatch.StartNew();
@@ -1214,6 +1226,33 @@ namespace Skipper.Agent.AddIn.TaskPane
                 Kind = AgentConversationItemKind.UserMessage,
                 VisibleText = userText
             };
+        }
+
+        /// <summary>
+        /// A user turn the host writes on the user's behalf, such as the outcome of an approved
+        /// step; it has the same shape as a typed one.
+        /// </summary>
+        internal static AgentConversationItem BuildSyntheticUserConversationItem(string text)
+        {
+            return BuildUserConversationItem(text);
+        }
+
+        /// <summary>
+        /// The transcript payload of a conversation item, as the transcript stores it.
+        /// </summary>
+        internal string BuildConversationContentJson(AgentConversationItem conversationItem)
+        {
+            return SerializeConversationPayload(conversationItem);
+        }
+
+        /// <summary>
+        /// The latest Outlook context row written for an Explorer pane (any window), as a list of
+        /// at most one row.
+        /// </summary>
+        internal IReadOnlyList<TranscriptEventRecord> GetLatestExplorerPreviewRows()
+        {
+            TranscriptEventRecord latest = transcriptEventRepository.FindLatestContextUpdate(TranscriptSurfaceKind.Explorer, null);
+            return latest == null ? Array.Empty<TranscriptEventRecord>() : new[] { latest };
         }
 
         internal static string RenderConversationItemMarkdown(AgentConversationItem conversationItem)
@@ -2322,7 +2361,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             {
                 return JsonSerialization.Serialize(new
                 {
-                    type = "tool_results",
+                    kind = "tool_results",
                     tool_results = conversationItem.ToolResults
                 });
             }
@@ -2351,7 +2390,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                 case AgentTurnKind.ToolCalls:
                     return JsonSerialization.Serialize(new
                     {
-                        type = "tool_calls",
+                        kind = "tool_calls",
                         user_turn_summary = conversationItem.UserTurnSummary,
                         assistant_turn_summary = conversationItem.AssistantTurnSummary,
                         turn_scope = ToWireTurnScope(conversationItem.TurnScope),

@@ -162,9 +162,10 @@ namespace Skipper.Agent.AddIn.TaskPane
         }
 
 #if LEGACY_PANE_PIPELINE
-        // Older copies of HandleRunSuggestedActionAsync and HandleSendMessageAsync from the
-        // camvas/screenshot pipeline (ThisAddIn.ProcessUserMessage), which the live handlers replace.
-        // Each member is compiled once, so these build only with LEGACY_PANE_PIPELINE.
+        // Not built: RunSuggestedActionAsync and SendMessageAsync (never called) run the older
+        // screen-capture ("camvas") pipeline through ThisAddIn.ProcessUserMessage, which nothing
+        // defines, with about 45 other members no file has (CamvasPane, attachment staging,
+        // freeform action previews, ApplyPaneResultAsync, FinalizeHandledTurnAsync and more).
         private async Task RunSuggestedActionAsync(BrowserTaskPaneControl source, AddinCommand command)
         {
             if (source == null || command == null)

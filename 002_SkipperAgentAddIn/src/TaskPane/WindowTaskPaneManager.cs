@@ -627,9 +627,6 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
             return;
         }
 
-#if LEGACY_PANE_PIPELINE
-    // The generated-script pipeline below belongs to the older suggested-action design; it is built
-    // only with LEGACY_PANE_PIPELINE.
         await RunExclusivePaneOperationAsync(
             source,
             wrapper,
@@ -680,13 +677,13 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
 
                 // If the action is gone from the current list, a descriptor is rebuilt from the
                 // label the UI sent. A click with neither is ignored.
-                var suggestedAction = (wrapper.CurrentSuggestedMessageActions ?? Array.Empty<SuggestedMessageActionDescriptor>())
-                    .FirstOrDefault(action => string.Equals(action?.ActionId, actionId, StringComparison.Ordinal))
+                var suggestedAction = (wrapper.CurrentSuggestedMessageActions ?? Array.Empty<PaneConversationSuggestedAction>())
+                    .FirstOrDefault(action => string.Equals(action?.Id, actionId, StringComparison.Ordinal))
                     ?? (command.Parameters.TryGetValue("label", out var parsedActionLabel) &&
                         !string.IsNullOrWhiteSpace(parsedActionLabel)
-                            ? new SuggestedMessageActionDescriptor
+                            ? new PaneConversationSuggestedAction
                               {
-                                  ActionId = actionId ?? string.Empty,
+                                  Id = actionId ?? string.Empty,
                                   Label = parsedActionLabel
                               }
                             : null);
@@ -774,33 +771,6 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                     cancellationToken,
                     hideBubbleWhileExecuting: false).ConfigureAwait(false);
             }).ConfigureAwait(false);
-#else
-        // Delete and the meeting replies run their tool directly. Any other action, including an
-        // answer to a question the model asked, becomes a user turn: the label is shown and the
-        // selection travels as the hidden instruction.
-        var actionLabel = GetCommandParameter(command, "label");
-        var agentInstruction = GetCommandParameter(command, "agentInstruction");
-        if (await TryHandleDirectSuggestedActionAsync(source, wrapper, actionLabel, agentInstruction).ConfigureAwait(false))
-        {
-            return;
-        }
-
-        if (string.IsNullOrWhiteSpace(actionLabel))
-        {
-            API.Logger?.Warn("Ignoring run-suggested-action because the label was missing. ActionId={0}.", actionId);
-            return;
-        }
-
-        var userTurn = TaskPaneChatService.BuildUserConversationItem(actionLabel.Trim());
-        userTurn.UserHiddenInstruction = UserConversationPayload.TryParseChoiceAnswer(agentInstruction, out _)
-            ? agentInstruction
-            : UserConversationPayload.CreateActionSelection(actionId, actionLabel, agentInstruction);
-        await RunExclusivePaneOperationAsync(
-            source,
-            wrapper,
-            "suggested-action",
-            cancellationToken => ExecuteUserTurnAsync(source, wrapper, userTurn, cancellationToken)).ConfigureAwait(false);
-#endif
     }
 
     private async Task HandleCopyMessageAsync(BrowserTaskPaneControl? source, AddinCommand command)
@@ -1075,7 +1045,6 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                 source,
                 wrapper,
                 "approve-direct-suggested-action",
-#if LEGACY_PANE_PIPELINE
                 async cancellationToken => await ExecuteSuggestedActionScriptAsync(
                     source,
                     wrapper,
@@ -1086,14 +1055,6 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                     cancellationToken,
                     hideBubbleWhileExecuting: false,
                     allowExecutionEscalation: false).ConfigureAwait(false)).ConfigureAwait(false);
-#else
-                cancellationToken => ExecuteApprovedDirectSuggestedActionAsync(
-                    source,
-                    wrapper,
-                    pendingApproval.PendingToolCalls[0],
-                    grantPermissionOverride: true,
-                    cancellationToken)).ConfigureAwait(false);
-#endif
             return;
         }
 
@@ -1104,57 +1065,12 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
             source,
             wrapper,
             "approve-pending-tool",
-#if !LEGACY_PANE_PIPELINE
-            async cancellationToken =>
-            {
-                // The approved action kind is granted and the paused tool loop resumes where it
-                // stopped; its items reach the pane like those of a normal turn.
-                await MarkPendingApprovalConversationResolvedAsync(source, wrapper, pendingApproval, ApprovalStateApproved).ConfigureAwait(false);
-                var activeComposeSessions = new List<ComposeInspectorSessionState>();
-                var result = await chatService.ResumePendingApprovalAsync(
-                    pendingApproval,
-                    wrapper.SurfaceKind,
-                    wrapper.Window,
-                    async (conversationItem, callbackCancellationToken) =>
-                    {
-                        if (conversationItem is null)
-                        {
-                            return;
-                        }
-
-                        wrapper.ConversationHistory.Add(conversationItem);
-                        await CaptureInspectorPersistedItemAsync(wrapper, conversationItem, activeComposeSessions).ConfigureAwait(false);
-                        await AppendConversationItemToPaneAsync(source, conversationItem).ConfigureAwait(false);
-                    },
-                    (streamEvent, callbackCancellationToken) =>
-                    {
-                        ObserveBackgroundTask(ShowProviderStreamStatusAsync(source, streamEvent), "ShowProviderStreamStatus");
-                        return Task.CompletedTask;
-                    },
-                    cancellationToken).ConfigureAwait(false);
-                if (result.PendingApproval is not null && !string.IsNullOrWhiteSpace(result.PendingApproval.ApprovalId))
-                {
-                    wrapper.PendingScriptApprovals[result.PendingApproval.ApprovalId] = result.PendingApproval;
-                }
-
-                if (result.AssistantConversationItem is not null)
-                {
-                    wrapper.ConversationHistory.Add(result.AssistantConversationItem);
-                    await CaptureInspectorPersistedItemAsync(wrapper, result.AssistantConversationItem, activeComposeSessions).ConfigureAwait(false);
-                    await AppendConversationItemToPaneAsync(source, result.AssistantConversationItem).ConfigureAwait(false);
-                }
-                else if (!string.IsNullOrWhiteSpace(result.Markdown))
-                {
-                    await source.SetAssistantMarkdownAsync(result.Markdown).ConfigureAwait(false);
-                }
-            }).ConfigureAwait(false);
-#else
             async cancellationToken =>
             {
                 try
                 {
                     var executionResult = simpleOutlookActionToolExecutor.Execute(
-                        pendingApproval.ToolCall,
+                        pendingApproval.PendingToolCalls?.FirstOrDefault(),
                         new SimpleOutlookActionToolExecutionContext
                         {
                             SurfaceKind = wrapper.SurfaceKind,
@@ -1170,12 +1086,12 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
 
                     // The stored assistant entry for the proposal is rewritten. The persisted
                     // transcript then reflects the resolved state.
-                    var pendingApprovalItemId = TryExtractMessageId(pendingApproval.ClientMessageId);
+                    var pendingApprovalItemId = TryExtractMessageId(pendingApproval.ApprovalConversationItem?.TranscriptEventId);
                     if (pendingApprovalItemId.HasValue)
                     {
                         await transcriptEventRepository.UpsertContentJsonAsync(
                             pendingApprovalItemId.Value,
-                            chatService.BuildConversationContentJson(pendingApproval.AssistantConversationItem!)).ConfigureAwait(false);
+                            chatService.BuildConversationContentJson(pendingApproval.ApprovalConversationItem!)).ConfigureAwait(false);
                     }
 
                     // The tool outcome goes back to the model as a synthetic user turn.
@@ -1236,7 +1152,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                     var outcomeItem = new AgentConversationItem
                     {
                         Kind = AgentConversationItemKind.AssistantResponse,
-                        Text = BuildPendingApprovalOutcomeText(pendingApproval, "approved-but-failed", exception.Message)
+                        VisibleText = BuildPendingApprovalOutcomeText(pendingApproval, "approved-but-failed", exception.Message)
                     };
                     wrapper.ConversationHistory.Add(outcomeItem);
                     await AppendConversationItemToPaneAsync(source, outcomeItem).ConfigureAwait(false);
@@ -1251,7 +1167,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                     var outcomeItem = new AgentConversationItem
                     {
                         Kind = AgentConversationItemKind.AssistantResponse,
-                        Text = BuildPendingApprovalOutcomeText(pendingApproval, "approved-but-failed", exception.Message)
+                        VisibleText = BuildPendingApprovalOutcomeText(pendingApproval, "approved-but-failed", exception.Message)
                     };
                     wrapper.ConversationHistory.Add(outcomeItem);
                     await AppendConversationItemToPaneAsync(source, outcomeItem).ConfigureAwait(false);
@@ -1261,12 +1177,8 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                         false).ConfigureAwait(false);
                 }
             }).ConfigureAwait(false);
-#endif
     }
 
-#if LEGACY_PANE_PIPELINE
-    // Older copy of CaptureInspectorPersistedItemAsync (WindowTaskPaneManager.7.cs), which finds
-    // compose inspectors through transcript context keys; built only with LEGACY_PANE_PIPELINE.
     /// <summary>
     /// Opens or updates the compose inspector linked to an assistant message written for a compose
     /// surface. Only rows with a context key and a positive session ID qualify. Failures are logged
@@ -1284,7 +1196,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
             return;
         }
 
-        var messageId = TryExtractMessageId(conversationItem.ClientMessageId);
+        var messageId = TryExtractMessageId(conversationItem.TranscriptEventId);
         if (messageId == null)
         {
             return;
@@ -1293,9 +1205,9 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
         try
         {
             var transcriptRow = await transcriptEventRepository.GetOrLoadByIdAsync(messageId.Value).ConfigureAwait(false);
-            if (transcriptRow?.MessageContextKey is null ||
+            if (transcriptRow?.ItemIdentityKey is null ||
                 transcriptRow.SurfaceKind != TranscriptSurfaceKind.Inspector ||
-                transcriptRow.ComposeSessionId?.Value is not > 0)
+                transcriptRow.WindowHandle is not > 0)
             {
                 return;
             }
@@ -1305,8 +1217,8 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
             var countBefore = activeComposeSessions.Count;
             await TrySyncComposeInspectorSessionAsync(
                 wrapper.Window,
-                transcriptRow.MessageContextKey,
-                transcriptRow.ComposeSessionId.Value,
+                transcriptRow.ItemIdentityKey,
+                transcriptRow.WindowHandle.Value,
                 activeComposeSessions).ConfigureAwait(false);
             var countAfter = activeComposeSessions.Count;
             if (countAfter > countBefore)
@@ -1314,7 +1226,7 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                 API.Logger?.Info(
                     "Synced compose inspector session during chat (new inspector opened). MessageId={0}, SessionId={1}.",
                     messageId.Value,
-                    transcriptRow.ComposeSessionId.Value);
+                    transcriptRow.WindowHandle.Value);
             }
         }
         catch (Exception exception)
@@ -1325,5 +1237,4 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                 messageId.Value);
         }
     }
-#endif
 }

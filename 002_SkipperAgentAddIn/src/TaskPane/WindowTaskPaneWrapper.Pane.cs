@@ -10,6 +10,14 @@ namespace Skipper.Agent.AddIn.TaskPane
         private bool disposed;
 
         /// <summary>
+        /// The suggested message actions the pane shows now.
+        /// </summary>
+        public IReadOnlyList<PaneConversationSuggestedAction> CurrentSuggestedMessageActions
+        {
+            get { return this.TaskPaneControl.CurrentSuggestedMessageActions; }
+        }
+
+        /// <summary>
         /// Creates the custom task pane for an Explorer or Inspector window and follows its
         /// visibility, width and the window's Close event.
         /// </summary>

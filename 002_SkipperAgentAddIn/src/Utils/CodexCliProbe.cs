@@ -29,6 +29,8 @@ namespace Skipper.Agent.AddIn.Utils
     /// </summary>
     internal sealed class CodexCliProbe : ICodexCliProbe
     {
+        internal const string NotInstalledMessage = "The Codex CLI is not installed.";
+        private const string InstalledMessage = "The Codex CLI is installed.";
         private static readonly TimeSpan VersionTimeout = TimeSpan.FromSeconds(15);
 
         public CodexCliProbeResult ProbeAvailability()
@@ -38,7 +40,7 @@ namespace Skipper.Agent.AddIn.Utils
             {
                 return new CodexCliProbeResult
                 {
-                    StatusMessageKey = "Options.Connection.Codex.Status.NotInstalled",
+                    StatusMessage = NotInstalledMessage,
                     Detail = "codex was not found on the PATH. Install it with: npm install -g @openai/codex"
                 };
             }
@@ -56,7 +58,7 @@ namespace Skipper.Agent.AddIn.Utils
                 return new CodexCliProbeResult
                 {
                     IsInstalled = runs,
-                    StatusMessageKey = runs ? "Options.Connection.Codex.Status.Installed" : "Options.Connection.Codex.Status.NotInstalled",
+                    StatusMessage = runs ? InstalledMessage : NotInstalledMessage,
                     Detail = (runs ? result.StandardOutput : executablePath + ": " + result.StandardError)?.Trim()
                 };
             }
@@ -65,7 +67,7 @@ namespace Skipper.Agent.AddIn.Utils
                 API.Logger?.Warn(exception, "Codex CLI probe failed to start {0}.", executablePath);
                 return new CodexCliProbeResult
                 {
-                    StatusMessageKey = "Options.Connection.Codex.Status.NotInstalled",
+                    StatusMessage = NotInstalledMessage,
                     Detail = executablePath + ": " + exception.Message
                 };
             }
@@ -90,7 +92,7 @@ namespace Skipper.Agent.AddIn.Utils
             return new CodexCliProbeResult
             {
                 IsInstalled = true,
-                StatusMessageKey = result.IsSuccess ? "Options.Connection.Codex.Status.Installed" : "Options.Connection.Codex.Status.RequestFailed",
+                StatusMessage = result.IsSuccess ? InstalledMessage : "The Codex CLI could not answer.",
                 Detail = result.IsSuccess ? availability.Detail : result.ErrorMessage
             };
         }

@@ -19,13 +19,13 @@ namespace Skipper.Agent.AddIn.Utils
     /// </summary>
     internal sealed class CodexCliSetupAction : IProviderSetupAction
     {
-        public string CaptionKey => "Options.Connection.Codex.Setup.Caption";
+        public string CaptionKey => "Options.Connection.CodexCli.SetupCaption";
 
-        public string ButtonTextKey => "Options.Connection.Codex.Setup.Button";
+        public string ButtonTextKey => "Options.Connection.CodexCli.InstallButton";
 
         public ProviderSetupActionResult Execute()
         {
-            return CodexCliConsole.Start("npm", "install -g @openai/codex", "Options.Connection.Codex.Setup.Started");
+            return CodexCliConsole.Start("npm", "install -g @openai/codex", "Installing the Codex CLI in a console window.");
         }
     }
 
@@ -34,19 +34,19 @@ namespace Skipper.Agent.AddIn.Utils
     /// </summary>
     internal sealed class CodexCliSignInAction : IProviderSetupAction
     {
-        public string CaptionKey => "Options.Connection.Codex.SignIn.Caption";
+        public string CaptionKey => "Options.Connection.CodexCli.SetupCaption";
 
-        public string ButtonTextKey => "Options.Connection.Codex.SignIn.Button";
+        public string ButtonTextKey => "Options.Connection.CodexCli.SignInButton";
 
         public ProviderSetupActionResult Execute()
         {
             string executablePath = CodexCliProbe.ResolveExecutablePath();
             if (executablePath == null)
             {
-                return new ProviderSetupActionResult { StatusMessageKey = "Options.Connection.Codex.Status.NotInstalled" };
+                return new ProviderSetupActionResult { Detail = CodexCliProbe.NotInstalledMessage };
             }
 
-            return CodexCliConsole.Start(executablePath, "login", "Options.Connection.Codex.SignIn.Started");
+            return CodexCliConsole.Start(executablePath, "login", "Signing in to the Codex CLI in a console window.");
         }
     }
 
@@ -56,7 +56,7 @@ namespace Skipper.Agent.AddIn.Utils
         /// On Windows the command runs in a console that stays open (cmd /k) so the user can read
         /// its output.
         /// </summary>
-        public static ProviderSetupActionResult Start(string fileName, string arguments, string startedKey)
+        public static ProviderSetupActionResult Start(string fileName, string arguments, string startedText)
         {
             try
             {
@@ -67,16 +67,12 @@ namespace Skipper.Agent.AddIn.Utils
                 {
                 }
 
-                return new ProviderSetupActionResult { StatusMessageKey = startedKey };
+                return new ProviderSetupActionResult { Detail = startedText };
             }
             catch (Exception exception)
             {
                 API.Logger?.Warn(exception, "Failed to start '{0} {1}'.", fileName, arguments);
-                return new ProviderSetupActionResult
-                {
-                    StatusMessageKey = "Options.Connection.Codex.Action.Failed",
-                    Detail = exception.Message
-                };
+                return new ProviderSetupActionResult { Detail = "Could not start " + fileName + ": " + exception.Message };
             }
         }
     }

@@ -408,6 +408,8 @@ namespace Microsoft.Office.Interop.Outlook
         {
             var explorer = new Explorer(application, Folder as MAPIFolder ?? application.Session.GetDefaultFolder(OlDefaultFolders.olFolderInbox));
             list.Add(explorer);
+            // As in Outlook, the window exists (not yet shown) when NewExplorer is raised.
+            explorer.EnsureForm();
             NewExplorer?.Invoke(explorer);
             return explorer;
         }
@@ -447,6 +449,8 @@ namespace Microsoft.Office.Interop.Outlook
             if (item.inspector != null) return item.inspector;
             var inspector = new Inspector(application, item);
             list.Add(inspector);
+            // As in Outlook, the window exists (not yet shown) when NewInspector is raised.
+            inspector.EnsureForm();
             NewInspector?.Invoke(inspector);
             return inspector;
         }

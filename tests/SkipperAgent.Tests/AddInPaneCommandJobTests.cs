@@ -1,0 +1,349 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Office.Interop.Outlook;
+using Microsoft.Office.Tools;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Skipper.Agent.AddIn.Forms;
+using Skipper.Agent.AddIn.Utils;
+using Skipper.Agent.Core;
+using Skipper.Agent.DataAccess;
+using Xunit;
+using Button = System.Windows.Forms.Button;
+using Exception = System.Exception;
+using Timer = System.Windows.Forms.Timer;
+using Application = System.Windows.Forms.Application;
+
+namespace SkipperAgent.Tests
+{
+    /// <summary>
+    /// The pane's commands, sent as the pane page sends them, on the running add-in. Modal windows
+    /// are answered as a user would: a WinForms timer finds the open dialog and clicks its buttons.
+    /// </summary>
+    public class AddInPaneCommandJobTests
+    {
+        private const string AskSum = "addin://composer-text-changed?text=What%20is%202%20%2B%203";
+
+        [Fact]
+        public void PaneSettings_ArePersisted_AndPushedToEveryPane()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                Inspector inspector = OpenFirstInboxMail(addIn);
+
+                addIn.Send("addin://set-permission-mode?value=full_access", "addin://set-reasoning-profile?value=high", "addin://set-composer-height?value=1000");
+                addIn.Send("addin://set-permission-mode?value=everything", "addin://set-reasoning-profile?value=", "addin://set-composer-height?value=tall");
+
+                Assert.Equal(PermissionMode.FullAccess, PermissionSettingsStore.Load(addIn.DatabasePath).DefaultMode);
+                Assert.Equal(ReasoningProfile.High, ConnectionSettingsStore.Load(addIn.DatabasePath).DefaultReasoningProfile);
+                Assert.Equal(320, PropertyStore.GetInt32(addIn.DatabasePath, "Ui.ComposerHeight"));
+                foreach (CoreWebView2 page in new[] { addIn.Page, PageOf(addIn, inspector) })
+                {
+                    Assert.Equal("full_access", (string)Posted(page, "set-permission-mode").Last());
+                    Assert.Equal("high", (string)Posted(page, "set-reasoning-profile").Last());
+                    Assert.Equal(320, (int)Posted(page, "set-composer-height").Last()["height"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void OpenSettings_OpensTheDialogOnTheRequestedPage()
+        {
+            var shownTabs = new List<string>();
+            using (var addIn = RunningAddIn.Start())
+            using (new ModalAnswer(form =>
+            {
+                if (form is SettingsForm)
+                {
+                    shownTabs.Add(Descendants(form).OfType<TabControl>().First().SelectedTab.Name);
+                    form.Close();
+                }
+            }))
+            {
+                foreach (string page in new[] { "connection", "permissions", "workflows", "profile", "general", "logs", "about", "unknown" })
+                {
+                    addIn.Send("addin://open-settings?page=" + page);
+                    RunningAddIn.Pump(() => shownTabs.Count > 0 && Application.OpenForms.OfType<SettingsForm>().Count() == 0, 30);
+                }
+            }
+
+            Assert.Equal(new[] { "tabConnection", "tabPermissions", "tabWorkflows", "tabLearnings", "tabGeneral", "tabLogging", "tabAbout", "tabConnection" }, shownTabs);
+        }
+
+        [Fact]
+        public void StopRun_CancelsTheRunningTurn()
+        {
+            using (var provider = new SilentProvider())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                addIn.Send("addin://stop-run");
+                Assert.Empty(addIn.Posted("show-transient-status"));
+
+                addIn.Page.DeliverWebMessage(JsonConvert.ToString(AskSum));
+                addIn.Page.DeliverWebMessage(JsonConvert.ToString("addin://send-message"));
+                Assert.True(RunningAddIn.Pump(() => provider.Requests > 0, 30));
+                addIn.Send("addin://stop-run");
+
+                Assert.Equal("Stopping...", (string)addIn.Posted("show-transient-status").Last()["title"]);
+                Assert.Equal("send", (string)addIn.Posted("set-action-mode").Last());
+            }
+        }
+
+        [Fact]
+        public void ClearConversation_AfterTheUserConfirms_StartsAFreshContext()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                addIn.Send(AskSum, "addin://send-message");
+                using (new ModalAnswer(form => Click(form, "Yes")))
+                {
+                    addIn.Send("addin://show-prompt?text=Clear%3F&buttons=yesno&icon=question&callback=confirmClearConversation");
+                }
+
+                Assert.Contains("(\"confirmClearConversation\",\"yes\")", addIn.Page.ExecutedScripts.Last());
+                addIn.Send("addin://append-transcript-marker?kind=bogus");
+                Assert.Empty(addIn.Posted("replace-thread-messages"));
+
+                // The page's confirmClearConversation("yes") posts the marker.
+                addIn.Send("addin://append-transcript-marker?kind=clear");
+
+                Assert.Equal("boundary", (string)Assert.Single(addIn.Posted("replace-thread-messages").Last())["Variant"]);
+                Assert.Equal(TranscriptEventKind.Clear, new TranscriptEventRepository().ListRecentVisibleConversation(TranscriptSurfaceKind.Explorer, 50).Last().EventKind);
+                addIn.Send("addin://composer-text-changed?text=What%20is%201%20%2B%201", "addin://send-message");
+                Assert.Contains("1 + 1", API.CurrentLastPaneChatPromptSnapshot);
+                Assert.DoesNotContain("2 + 3", API.CurrentLastPaneChatPromptSnapshot);
+            }
+        }
+
+        [Fact]
+        public void CopyMessage_PutsTheBubbleTextAndHtmlOnTheClipboard()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                addIn.Send(AskSum, "addin://send-message");
+                JToken answer = addIn.Posted("append-message").Last();
+                // The page's getMessageCopyPayload(id): the bubble's text and HTML, Base64 UTF-8 JSON.
+                addIn.Page.ScriptAnswerers.Add(script => script.Contains("getMessageCopyPayload(\"" + answer["Id"] + "\")")
+                    ? JsonConvert.ToString(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { Text = "5", Html = (string)answer["Html"] }))))
+                    : null);
+                Clipboard.SetText("before");
+
+                addIn.Send("addin://copy-message?messageId=999");
+                Assert.Equal("before", Clipboard.GetText());
+
+                addIn.Send("addin://copy-message?messageId=" + answer["Id"]);
+                Assert.Equal("5", Clipboard.GetText());
+                Assert.Contains("<!--StartFragment--><p>5</p><!--EndFragment-->", (string)Clipboard.GetData(DataFormats.Html));
+            }
+        }
+
+        [Fact]
+        public void ShowLastPrompt_ShowsThePromptOfTheLastTurnReadOnly()
+        {
+            TextBox viewer = null;
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                addIn.Send(AskSum, "addin://send-message");
+                using (new ModalAnswer(form =>
+                {
+                    if (form is LargeTextEditorForm)
+                    {
+                        viewer = Descendants(form).OfType<TextBox>().Single();
+                        form.Close();
+                    }
+                }))
+                {
+                    addIn.Send("addin://show-last-prompt");
+                }
+            }
+
+            Assert.True(viewer.ReadOnly);
+            Assert.Contains("What is 2 + 3", viewer.Text);
+        }
+
+        [Fact]
+        public void ExportChat_WritesThePdfOrHtmlTheUserChose()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "export-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var messages = new List<string>();
+            try
+            {
+                using (new ProviderServerProcess())
+                using (var addIn = RunningAddIn.StartWithProvider())
+                {
+                    addIn.Send(AskSum, "addin://send-message");
+                    Export(addIn, null, messages);
+                    Export(addIn, Path.Combine(folder, "chat"), messages);
+                    Export(addIn, Path.Combine(folder, "chat.html"), messages);
+                }
+
+                Assert.Equal(new[] { "chat.html", "chat.pdf" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name));
+                Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(folder, "chat.pdf")), 0, 4));
+                string html = File.ReadAllText(Path.Combine(folder, "chat.html"));
+                Assert.Contains("What is 2 + 3", html);
+                Assert.Contains("<p>5</p>", html);
+                Assert.Equal(2, messages.Count);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void PaneVisibilityAndWidth_ArePersistedPerWindowKind()
+        {
+            using (var addIn = RunningAddIn.Start())
+            {
+                CustomTaskPane explorerPane = addIn.AddIn.CustomTaskPanes.Single();
+                explorerPane.Width = 900;
+                explorerPane.Visible = false;
+
+                Assert.Equal(720, PropertyStore.GetInt32(addIn.DatabasePath, "Ui.TaskPaneWidth"));
+                Assert.False(PropertyStore.GetBoolean(addIn.DatabasePath, "Ui.ExplorerPaneVisible"));
+                Explorer second = addIn.Application.Explorers.Add(addIn.Explorer.CurrentFolder);
+                second.Display();
+                Inspector inspector = OpenFirstInboxMail(addIn);
+                Assert.DoesNotContain(addIn.AddIn.CustomTaskPanes, pane => pane.Window == second && pane.Visible);
+                CustomTaskPane inspectorPane = addIn.AddIn.CustomTaskPanes.Single(pane => pane.Window == inspector);
+                Assert.True(inspectorPane.Visible);
+                Assert.Equal(720, inspectorPane.Width);
+                second.Close();
+            }
+        }
+
+        private static void Export(RunningAddIn addIn, string fileName, List<string> messages)
+        {
+            using (new ModalAnswer(form =>
+            {
+                if (form.GetType().Name == "MessageBoxForm")
+                {
+                    messages.Add(form.Text);
+                    Click(form, "OK");
+                }
+                else if (fileName == null)
+                {
+                    Click(form, "Cancel");
+                }
+                else
+                {
+                    ComboBox[] boxes = Descendants(form).OfType<ComboBox>().Where(box => box.GetType() == typeof(ComboBox)).ToArray();
+                    boxes.Single(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
+                    boxes.Single(box => box.DropDownStyle == ComboBoxStyle.DropDownList).SelectedIndex = fileName.EndsWith(".html") ? 1 : 0;
+                    Click(form, "Save");
+                }
+            }))
+            {
+                addIn.Send("addin://export-chat");
+                RunningAddIn.Pump(() => Application.OpenForms.Cast<Form>().All(form => !form.Modal), 60);
+            }
+        }
+
+        private static Inspector OpenFirstInboxMail(RunningAddIn addIn)
+        {
+            MailItem mail = addIn.Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderInbox).Items.Cast<object>().OfType<MailItem>().First();
+            mail.Display();
+            Inspector inspector = mail.GetInspector;
+            RunningAddIn.Pump(() => PageOf(addIn, inspector)?.Html != null, 20);
+            addIn.Settle();
+            return inspector;
+        }
+
+        private static CoreWebView2 PageOf(RunningAddIn addIn, object window) =>
+            addIn.AddIn.CustomTaskPanes.FirstOrDefault(pane => pane.Window == window)?.Control.Controls.OfType<WebView2>().FirstOrDefault()?.CoreWebView2;
+
+        private static JToken[] Posted(CoreWebView2 page, string type) =>
+            page.PostedWebMessages.Select(JObject.Parse).Where(m => (string)m["type"] == type).Select(m => m["payload"]).ToArray();
+
+        private static IEnumerable<Control> Descendants(Control control) =>
+            control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
+
+        private static void Click(Form form, string text) =>
+            Descendants(form).OfType<Button>().First(button => button.Text.Replace("&", string.Empty) == text).PerformClick();
+
+        /// <summary>Acts as the user on each modal window that opens while it lives.</summary>
+        private sealed class ModalAnswer : IDisposable
+        {
+            private readonly Timer timer = new Timer { Interval = 100 };
+
+            public ModalAnswer(Action<Form> answer)
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(form => form.Modal && form.Visible).ToArray())
+                    {
+                        answer(form);
+                    }
+                };
+                timer.Start();
+            }
+
+            public void Dispose() => timer.Dispose();
+        }
+
+        /// <summary>A provider endpoint that takes requests and never answers, so a turn keeps running.</summary>
+        private sealed class SilentProvider : IDisposable
+        {
+            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            private readonly List<TcpClient> clients = new List<TcpClient>();
+
+            public SilentProvider()
+            {
+                listener.Start();
+                Environment.SetEnvironmentVariable("SKIPPER_AGENT_PROVIDER_ENDPOINT", "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+                Task.Run(async () =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            TcpClient client = await listener.AcceptTcpClientAsync();
+                            lock (clients)
+                            {
+                                clients.Add(client);
+                            }
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                });
+            }
+
+            public int Requests
+            {
+                get
+                {
+                    lock (clients)
+                    {
+                        return clients.Count;
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                Environment.SetEnvironmentVariable("SKIPPER_AGENT_PROVIDER_ENDPOINT", null);
+                listener.Stop();
+                lock (clients)
+                {
+                    clients.ForEach(client => client.Close());
+                }
+            }
+        }
+    }
+}
