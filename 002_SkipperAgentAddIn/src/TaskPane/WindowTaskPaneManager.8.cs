@@ -331,6 +331,49 @@ namespace Skipper.Agent.AddIn.TaskPane
             };
         }
 
+        /// <summary>
+        /// Marks the approval approved and continues the paused tool loop; its items and answer
+        /// reach the pane as in a normal turn, and a further pause waits for approval again.
+        /// </summary>
+        private async Task ResumePendingToolLoopAsync(
+            BrowserTaskPaneControl source,
+            WindowTaskPaneWrapper wrapper,
+            PendingScriptToolApproval pendingApproval,
+            CancellationToken cancellationToken)
+        {
+            await MarkPendingApprovalConversationResolvedAsync(source, wrapper, pendingApproval, ApprovalStateApproved).ConfigureAwait(false);
+            var result = await chatService.ResumePendingApprovalAsync(
+                pendingApproval,
+                wrapper.SurfaceKind,
+                wrapper.Window,
+                async (conversationItem, callbackCancellationToken) =>
+                {
+                    wrapper.ConversationHistory.Add(conversationItem);
+                    await AppendConversationItemToPaneAsync(source, conversationItem).ConfigureAwait(false);
+                },
+                (streamEvent, callbackCancellationToken) =>
+                {
+                    ObserveBackgroundTask(ShowProviderStreamStatusAsync(source, streamEvent), nameof(ShowProviderStreamStatusAsync));
+                    return Task.CompletedTask;
+                },
+                cancellationToken).ConfigureAwait(false);
+
+            if (!string.IsNullOrWhiteSpace(result.PendingApproval?.ApprovalId))
+            {
+                wrapper.PendingScriptApprovals[result.PendingApproval.ApprovalId] = result.PendingApproval;
+            }
+
+            if (result.AssistantConversationItem != null)
+            {
+                wrapper.ConversationHistory.Add(result.AssistantConversationItem);
+                await AppendConversationItemToPaneAsync(source, result.AssistantConversationItem).ConfigureAwait(false);
+            }
+            else if (!string.IsNullOrWhiteSpace(result.Markdown))
+            {
+                await source.SetAssistantMarkdownAsync(result.Markdown).ConfigureAwait(false);
+            }
+        }
+
         private static string BuildPendingApprovalFollowUpUserTurnText(
             PendingScriptToolApproval pendingApproval,
             string modelVisibleSummary,

@@ -1069,6 +1069,14 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
             {
                 try
                 {
+                    // A pause of the agent's tool loop stores the loop request: the loop goes on
+                    // from there with the approval granted and runs every deferred call.
+                    if (pendingApproval.Request is not null)
+                    {
+                        await ResumePendingToolLoopAsync(source, wrapper, pendingApproval, cancellationToken).ConfigureAwait(false);
+                        return;
+                    }
+
                     var executionResult = simpleOutlookActionToolExecutor.Execute(
                         pendingApproval.PendingToolCalls?.FirstOrDefault(),
                         new SimpleOutlookActionToolExecutionContext
