@@ -97,8 +97,11 @@ namespace SkipperAgent.Tests
         public Explorer Explorer { get; }
         public ThisAddIn AddIn { get; private set; }
 
+        /// <summary>The window whose pane Page, Send and Posted use: the explorer when null.</summary>
+        public object Window { get; set; }
+
         public CoreWebView2 Page =>
-            AddIn.CustomTaskPanes.FirstOrDefault(pane => pane.Window == Explorer)?.Control.Controls.OfType<WebView2>().FirstOrDefault()?.CoreWebView2;
+            AddIn.CustomTaskPanes.FirstOrDefault(pane => pane.Window == (Window ?? Explorer))?.Control.Controls.OfType<WebView2>().FirstOrDefault()?.CoreWebView2;
 
         /// <summary>Starts the add-in with OpenAI configured (key "test-key") and validated.</summary>
         public static RunningAddIn StartWithProvider(ConnectionProvider provider = ConnectionProvider.OpenAI)

@@ -14,6 +14,7 @@ using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Skipper.Agent.AddIn.Forms;
+using Skipper.Agent.AddIn.Outlook;
 using Skipper.Agent.AddIn.Utils;
 using Skipper.Agent.Core;
 using Skipper.Agent.DataAccess;
@@ -47,11 +48,12 @@ namespace SkipperAgent.Tests
                 Assert.Equal(PermissionMode.FullAccess, PermissionSettingsStore.Load(addIn.DatabasePath).DefaultMode);
                 Assert.Equal(ReasoningProfile.High, ConnectionSettingsStore.Load(addIn.DatabasePath).DefaultReasoningProfile);
                 Assert.Equal(320, PropertyStore.GetInt32(addIn.DatabasePath, "Ui.ComposerHeight"));
-                foreach (CoreWebView2 page in new[] { addIn.Page, PageOf(addIn, inspector) })
+                foreach (object window in new object[] { addIn.Explorer, inspector })
                 {
-                    Assert.Equal("full_access", (string)Posted(page, "set-permission-mode").Last());
-                    Assert.Equal("high", (string)Posted(page, "set-reasoning-profile").Last());
-                    Assert.Equal(320, (int)Posted(page, "set-composer-height").Last()["height"]);
+                    addIn.Window = window;
+                    Assert.Equal("full_access", (string)addIn.Posted("set-permission-mode").Last());
+                    Assert.Equal("high", (string)addIn.Posted("set-reasoning-profile").Last());
+                    Assert.Equal(320, (int)addIn.Posted("set-composer-height").Last()["height"]);
                 }
             }
         }
@@ -86,12 +88,13 @@ namespace SkipperAgent.Tests
             using (var provider = new SilentProvider())
             using (var addIn = RunningAddIn.StartWithProvider())
             {
-                addIn.Send("addin://stop-run");
+                addIn.Send("addin://stop-run", "addin://composer-text-changed?text=%20%20", "addin://send-message");
                 Assert.Empty(addIn.Posted("show-transient-status"));
+                Assert.Empty(addIn.Posted("set-action-mode"));
 
                 addIn.Page.DeliverWebMessage(JsonConvert.ToString(AskSum));
                 addIn.Page.DeliverWebMessage(JsonConvert.ToString("addin://send-message"));
-                Assert.True(RunningAddIn.Pump(() => provider.Requests > 0, 30));
+                Assert.True(RunningAddIn.Pump(() => provider.Requests > 0 && (string)addIn.Posted("set-action-mode").LastOrDefault() == "stop", 30));
                 addIn.Send("addin://stop-run");
 
                 Assert.Equal("Stopping...", (string)addIn.Posted("show-transient-status").Last()["title"]);
@@ -226,6 +229,107 @@ namespace SkipperAgent.Tests
             }
         }
 
+        [Fact]
+        public void SuggestedActions_ShowForTheSelectedItem_AndRunTheirBuiltInScriptOrAnAgentTurn()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                MeetingItem meeting = Inbox(addIn).Items.Cast<object>().OfType<MeetingItem>().Single();
+                MailItem budget = InboxMail(addIn, "Budget review for Q3");
+                SuggestedMessageActionsPropertyStore.ReplaceSuggestedActions(budget, new[] { new SuggestedMessageActionDescriptor { Kind = "reply", Confidence = "high" } });
+
+                addIn.Explorer.AddToSelection(meeting);
+                addIn.Settle();
+                Assert.Contains("suggested_message_action.accept_meeting", ChipIds(addIn));
+                // The accept script sends the reply; sending is on Prompt, so the script asks.
+                using (new ModalAnswer(form => Click(form, "Yes")))
+                {
+                    addIn.Send("addin://run-suggested-action?actionId=suggested_message_action.accept_meeting&label=Accept");
+                }
+
+                Assert.Equal(OlResponseStatus.olResponseAccepted, meeting.GetAssociatedAppointment(false).ResponseStatus);
+                addIn.Explorer.ClearSelection();
+                addIn.Explorer.AddToSelection(budget);
+                addIn.Settle();
+                Assert.Equal(new[] { "suggested_message_action.reply" }, ChipIds(addIn));
+                int answers = addIn.Posted("append-message").Length;
+                addIn.Send("addin://run-suggested-action?actionId=suggested_message_action.reply&label=Reply");
+
+                JToken[] turn = addIn.Posted("append-message").Skip(answers).ToArray();
+                Assert.Equal("Reply", (string)turn.First()["Text"]);
+                Assert.Equal("assistant", (string)turn.Last()["Role"]);
+            }
+        }
+
+        [Fact]
+        public void GatedOutlookAction_FollowsThePermissionSettings()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                SetMovePermission(addIn, PermissionBehavior.Deny);
+                AskToArchive(addIn, "Budget review for Q3");
+                Assert.Empty(InFolder(addIn, "Archive", "Budget review for Q3"));
+
+                addIn.Send("addin://set-permission-mode?value=full_access");
+                AskToArchive(addIn, "Budget review for Q3");
+                Assert.Single(InFolder(addIn, "Archive", "Budget review for Q3"));
+
+                addIn.Send("addin://set-permission-mode?value=default_permissions");
+                SetMovePermission(addIn, PermissionBehavior.Allow);
+                AskToArchive(addIn, "Office closed on Monday");
+                Assert.Single(InFolder(addIn, "Archive", "Office closed on Monday"));
+                Assert.DoesNotContain(addIn.Posted("append-message"), message => message.ToString().Contains("host.script-approval"));
+            }
+        }
+
+        [Fact]
+        public void ClearInAComposeInspector_ResetsItsPaneToTheSeed()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                addIn.Send("addin://composer-text-changed?text=" + Uri.EscapeDataString("call create_email_draft {\"subject\":\"Lunch\",\"body_markdown\":\"Lunch on Friday?\"}"), "addin://send-message");
+                addIn.Window = addIn.Application.Inspectors.Cast<Inspector>().Single();
+                addIn.Settle();
+                string seed = addIn.Posted("replace-thread-messages").Last().ToString();
+                Assert.Contains("create_email_draft", seed);
+
+                addIn.Send("addin://composer-text-changed?text=What%20is%201%20%2B%201", "addin://send-message");
+                Assert.Equal("<p>2</p>", (string)addIn.Posted("append-message").Last()["Html"]);
+                addIn.Send("addin://append-transcript-marker?kind=clear");
+
+                Assert.Equal(seed, addIn.Posted("replace-thread-messages").Last().ToString());
+                Assert.DoesNotContain(new TranscriptEventRepository().ListRecentVisibleConversation(TranscriptSurfaceKind.Inspector, 50), record => record.EventKind == TranscriptEventKind.Clear);
+            }
+        }
+
+        private static void SetMovePermission(RunningAddIn addIn, PermissionBehavior behavior)
+        {
+            PermissionSettings permissions = PermissionSettingsStore.Load(addIn.DatabasePath);
+            permissions.MoveOutlookItems = behavior;
+            PermissionSettingsStore.Save(addIn.DatabasePath, permissions);
+        }
+
+        private static void AskToArchive(RunningAddIn addIn, string subject)
+        {
+            string call = "call move_item {\"target\":\"" + InboxMail(addIn, subject).EntryID + "\",\"value\":\"Archive\"}";
+            addIn.Send("addin://composer-text-changed?text=" + Uri.EscapeDataString(call), "addin://send-message");
+        }
+
+        private static MAPIFolder Inbox(RunningAddIn addIn) => addIn.Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderInbox);
+
+        private static MailItem InboxMail(RunningAddIn addIn, string subject) =>
+            Inbox(addIn).Items.Cast<object>().OfType<MailItem>().Single(mail => mail.Subject == subject);
+
+        private static MailItem[] InFolder(RunningAddIn addIn, string folder, string subject) =>
+            addIn.Application.Session.DefaultStore.GetRootFolder().Folders.Cast<MAPIFolder>().Single(f => f.Name == folder)
+                .Items.Cast<object>().OfType<MailItem>().Where(mail => mail.Subject == subject).ToArray();
+
+        private static string[] ChipIds(RunningAddIn addIn) =>
+            addIn.Posted("set-suggested-message-actions").Last().Select(action => (string)action["Id"]).ToArray();
+
         private static void Export(RunningAddIn addIn, string fileName, List<string> messages)
         {
             using (new ModalAnswer(form =>
@@ -255,7 +359,7 @@ namespace SkipperAgent.Tests
 
         private static Inspector OpenFirstInboxMail(RunningAddIn addIn)
         {
-            MailItem mail = addIn.Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderInbox).Items.Cast<object>().OfType<MailItem>().First();
+            MailItem mail = Inbox(addIn).Items.Cast<object>().OfType<MailItem>().First();
             mail.Display();
             Inspector inspector = mail.GetInspector;
             RunningAddIn.Pump(() => PageOf(addIn, inspector)?.Html != null, 20);
@@ -266,14 +370,11 @@ namespace SkipperAgent.Tests
         private static CoreWebView2 PageOf(RunningAddIn addIn, object window) =>
             addIn.AddIn.CustomTaskPanes.FirstOrDefault(pane => pane.Window == window)?.Control.Controls.OfType<WebView2>().FirstOrDefault()?.CoreWebView2;
 
-        private static JToken[] Posted(CoreWebView2 page, string type) =>
-            page.PostedWebMessages.Select(JObject.Parse).Where(m => (string)m["type"] == type).Select(m => m["payload"]).ToArray();
-
         private static IEnumerable<Control> Descendants(Control control) =>
             control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
         private static void Click(Form form, string text) =>
-            Descendants(form).OfType<Button>().First(button => button.Text.Replace("&", string.Empty) == text).PerformClick();
+            Descendants(form).OfType<Button>().FirstOrDefault(button => button.Text.Replace("&", string.Empty) == text)?.PerformClick();
 
         /// <summary>Acts as the user on each modal window that opens while it lives.</summary>
         private sealed class ModalAnswer : IDisposable
