@@ -72,6 +72,22 @@ namespace OfficeStandIns
                 Place(item, store.GetDefaultFolder(OlDefaultFolders.olFolderTasks));
             }
 
+            // What comes from the data folder keeps its IDs from run to run, as a real store's do.
+            store.StoreID = StableId("store|" + store.DisplayName);
+            foreach (MAPIFolder each in store.root.SelfAndDescendants())
+            {
+                each.EntryID = StableId(each.FolderPath);
+                for (int i = 0; i < each.items.Count; i++)
+                {
+                    MailboxItem item = each.items[i];
+                    string key = each.FolderPath + "|" + i + "|" + item.Subject;
+                    item.EntryID = StableId(key);
+                    item.properties["http://schemas.microsoft.com/mapi/proptag/0x300B0102"] = Hash("search|" + key).Take(16).ToArray();
+                    if (item is MessageItem message && message.InternetMessageID.Length > 0)
+                        message.InternetMessageID = "<" + StableId("message|" + key).Substring(8) + message.InternetMessageID.Substring(message.InternetMessageID.IndexOf('@'));
+                }
+            }
+
             return application;
         }
 
@@ -174,6 +190,14 @@ namespace OfficeStandIns
             foreach (string name in path.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
                 folder = folder.children.FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)) ?? folder.Folders.Add(name);
             return folder;
+        }
+
+        /// <summary>An ID in NameSpace.NewId's form (48 hex digits) that depends only on the key.</summary>
+        private static string StableId(string key) => "00000000" + BitConverter.ToString(Hash(key)).Replace("-", string.Empty);
+
+        private static byte[] Hash(string key)
+        {
+            using (var sha1 = System.Security.Cryptography.SHA1.Create()) return sha1.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key));
         }
 
         private static IEnumerable<JToken> Array(JObject data, string name) => data[name] as JArray ?? new JArray();

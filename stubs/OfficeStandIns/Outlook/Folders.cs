@@ -34,7 +34,7 @@ namespace Microsoft.Office.Interop.Outlook
         public Application Application => session.Application;
         public NameSpace Session => session;
         public string Name { get; set; }
-        public string EntryID { get; }
+        public string EntryID { get; internal set; }
         public Store Store { get; }
         public string StoreID => Store.StoreID;
         public OlItemType DefaultItemType { get; }

@@ -193,7 +193,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         public NameSpace Session { get; }
         public string DisplayName { get; }
-        public string StoreID { get; }
+        public string StoreID { get; internal set; }
         public OlExchangeStoreType ExchangeStoreType { get; internal set; } = OlExchangeStoreType.olNotExchange;
         public bool IsCachedExchange => false;
         public bool IsDataFileStore => true;
