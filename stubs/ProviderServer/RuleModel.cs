@@ -2,9 +2,12 @@
 // which are not reachable here: a plain rule-based model that answers from the request alone.
 // - The agent-turn contract (instructions naming "tool_calls" and "final_answer"): a user line
 //   "call <tool> {json arguments}" gives kind=tool_calls; a tool result gives kind=final_answer
-//   quoting each result summary; anything else gives a final_answer built like a plain answer.
+//   quoting each result summary, unless the user text has "then call <tool> {json}" lines: the
+//   n-th of them is called after the n-th round of tool results of that turn; anything else
+//   gives a final_answer built like a plain answer.
 // - Instructions that ask for JSON with an example object: that object's fields are filled from
-//   "field: value" lines of the conversation, with type defaults ("", 0, false, [], null) otherwise.
+//   "field: value" lines of the conversation, with type defaults ("", 0, false, [], null) otherwise
+//   (a string example listing alternatives, "a|b", gives its first).
 // - An arithmetic expression in the latest user text ("Add 3 + 4."): its value.
 // - Otherwise: a short text derived from the latest user text.
 using System;
@@ -35,6 +38,7 @@ namespace ProviderServer
     {
         private static readonly Regex HiddenBlock = new Regex(@"<hidden_host_instruction>\s*(.*?)\s*</hidden_host_instruction>", RegexOptions.Singleline);
         private static readonly Regex CallLine = new Regex(@"^[ \t]*call[ \t]+([A-Za-z_][\w.\-]*)[ \t]*(?=\{)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+        private static readonly Regex ThenCallLine = new Regex(@"^[ \t]*then[ \t]+(?=call[ \t]+[A-Za-z_][\w.\-]*[ \t]*\{)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
         private static readonly Regex FieldLine = new Regex(@"^[ \t]*[-*]?[ \t]*""?([A-Za-z][\w .\-]{0,60}?)""?[ \t]*:[ \t]*(.+?)[ \t]*,?[ \t]*$", RegexOptions.Multiline);
         private static readonly Regex Expression = new Regex(@"-?\d+(?:\.\d+)?(?:\s+[-+*/×]\s+-?\d+(?:\.\d+)?)+");
         private static readonly JsonSerializerSettings NoDates = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
@@ -71,9 +75,10 @@ namespace ProviderServer
             JArray toolResults = latest == null ? null : ReadToolResults(latest.Text);
             string userText = latest != null && latest.Role == "user" ? StripVisiblePrefix(latest.Text) : string.Empty;
 
-            if (allText.Contains("tool_calls") && allText.Contains("final_answer"))
+            if (allText.Contains("\"tool_calls\"") && allText.Contains("\"final_answer\""))
             {
-                return AnswerAgentTurn(userText, toolResults);
+                string step = toolResults == null ? null : FindThenCallStep(turns);
+                return step == null ? AnswerAgentTurn(userText, toolResults) : AnswerAgentTurn(step, null);
             }
 
             if (toolResults != null)
@@ -157,6 +162,29 @@ namespace ProviderServer
                 ["host_action_intent"] = "answer_only",
                 ["suggested_actions"] = new JArray()
             }.ToString(Formatting.None);
+        }
+
+        /// <summary>
+        /// After the n-th round of tool results since the latest user message, that message's
+        /// n-th "then call" line (without "then"), or null when there is none.
+        /// </summary>
+        private static string FindThenCallStep(IReadOnlyList<Turn> turns)
+        {
+            int rounds = 0;
+            for (int index = turns.Count - 1; index >= 0; index--)
+            {
+                if (ReadToolResults(turns[index].Text) != null)
+                {
+                    rounds++;
+                }
+                else if (turns[index].Role == "user")
+                {
+                    MatchCollection steps = ThenCallLine.Matches(turns[index].Text);
+                    return rounds >= 1 && rounds <= steps.Count ? turns[index].Text.Substring(steps[rounds - 1].Index + steps[rounds - 1].Length) : null;
+                }
+            }
+
+            return null;
         }
 
         /// <summary>The tool results message the app sends: {"results":[{call_id, tool, success, result_summary, output}]}.</summary>
@@ -304,7 +332,7 @@ namespace ProviderServer
             switch (example.Type)
             {
                 case JTokenType.String:
-                    return string.Empty;
+                    return Regex.IsMatch((string)example, @"^\w+(\|\w+)+$") ? ((string)example).Split('|')[0] : string.Empty;
                 case JTokenType.Integer:
                     return 0;
                 case JTokenType.Float:

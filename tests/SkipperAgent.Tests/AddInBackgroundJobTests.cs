@@ -9,6 +9,7 @@ using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
 using Skipper.Agent.AddIn.Forms;
 using Skipper.Agent.AddIn.Utils;
+using Skipper.Agent.AddIn.Workflows;
 using Skipper.Agent.Core;
 using Skipper.Agent.DataAccess;
 using Skipper.Agent.Workflows;
@@ -102,7 +103,7 @@ namespace SkipperAgent.Tests
         }
 
         [Fact]
-        public void Restart_ScansOnlyMailAfterTheWatermark_AndMovesADuplicateToDeletedItems()
+        public void Restart_RunsWorkflowsOnlyOnMailAfterTheWatermark_AndMovesADuplicateToDeletedItems()
         {
             using (new ProviderServerProcess())
             using (var addIn = RunningAddIn.StartWithProvider())
@@ -117,6 +118,9 @@ namespace SkipperAgent.Tests
                     duplicate = OfficeStandIns.SampleMailbox.Deliver(addIn.Application, "Lena Voss", "lena.voss@example.com", "Quokka report", "Numbers attached.");
                     PropertyInfo messageId = typeof(MailItem).GetProperty("InternetMessageID", BindingFlags.Instance | BindingFlags.NonPublic);
                     messageId.SetValue(duplicate, messageId.GetValue(original));
+                    MAPIFolder inbox = addIn.Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderInbox);
+                    new ReceivedMessageWorkflowCoordinator.MailMemoryWatermarkStore().Save(addIn.DatabasePath, inbox.StoreID, inbox.EntryID,
+                        new ReceivedMessageWorkflowCoordinator.ReceivedMessageWatermark { ReceivedTimeUtc = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc) });
                 });
 
                 MAPIFolder deletedItems = addIn.Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderDeletedItems);
@@ -128,9 +132,8 @@ namespace SkipperAgent.Tests
         }
 
         [Fact]
-        public void PausedCapture_ResumesAfterACancel_AndCapturesTheInbox()
+        public void PausedCapture_StoresNothingUntilResumed_AndACancelledScanCanBeResumed()
         {
-            using (new ProviderServerProcess())
             using (var addIn = RunningAddIn.Start(databasePath =>
             {
                 ProfileSettings profile = ProfileSettingsStore.Load(databasePath);
@@ -153,7 +156,7 @@ namespace SkipperAgent.Tests
         }
 
         [Fact]
-        public void RebuildProfileInSettings_LearnsFromSentMail_AndKeepsTheProfiles()
+        public void RebuildProfileInSettings_LearnsFromSentMail_AndStoresTheProfiles()
         {
             using (new ProviderServerProcess())
             using (var addIn = RunningAddIn.StartWithProvider())
@@ -179,6 +182,41 @@ namespace SkipperAgent.Tests
                 Assert.Equal("Writes short, friendly notes.", profile.ExpertiseProfile);
                 Assert.False(string.IsNullOrEmpty(profile.LastSentItemsAnalysisUtc));
                 Assert.Contains(new MailMemoryRepository().ListRecentByOrigin("sent", 10), record => record.Subject == "Plan for Friday" && record.FolderPath.EndsWith("\\Sent Items", StringComparison.Ordinal));
+            }
+        }
+
+        [Fact]
+        public void RebuildMailboxKnowledgeInSettings_PlansReadsALearningAndStoresTheUpdate()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind != SentItemsLearningImportStateKind.Running, 60);
+                var learnings = new LearningRepository();
+                learnings.Upsert(new LearningRecord
+                {
+                    Name = "atlas-notes",
+                    DisplayName = "Atlas notes",
+                    SummaryText = "Notes on the Atlas rollout.",
+                    DetailText = "action: finalize\nreason: The digest names the pilot sites.\nlearning_upserts: [{\"name\":\"atlas-pilot-sites\",\"display_name\":\"Atlas pilot sites\","
+                        + "\"summary_text\":\"Where Atlas is piloted.\",\"prompt_context_text\":\"Hamburg and Lyon.\",\"detail_text\":\"Hamburg and Lyon (Lena Voss).\"}]",
+                    Source = LearningSources.Manual
+                });
+                OfficeStandIns.SampleMailbox.Deliver(addIn.Application, "Lena Voss", "lena.voss@example.com", "Atlas pilots",
+                    "action: continue\nreason: Pilot sites named.\nread_learning_names: [\"atlas-notes\"]\nevidence_digest: Hamburg and Lyon are the Atlas pilot sites.");
+                RunningAddIn.Pump(() => Received(addIn).Any(record => record.Subject == "Atlas pilots"), 30);
+
+                DriveDialogs(addIn, "addin://open-settings?page=learnings", (settings, editor) =>
+                {
+                    Click(settings, "btnRebuildMailboxKnowledge");
+                    RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind == SentItemsLearningImportStateKind.Completed, 60);
+                    Click(settings, "btnOk");
+                    return true;
+                });
+
+                LearningRecord learned = learnings.ReadByName("atlas-pilot-sites", false);
+                Assert.Equal("Hamburg and Lyon.", learned?.PromptContextText);
+                Assert.Equal(LearningSources.MailMemory, learned.Source);
             }
         }
 

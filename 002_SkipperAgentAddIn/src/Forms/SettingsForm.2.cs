@@ -409,6 +409,9 @@ namespace Skipper.Agent.AddIn.Forms
             // the snapshots below read controls that hold stored values and not designer defaults
             // that would overwrite the settings.
             this.EnsureAllPagesLoaded();
+            // A list-only combo (the borrowed speech choice) raises no TextChanged under Mono, so
+            // what the connection page shows is taken over here, as the connection test does.
+            this.CaptureCurrentConnectionSelections();
 
             this.LoggingSettings = new Agent.DataAccess.LoggingLevelSettings
             {

@@ -55,6 +55,7 @@ namespace Skipper.Agent.AddIn.Forms
             labelProfileValue.Text = FormatValue(SkipperAgentRuntimePaths.ProfileName);
             labelLocaleValue.Text = FormatValue(resolvedLocale);
             linkLogPath.Text = SkipperAgentRuntimePaths.LogsDirectoryPath ?? string.Empty;
+            linkDiagnostics.Text = linkLogPath.Text;
             labelAboutVersionValue.Text = FormatValue(productVersion);
             labelAboutCopyrightValue.Text = FormatValue(productCopyright);
             labelOutlookVersionValue.Text = FormatValue(ResolveOutlookVersion());

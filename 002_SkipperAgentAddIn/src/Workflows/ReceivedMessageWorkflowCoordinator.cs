@@ -802,7 +802,8 @@ namespace Skipper.Agent.AddIn.Workflows
 
             var queueResult = TryEnqueuePendingItem(new ReceivedMessageExecutionRequest
             {
-                Workflows = workflows,
+                // A startup item already behind the workflow watermark is queued for mail memory only.
+                Workflows = persistWorkflowWatermark == false ? new List<WorkflowDefinition>() : workflows,
                 WorkItem = workItem,
                 DiscoverySource = discoverySource,
                 CancellationToken = cancellationToken,
@@ -1469,6 +1470,13 @@ namespace Skipper.Agent.AddIn.Workflows
             lock (mailMemoryCaptureStateSync)
             {
                 if (!force && AreEquivalentMailMemoryCaptureStates(lastPublishedMailMemoryCaptureState, state))
+                {
+                    return;
+                }
+
+                // A snapshot taken before the last published one is stale (the count read above
+                // can delay a running snapshot past a later idle one), so it is dropped.
+                if (now < lastMailMemoryCaptureStatePublishedTicksUtc)
                 {
                     return;
                 }
