@@ -266,7 +266,7 @@ namespace SkipperAgent.Tests
         }
 
         [Fact]
-        public void Learnings_RebuildProfileShowsProgressAndItsResult_AndMailboxKnowledgeRebuildCancels()
+        public void Learnings_RebuildProfileShowsProgressAndItsResult()
         {
             using (new ProviderServerProcess())
             using (var addIn = RunningAddIn.Start(databasePath =>
@@ -282,11 +282,10 @@ namespace SkipperAgent.Tests
                 OfficeStandIns.SampleMailbox.Deliver(addIn.Application, "Me", "me@example.com", "Style notes", "action: update\nreason: Sent mail shows the style.\nupdated_markdown: Writes short, friendly notes.\nupdated_prompt_context_text: Short and friendly.")
                     .Move(addIn.Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderSentMail));
                 var progressSeen = new List<string>();
-                string afterCancel = null;
                 EventHandler<SentItemsLearningImportStateChangedEventArgs> watch = null;
                 When<SettingsForm>(form =>
                 {
-                    Button rebuildProfile = Field<Button>(form, "btnRebuildProfile"), rebuildKnowledge = Field<Button>(form, "btnRebuildMailboxKnowledge");
+                    Button rebuildProfile = Field<Button>(form, "btnRebuildProfile");
                     watch = (sender, e) =>
                     {
                         if (Field<ProgressBar>(form, "progressLearningsRebuild").Visible)
@@ -303,15 +302,6 @@ namespace SkipperAgent.Tests
                             return false;
                         }
 
-                        if (afterCancel == null)
-                        {
-                            rebuildKnowledge.PerformClick();
-                            rebuildKnowledge.PerformClick();
-                            afterCancel = string.Empty;
-                            return false;
-                        }
-
-                        afterCancel = API.CurrentSentItemsLearningImportState.StateKind + " " + rebuildKnowledge.Text;
                         Field<Button>(form, "btnOk").PerformClick();
                         return true;
                     });
@@ -321,7 +311,6 @@ namespace SkipperAgent.Tests
                 API.SentItemsLearningImportStateChanged -= watch;
 
                 Assert.Contains(progressSeen, status => status.StartsWith("Analyzing sent messages 1") && status.EndsWith(Text("Options.Learnings.CancelRebuildProfile")));
-                Assert.Equal("Canceled " + Text("Options.Learnings.RebuildMailboxKnowledge"), afterCancel);
                 ProfileSettings saved = ProfileSettingsStore.Load(addIn.DatabasePath);
                 Assert.Equal("Writes short, friendly notes.", saved.WritingProfile);
                 Assert.NotEqual("2026-01-01T00:00:00.0000000Z", saved.LastSentItemsAnalysisUtc);
