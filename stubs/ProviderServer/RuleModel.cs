@@ -4,7 +4,8 @@
 //   "call <tool> {json arguments}" gives kind=tool_calls; a tool result gives kind=final_answer
 //   quoting each result summary, unless the user text has "then call <tool> {json}" lines: the
 //   n-th of them is called after the n-th round of tool results of that turn; anything else
-//   gives a final_answer built like a plain answer.
+//   gives a final_answer built like a plain answer. A workflow run's fixed user text has no call
+//   lines; there the "call" and "then call" lines of the saved machine instructions are taken.
 // - Instructions that ask for JSON with an example object: that object's fields are filled from
 //   "field: value" lines of the conversation, with type defaults ("", 0, false, [], null) otherwise
 //   (a string example listing alternatives, "a|b", gives its first).
@@ -39,6 +40,7 @@ namespace ProviderServer
         private static readonly Regex HiddenBlock = new Regex(@"<hidden_host_instruction>\s*(.*?)\s*</hidden_host_instruction>", RegexOptions.Singleline);
         private static readonly Regex CallLine = new Regex(@"^[ \t]*call[ \t]+([A-Za-z_][\w.\-]*)[ \t]*(?=\{)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
         private static readonly Regex ThenCallLine = new Regex(@"^[ \t]*then[ \t]+(?=call[ \t]+[A-Za-z_][\w.\-]*[ \t]*\{)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+        private static readonly Regex MachineInstructions = new Regex(@"^Saved machine instructions[ \t]*\r?\n", RegexOptions.Multiline);
         private static readonly Regex FieldLine = new Regex(@"^[ \t]*[-*]?[ \t]*""?([A-Za-z][\w .\-]{0,60}?)""?[ \t]*:[ \t]*(.+?)[ \t]*,?[ \t]*$", RegexOptions.Multiline);
         private static readonly Regex Expression = new Regex(@"-?\d+(?:\.\d+)?(?:\s+[-+*/×]\s+-?\d+(?:\.\d+)?)+");
         private static readonly JsonSerializerSettings NoDates = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
@@ -77,7 +79,7 @@ namespace ProviderServer
 
             if (allText.Contains("\"tool_calls\"") && allText.Contains("\"final_answer\""))
             {
-                string step = toolResults == null ? null : FindThenCallStep(turns);
+                string step = toolResults == null ? FindWorkflowCalls(turns, userText) : FindThenCallStep(turns);
                 return step == null ? AnswerAgentTurn(userText, toolResults) : AnswerAgentTurn(step, null);
             }
 
@@ -165,8 +167,9 @@ namespace ProviderServer
         }
 
         /// <summary>
-        /// After the n-th round of tool results since the latest user message, that message's
-        /// n-th "then call" line (without "then"), or null when there is none.
+        /// After the n-th round of tool results since the latest user message, that message's (or,
+        /// when it has none, the workflow's machine instructions') n-th "then call" line (without
+        /// "then"), or null when there is none.
         /// </summary>
         private static string FindThenCallStep(IReadOnlyList<Turn> turns)
         {
@@ -179,8 +182,34 @@ namespace ProviderServer
                 }
                 else if (turns[index].Role == "user")
                 {
-                    MatchCollection steps = ThenCallLine.Matches(turns[index].Text);
-                    return rounds >= 1 && rounds <= steps.Count ? turns[index].Text.Substring(steps[rounds - 1].Index + steps[rounds - 1].Length) : null;
+                    string text = ThenCallLine.IsMatch(turns[index].Text) ? turns[index].Text : FindMachineInstructions(turns) ?? string.Empty;
+                    MatchCollection steps = ThenCallLine.Matches(text);
+                    return rounds >= 1 && rounds <= steps.Count ? text.Substring(steps[rounds - 1].Index + steps[rounds - 1].Length) : null;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// When the user text has no call lines, the saved machine instructions of a workflow run
+        /// if they have any; else null.
+        /// </summary>
+        private static string FindWorkflowCalls(IReadOnlyList<Turn> turns, string userText)
+        {
+            string instructions = CallLine.IsMatch(userText) ? null : FindMachineInstructions(turns);
+            return instructions != null && CallLine.IsMatch(instructions) ? instructions : null;
+        }
+
+        /// <summary>The text after the "Saved machine instructions" heading of a workflow run's host instructions, or null.</summary>
+        private static string FindMachineInstructions(IReadOnlyList<Turn> turns)
+        {
+            foreach (Turn turn in turns.Where(t => t.Role != "user"))
+            {
+                Match heading = MachineInstructions.Match(turn.Text);
+                if (heading.Success)
+                {
+                    return turn.Text.Substring(heading.Index + heading.Length);
                 }
             }
 

@@ -103,6 +103,41 @@ namespace SkipperAgent.Tests
         }
 
         [Fact]
+        public void SavedWorkflow_CategorisesTheNewMail_DraftsAReply_AndItsSuggestedActionShowsInThePane()
+        {
+            const string instructions = "call set_item_categories {\"values\":[\"Atlas\"]}\n"
+                + "call set_suggested_message_actions {\"actions\":[{\"kind\":\"reply\",\"confidence\":\"high\"}]}\n"
+                + "call search_memory_text {\"query\":\"budget\"}\n"
+                + "then call create_inline_reply_draft {\"body_markdown\":\"Thanks, Lena. I will review the budget.\"}";
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider(configure: databasePath =>
+            {
+                var workflows = WorkflowDefinitionStore.Load(databasePath);
+                WorkflowDefinition atlas = workflows[0].Clone();
+                atlas.WorkflowId = 0;
+                atlas.IsBuiltIn = false;
+                atlas.BuiltInDefinitionKey = null;
+                atlas.DisplayName = "Atlas triage";
+                atlas.AuthoringState.CurrentCompilation.MachineInstructions = instructions;
+                workflows.Add(atlas);
+                WorkflowDefinitionStore.Save(databasePath, workflows);
+            }))
+            {
+                RunningAddIn.Pump(() => !(bool)addIn.Posted("set-mail-memory-capture-status").Last()["IsRunning"], 30);
+                MailItem mail = OfficeStandIns.SampleMailbox.Deliver(addIn.Application, "Lena Voss", "lena.voss@example.com", "Atlas budget", "Please review the budget.");
+
+                Assert.True(RunningAddIn.Pump(() => mail.Categories == "Atlas", 60));
+                MAPIFolder drafts = addIn.Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderDrafts);
+                Assert.True(RunningAddIn.Pump(() => drafts.Items.Cast<object>().Any(item => item is MailItem draft
+                    && draft.Subject.EndsWith("Atlas budget", StringComparison.Ordinal) && draft.Body.Contains("I will review the budget.")), 30));
+                int shown = addIn.Posted("set-suggested-message-actions").Length;
+                addIn.Explorer.AddToSelection(mail);
+                Assert.True(RunningAddIn.Pump(() => addIn.Posted("set-suggested-message-actions").Length > shown, 30));
+                Assert.Contains("reply", addIn.Posted("set-suggested-message-actions").Last().ToString());
+            }
+        }
+
+        [Fact]
         public void Restart_RunsWorkflowsOnlyOnMailAfterTheWatermark_AndMovesADuplicateToDeletedItems()
         {
             using (new ProviderServerProcess())
@@ -182,6 +217,28 @@ namespace SkipperAgent.Tests
                 Assert.Equal("Writes short, friendly notes.", profile.ExpertiseProfile);
                 Assert.False(string.IsNullOrEmpty(profile.LastSentItemsAnalysisUtc));
                 Assert.Contains(new MailMemoryRepository().ListRecentByOrigin("sent", 10), record => record.Subject == "Plan for Friday" && record.FolderPath.EndsWith("\\Sent Items", StringComparison.Ordinal));
+            }
+        }
+
+        [Fact]
+        public void Startup_ImportsSentMailAutomatically_WhileNoWritingProfileIsStored()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind != SentItemsLearningImportStateKind.Running, 60);
+                Assert.True(string.IsNullOrEmpty(ProfileSettingsStore.Load(addIn.DatabasePath).WritingProfile));
+
+                addIn.Restart(() =>
+                {
+                    var mail = (MailItem)addIn.Application.CreateItem(OlItemType.olMailItem);
+                    mail.To = "priya.shah@example.com";
+                    mail.Subject = "Travel plan";
+                    mail.Body = "Hi Priya,\naction: update\nreason: Warm notes.\nupdated_markdown: Writes warm notes.\nupdated_prompt_context_text: Plans travel.\nBest, Alex";
+                    mail.Send();
+                });
+
+                Assert.True(RunningAddIn.Pump(() => ProfileSettingsStore.Load(addIn.DatabasePath).WritingProfile == "Writes warm notes.", 60));
             }
         }
 

@@ -199,7 +199,7 @@ namespace SkipperAgent.Tests
                 string html = File.ReadAllText(Path.Combine(folder, "chat.html"));
                 Assert.Contains("What is 2 + 3", html);
                 Assert.Contains("<p>5</p>", html);
-                Assert.Equal(2, messages.Count);
+                Assert.True(messages.Count == 2, string.Join(" | ", messages));
             }
             finally
             {
