@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Skipper.Agent.Core;
@@ -44,13 +43,7 @@ namespace SkipperAgent.Tests
 
         private static RunningAddIn StartWithPowerShellOnPrompt()
         {
-            string tools = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "tools", ".local", "bin"));
-            string path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
-            if (Directory.Exists(tools) && !path.Split(Path.PathSeparator).Contains(tools))
-            {
-                Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + path);
-            }
-
+            RunningAddIn.PutToolsOnPath();
             RunningAddIn addIn = RunningAddIn.StartWithProvider();
             PermissionSettings permissions = PermissionSettingsStore.Load(addIn.DatabasePath);
             permissions.RunPowerShell = PermissionBehavior.Prompt;

@@ -120,6 +120,17 @@ namespace SkipperAgent.Tests
 
         public static RunningAddIn Start(Action<string> configure = null) => new RunningAddIn(configure);
 
+        /// <summary>Puts stubs/tools/.local/bin (powershell.exe, codex) on the PATH, as start.sh does.</summary>
+        public static void PutToolsOnPath()
+        {
+            string tools = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "tools", ".local", "bin"));
+            string path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
+            if (!path.Split(Path.PathSeparator).Contains(tools))
+            {
+                Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + path);
+            }
+        }
+
         /// <summary>Delivers page messages ("addin://verb?k=v") as the pane page posts them, then
         /// waits until the add-in has settled.</summary>
         public void Send(params string[] pageMessages)

@@ -26,7 +26,6 @@ namespace SkipperAgent.Tests
         public void TestConnection_InTheSettingsDialog_ValidatesEachProvider_AndEnablesSend()
         {
             string tools = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "tools"));
-            string path = Environment.GetEnvironmentVariable("PATH");
             string codexHome = Path.Combine(Path.GetTempPath(), "codex-home-" + Guid.NewGuid().ToString("N"));
             try
             {
@@ -34,7 +33,7 @@ namespace SkipperAgent.Tests
                 using (var addIn = RunningAddIn.Start())
                 {
                     // As the start script does: the Codex CLI on the PATH, configured to ask the stand-in.
-                    Environment.SetEnvironmentVariable("PATH", Path.Combine(tools, ".local", "bin") + Path.PathSeparator + path);
+                    RunningAddIn.PutToolsOnPath();
                     Environment.SetEnvironmentVariable("CODEX_HOME", codexHome);
                     Environment.SetEnvironmentVariable("CODEX_STANDIN_API_KEY", "local");
                     System.Diagnostics.Process.Start("bash", "\"" + Path.Combine(tools, "codex-config.sh") + "\" " + new Uri(server.Endpoint).Port).WaitForExit();
@@ -63,7 +62,6 @@ namespace SkipperAgent.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("PATH", path);
                 Environment.SetEnvironmentVariable("CODEX_HOME", null);
                 Environment.SetEnvironmentVariable("CODEX_STANDIN_API_KEY", null);
                 if (Directory.Exists(codexHome))

@@ -241,7 +241,7 @@ namespace SkipperAgent.Tests
             using (new ProviderServerProcess())
             using (var addIn = RunningAddIn.StartWithProvider())
             {
-                Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "tools", ".local", "bin")) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+                RunningAddIn.PutToolsOnPath();
                 MailItem budget = Item<MailItem>(addIn, "Budget review for Q3");
                 Select(addIn, budget);
                 Permit(addIn, PermissionBehavior.Deny, PermissionActionKind.DeleteOutlookItemsOrFolders);
