@@ -1,16 +1,20 @@
 // Stands in for Outlook starting with the add-in, which cannot run here: it loads the stand-in
 // mailbox, opens the Inbox explorer, loads ThisAddIn through the stand-in loader (which shows the
 // ribbon's buttons and the task panes in the window) and, for use without a mouse, delivers page
-// messages to the explorer's pane as the page would. Each message the add-in posts to that pane is
+// messages as the page would: to the open workflow editor's page while one is open (a modal dialog
+// with a page), else to the explorer's pane. Each message the add-in posts to those pages is
 // printed on stdout, one JSON a line; the log file path and the messages sent go to stderr.
 // Usage: mono OutlookHost.exe [--mailbox FOLDER] [--deliver "name|email|subject|body"]...
 //          [--messages FILE] [--wait SECONDS] [--exit-after-messages]
 //   --mailbox   folder with mailbox.json (default: SampleMailbox next to the program)
 //   --deliver   a new Inbox message, delivered once the add-in runs
 //   --messages  one page message a line (e.g. addin://send-message), each sent when the previous
-//               turn has settled: no new posted message for 1.5 s and the pane not in "stop" mode,
-//               or --wait seconds (default 60) have passed
+//               turn has settled: no new posted message for 1.5 s and the page not busy (the pane
+//               in "stop" mode, the editor's state busy), or --wait seconds (default 60) have passed
+//   then lines typed on stdin are sent the same way as they come; a line that is not an addin://
+//   message is text typed into the page's text box (the pane's composer, the editor's instruction)
 //   --exit-after-messages  close the explorer (and so shut the add-in down) after the messages
+//               (the file's, else stdin's up to its end)
 // Closing the window, or Ctrl+C in a terminal, ends the program through the add-in's shutdown.
 using System.Globalization;
 using System.Threading.Tasks;
@@ -75,7 +79,7 @@ namespace OutlookHost
                 {
                     try
                     {
-                        await RunAsync(addIn, explorer, deliveries, messages, wait);
+                        await RunAsync(addIn, explorer, form, deliveries, messages, wait, exitAfterMessages);
                     }
                     catch (Exception exception)
                     {
@@ -98,50 +102,89 @@ namespace OutlookHost
             return exitCode;
         }
 
-        private static async Task RunAsync(ThisAddIn addIn, Outlook.Explorer explorer, List<string> deliveries, string messages, double wait)
+        private static async Task RunAsync(ThisAddIn addIn, Outlook.Explorer explorer, Form form, List<string> deliveries, string messages, double wait, bool exitAfterMessages)
         {
-            CoreWebView2 page = null;
-            for (DateTime deadline = DateTime.UtcNow.AddSeconds(wait); page?.Html == null; await Task.Delay(100))
+            CoreWebView2 pane = null;
+            for (DateTime deadline = DateTime.UtcNow.AddSeconds(wait); pane?.Html == null; await Task.Delay(100))
             {
-                page = (addIn.CustomTaskPanes.FirstOrDefault(p => p.Window == explorer)?.Control.Controls.OfType<WebView2>().FirstOrDefault())?.CoreWebView2;
+                pane = (addIn.CustomTaskPanes.FirstOrDefault(p => p.Window == explorer)?.Control.Controls.OfType<WebView2>().FirstOrDefault())?.CoreWebView2;
                 if (messages != null && DateTime.UtcNow > deadline)
                 {
                     throw new InvalidOperationException("The explorer shows no task pane; turn it on with the ribbon's toggle button.");
                 }
             }
 
-            int printed = 0;
+            var printed = new Dictionary<CoreWebView2, int>();
             var printer = new System.Windows.Forms.Timer { Interval = 100 };
             printer.Tick += (s, e) =>
             {
-                for (; printed < page.PostedWebMessages.Count; printed++)
+                foreach (CoreWebView2 page in new[] { pane, DialogPage() }.Where(p => p != null))
                 {
-                    Console.WriteLine(page.PostedWebMessages[printed]);
+                    printed.TryGetValue(page, out int count);
+                    for (; count < page.PostedWebMessages.Count; count++)
+                    {
+                        Console.WriteLine(page.PostedWebMessages[count]);
+                    }
+
+                    printed[page] = count;
                 }
             };
             printer.Start();
-            await SettledAsync(page, wait);
+            await SettledAsync(pane, wait);
             foreach (string[] parts in deliveries.Select(d => d.Split(new[] { '|' }, 4)))
             {
                 SampleMailbox.Deliver(explorer.Application, parts[0], parts.ElementAtOrDefault(1) ?? string.Empty, parts.ElementAtOrDefault(2) ?? string.Empty, parts.ElementAtOrDefault(3) ?? string.Empty);
-                await SettledAsync(page, wait);
+                await SettledAsync(pane, wait);
             }
 
             foreach (string line in messages == null ? new string[0] : File.ReadAllLines(messages))
             {
-                if (line.Trim().Length == 0)
-                {
-                    continue;
-                }
+                await SendAsync(form, pane, line, wait);
+            }
 
-                Console.Error.WriteLine("> " + line);
-                page.DeliverWebMessage(JsonConvert.ToString(line));
-                await SettledAsync(page, wait);
+            for (string line; (messages == null || !exitAfterMessages) && (line = await Task.Run(() => Console.In.ReadLine())) != null;)
+            {
+                await SendAsync(form, pane, line, wait);
             }
         }
 
-        /// <summary>Waits until the add-in has posted nothing new for 1.5 s and the pane is not
-        /// in "stop" mode (a turn running), or until the given seconds have passed.</summary>
+        /// <summary>Sends a page message, or types the text into the page's text box, and waits until
+        /// the page has settled. Delivery is posted to the message loop, as the browser does, so a
+        /// dialog it opens does not hold the next line back.</summary>
+        private static async Task SendAsync(Form form, CoreWebView2 pane, string line, double wait)
+        {
+            if (line.Trim().Length == 0)
+            {
+                return;
+            }
+
+            CoreWebView2 page = DialogPage() ?? pane;
+            Console.Error.WriteLine("> " + line);
+            if (!line.StartsWith("addin://", StringComparison.OrdinalIgnoreCase))
+            {
+                page.InputText = line;
+                // The pane's page reports its composer's text on each input.
+                line = page == pane ? "addin://composer-text-changed?text=" + Uri.EscapeDataString(line) : null;
+            }
+
+            if (line != null)
+            {
+                form.BeginInvoke(new Action(() => page.DeliverWebMessage(JsonConvert.ToString(line))));
+            }
+
+            await SettledAsync(page, wait);
+        }
+
+        /// <summary>The page of the open modal dialog that has one (the workflow editor), if any.</summary>
+        private static CoreWebView2 DialogPage() =>
+            Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).Select(PageOf).LastOrDefault(p => p?.Html != null);
+
+        private static CoreWebView2 PageOf(Control control) =>
+            control is WebView2 view ? view.CoreWebView2 : control.Controls.Cast<Control>().Select(PageOf).FirstOrDefault(p => p != null);
+
+        /// <summary>Waits until the add-in has posted nothing new for 1.5 s and the page is not
+        /// busy (the pane in "stop" mode, a turn running; the editor's state busy), or until the
+        /// given seconds have passed.</summary>
         private static async Task SettledAsync(CoreWebView2 page, double wait)
         {
             DateTime deadline = DateTime.UtcNow.AddSeconds(wait), changed = DateTime.UtcNow;
@@ -161,6 +204,8 @@ namespace OutlookHost
 
         private static bool IsRunning(CoreWebView2 page) =>
             (string)page.PostedWebMessages.Select(m => JToken.Parse(m) as JObject)
-                .LastOrDefault(m => (string)m?["type"] == "set-action-mode")?["payload"] == "stop";
+                .LastOrDefault(m => (string)m?["type"] == "set-action-mode")?["payload"] == "stop"
+            || (bool?)page.PostedWebMessages.Select(m => JToken.Parse(m) as JObject)
+                .LastOrDefault(m => (string)m?["type"] == "set-state")?["payload"]?["IsBusy"] == true;
     }
 }

@@ -1,15 +1,22 @@
 // Stand-in for Microsoft.Web.WebView2.Core (the WebView2 browser engine), which cannot run here.
 // The "page" is the HTML last given to NavigateToString. Messages posted to it and scripts run in
-// it are recorded; script results come from answer functions a caller registers; a caller can
-// deliver a message as the page's script would. PrintToPdfAsync hands the HTML to Debian's
-// headless chromium.
+// it are recorded; script results come from answer functions a caller registers, else the page's
+// own skipperHost functions answer: getPendingInstruction() the text typed into the page's text
+// box, getMessageCopyPayload(id) the bubble of that id in the thread the posted messages built.
+// A caller can deliver a message as the page's script would. PrintToPdfAsync hands the HTML to
+// Debian's headless chromium.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Microsoft.Web.WebView2.Core
 {
@@ -158,6 +165,10 @@ namespace Microsoft.Web.WebView2.Core
         /// </summary>
         public List<Func<string, string>> ScriptAnswerers { get; } = new List<Func<string, string>>();
 
+        /// <summary>Stand-in: the text in the page's text box (the workflow editor's instruction), as
+        /// the user typed it; a posted state that clears or replaces the box does so.</summary>
+        public string InputText { get; set; } = string.Empty;
+
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
 
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
@@ -179,6 +190,11 @@ namespace Microsoft.Web.WebView2.Core
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
             this.PostedWebMessages.Add(webMessageAsJson);
+            JToken state = JToken.Parse(webMessageAsJson) is JObject message && (string)message["type"] == "set-state" ? message["payload"] : null;
+            if (state is JObject && ((bool?)state["ClearPendingInstruction"] == true || (bool?)state["ReplacePendingInstructionText"] == true))
+            {
+                this.InputText = (bool?)state["ReplacePendingInstructionText"] == true ? (string)state["PendingInstructionText"] ?? string.Empty : string.Empty;
+            }
         }
 
         public void PostWebMessageAsString(string webMessageAsString)
@@ -198,7 +214,54 @@ namespace Microsoft.Web.WebView2.Core
                 }
             }
 
-            return Task.FromResult("null");
+            Match copy = Regex.Match(javaScript, @"getMessageCopyPayload\((""(?:[^""\\]|\\.)*"")\)");
+            if (copy.Success)
+            {
+                return Task.FromResult(Base64Utf8(this.CopyPayload(JsonConvert.DeserializeObject<string>(copy.Groups[1].Value))));
+            }
+
+            return Task.FromResult(javaScript.Contains("getPendingInstruction()") ? Base64Utf8(this.InputText) : "null");
+        }
+
+        /// <summary>As the page's script: the JSON string of the text's UTF-8 bytes in Base64.</summary>
+        private static string Base64Utf8(string text)
+        {
+            return JsonConvert.ToString(Convert.ToBase64String(Encoding.UTF8.GetBytes(text ?? string.Empty)));
+        }
+
+        /// <summary>
+        /// The page's copy payload of a thread bubble: {Text, Html} as JSON (Text the innerText, Html the
+        /// innerHTML of its body), or "" when the thread that the posted messages built has no such id.
+        /// </summary>
+        private string CopyPayload(string id)
+        {
+            var thread = new List<JObject>();
+            foreach (string posted in this.PostedWebMessages.ToArray())
+            {
+                var message = JToken.Parse(posted) as JObject;
+                string type = (string)message?["type"];
+                JToken replace = type == "replace-thread-messages" ? message["payload"] : type == "replay-state" ? message["ReplaceThreadMessages"] : null;
+                if (replace is JArray bubbles)
+                {
+                    thread = bubbles.OfType<JObject>().ToList();
+                }
+                else if (type == "append-message" && message["payload"] is JObject bubble)
+                {
+                    thread.Add(bubble);
+                }
+            }
+
+            JObject found = thread.LastOrDefault(bubble => (string)bubble["Id"] == id);
+            if (found == null)
+            {
+                return string.Empty;
+            }
+
+            string html = (string)found["Html"];
+            string text = string.IsNullOrEmpty(html)
+                ? (string)found["Text"] ?? string.Empty
+                : WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(html, @"<br\s*/?>|</(p|div|li|h[1-6]|pre|blockquote|tr)>", "\n", RegexOptions.IgnoreCase), "<[^>]*>", string.Empty)).Trim();
+            return JsonConvert.SerializeObject(new { Text = text, Html = string.IsNullOrEmpty(html) ? text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") : html });
         }
 
         /// <summary>

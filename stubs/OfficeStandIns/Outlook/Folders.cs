@@ -64,6 +64,7 @@ namespace Microsoft.Office.Interop.Outlook
             }
 
             foreach (Items target in targets) target.RaiseItemAdd(item);
+            Application.Explorers.FolderChanged(this);
         }
 
         internal void Remove(MailboxItem item)
@@ -73,6 +74,8 @@ namespace Microsoft.Office.Interop.Outlook
                 items.Remove(item);
                 item.folder = null;
             }
+
+            Application.Explorers.FolderChanged(this);
         }
     }
 

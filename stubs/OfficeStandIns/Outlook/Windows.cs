@@ -208,6 +208,12 @@ namespace Microsoft.Office.Interop.Outlook
             return items.ToList();
         }
 
+        /// <summary>An item came into or left a folder: the list shows the change if it shows that folder.</summary>
+        internal void FolderChanged(MAPIFolder folder)
+        {
+            if (folder == currentFolder && searchResults == null && list != null && list.IsHandleCreated) list.BeginInvoke(new Action(RefreshList));
+        }
+
         internal void OpenInlineResponse(MailItem response)
         {
             CloseInlineResponse();
@@ -221,17 +227,25 @@ namespace Microsoft.Office.Interop.Outlook
             form = new OutlookWindowForm(this, Caption);
             tree = new Forms.TreeView { Dock = Forms.DockStyle.Left, Width = 220, HideSelection = false };
             list = new Forms.ListView { Dock = Forms.DockStyle.Fill, View = Forms.View.Details, FullRowSelect = true, HideSelection = false };
+            // Outlook's Reply button: an inline reply to the selected mail.
+            var reply = new Forms.ToolStripButton("Reply");
+            reply.Click += (s, e) => { if (CommandBars.GetEnabledMso("Reply")) CommandBars.ExecuteMso("Reply"); };
             form.Content.Controls.Add(list);
             form.Content.Controls.Add(tree);
+            var strip = new Forms.ToolStrip { Dock = Forms.DockStyle.Top };
+            strip.Items.Add(reply);
+            form.Content.Controls.Add(strip);
             foreach (Store store in Session.stores) tree.Nodes.Add(FolderNode(store.root));
             tree.ExpandAll();
             tree.AfterSelect += (s, e) => { if (!syncing && e.Node.Tag is MAPIFolder f && f != currentFolder) CurrentFolder = f; };
+            // A click moves the selection without redrawing the list, so the focused row stays for ItemActivate.
             list.SelectedIndexChanged += (s, e) =>
             {
                 if (syncing) return;
                 selected.Clear();
                 selected.AddRange(list.SelectedItems.Cast<Forms.ListViewItem>().Select(i => i.Tag));
-                OnSelectionChanged();
+                CloseInlineResponse();
+                SelectionChange?.Invoke();
             };
             list.ItemActivate += (s, e) => (list.FocusedItem?.Tag as MailboxItem)?.Display();
             form.Activated += (s, e) => Activate();
@@ -378,7 +392,8 @@ namespace Microsoft.Office.Interop.Outlook
             var item = (MailboxItem)CurrentItem;
             Action refresh = () =>
             {
-                string header = item is MailItem m ? "From: " + m.SenderName + "\r\nTo: " + m.To + "\r\nCc: " + m.CC + "\r\nSubject: " + m.Subject + "\r\n\r\n" : item.Subject + "\r\n\r\n";
+                string header = item is MailItem m ? "From: " + m.SenderName + "\r\nTo: " + m.To + "\r\nCc: " + m.CC + "\r\nSubject: " + m.Subject
+                    + (m.Attachments.Count > 0 ? "\r\nAttachments: " + string.Join("; ", m.Attachments.Select(a => a.FileName)) : string.Empty) + "\r\n\r\n" : item.Subject + "\r\n\r\n";
                 text.Text = header + item.Body;
             };
             WordDocument.For(item).Changed += () => { if (!text.IsDisposed && text.IsHandleCreated) text.BeginInvoke(refresh); };
@@ -418,6 +433,11 @@ namespace Microsoft.Office.Interop.Outlook
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
         internal Explorer LastActive() => list.LastOrDefault();
+
+        internal void FolderChanged(MAPIFolder folder)
+        {
+            foreach (Explorer explorer in list.ToList()) explorer.FolderChanged(folder);
+        }
 
         internal void Touch(Explorer explorer)
         {

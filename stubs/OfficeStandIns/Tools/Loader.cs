@@ -241,7 +241,11 @@ namespace Microsoft.Office.Tools.Outlook
             {
                 if (controlId != null && entry.Item3.Id != controlId) continue;
                 XElement element = entry.Item2;
-                entry.Item1.Text = Value<string>(element, "label", entry.Item3) ?? entry.Item3.Id;
+                // A dialog launcher's button has no label of its own: it shows its group's.
+                XElement group = element.Ancestors().FirstOrDefault(e => e.Name.LocalName == "group");
+                entry.Item1.Text = Value<string>(element, "label", entry.Item3)
+                    ?? (group == null ? null : Value<string>(group, "label", new RibbonControl((string)group.Attribute("id"), entry.Item3.Context, null)))
+                    ?? entry.Item3.Id;
                 entry.Item1.ToolTipText = Value<string>(element, "supertip", entry.Item3) ?? Value<string>(element, "screentip", entry.Item3);
                 entry.Item1.Enabled = Value<bool?>(element, "enabled", entry.Item3) ?? true;
                 entry.Item1.Visible = Value<bool?>(element, "visible", entry.Item3) ?? true;
