@@ -6,6 +6,7 @@
 # Usage: stubs/OutlookHost/start.sh [--microphone-wav FILE.wav] [OutlookHost options...]
 #   --microphone-wav  the WAV file the stand-in microphone plays as its input
 #   other options go to OutlookHost.exe (--mailbox, --messages, --deliver, --wait, --exit-after-messages)
+# Page messages typed on stdin, one a line, go to the host as they come (see OutlookHost/Program.cs).
 # Under X (DISPLAY set) the window opens there, else in a virtual display (xvfb-run).
 
 here="$(cd "$(dirname "$0")" && pwd)"

@@ -161,7 +161,8 @@ namespace Microsoft.Web.WebView2.Core
 
         /// <summary>
         /// Stand-in: functions that answer a script with its JSON-encoded result, or null to pass.
-        /// The first non-null answer wins; a script nobody answers gives "null".
+        /// The first non-null answer wins; a script nobody answers goes to the page's own functions
+        /// (getPendingInstruction, getMessageCopyPayload), else gives "null".
         /// </summary>
         public List<Func<string, string>> ScriptAnswerers { get; } = new List<Func<string, string>>();
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Web.WebView2.Core;
@@ -53,9 +52,7 @@ namespace SkipperAgent.Tests
 
                     page = Descendants(editor).OfType<WebView2>().Single().CoreWebView2;
                     RunningAddIn.Pump(() => page.Html != null, 10);
-                    page.ScriptAnswerers.Add(script => script.Contains("getPendingInstruction")
-                        ? JsonConvert.ToString(Convert.ToBase64String(Encoding.UTF8.GetBytes(instruction)))
-                        : null);
+                    page.InputText = instruction;
                     page.DeliverWebMessage(JsonConvert.ToString("addin://workflow-send-message"));
                     RunningAddIn.Pump(() => editor.AcceptButton is Button ok && ok.Enabled, 60);
                     page.DeliverWebMessage(JsonConvert.ToString("addin://workflow-clear-conversation"));

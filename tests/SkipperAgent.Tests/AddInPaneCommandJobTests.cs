@@ -137,10 +137,6 @@ namespace SkipperAgent.Tests
             {
                 addIn.Send(AskSum, "addin://send-message");
                 JToken answer = addIn.Posted("append-message").Last();
-                // The page's getMessageCopyPayload(id): the bubble's text and HTML, Base64 UTF-8 JSON.
-                addIn.Page.ScriptAnswerers.Add(script => script.Contains("getMessageCopyPayload(\"" + answer["Id"] + "\")")
-                    ? JsonConvert.ToString(Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { Text = "5", Html = (string)answer["Html"] }))))
-                    : null);
                 Clipboard.SetText("before");
 
                 addIn.Send("addin://copy-message?messageId=999");

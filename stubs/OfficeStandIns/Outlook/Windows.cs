@@ -1,6 +1,7 @@
 // Stand-in for Outlook's windows (Microsoft.Office.Interop.Outlook Explorer, Inspector, Explorers,
 // Inspectors, Selection): each window is a real WinForms form (made when first displayed) so task
 // panes can be docked in it, with the selection, folder, search and window events Outlook raises.
+// The explorer's list follows its folder's changes; its Reply button opens an inline reply.
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Forms = System.Windows.Forms;
