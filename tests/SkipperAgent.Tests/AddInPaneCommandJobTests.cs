@@ -103,6 +103,24 @@ namespace SkipperAgent.Tests
         }
 
         [Fact]
+        public void StopRun_DuringAToolCall_AnswersCancelled()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                RunningAddIn.PutToolsOnPath();
+                addIn.Send("addin://set-permission-mode?value=full_access");
+                addIn.Page.DeliverWebMessage(JsonConvert.ToString("addin://composer-text-changed?text=" + Uri.EscapeDataString("call run_powershell {\"command\":\"Start-Sleep -Seconds 20\"}")));
+                addIn.Page.DeliverWebMessage(JsonConvert.ToString("addin://send-message"));
+                Assert.True(RunningAddIn.Pump(() => addIn.Posted("append-message").Any(message => message.ToString().Contains("run_powershell")), 30));
+                addIn.Send("addin://stop-run");
+
+                Assert.True(RunningAddIn.Pump(() => (string)addIn.Posted("set-action-mode").Last() == "send", 10));
+                Assert.Contains("Cancelled.", (string)addIn.Posted("append-message").Last()["Html"]);
+            }
+        }
+
+        [Fact]
         public void ClearConversation_AfterTheUserConfirms_StartsAFreshContext()
         {
             using (new ProviderServerProcess())

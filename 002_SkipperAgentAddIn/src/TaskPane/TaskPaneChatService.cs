@@ -517,7 +517,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                     result.AggregateCompletionTokenCount,
                     result.AggregateTotalTokenCount);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException) || !cancellationToken.IsCancellationRequested)
             {
                 LogPaneToolWarmupDecisions(
                     PaneToolDefinitionWarmupCache.UpdateFromConversation(
