@@ -29,6 +29,19 @@ namespace SkipperAgent.Tests
         }
 
         [Fact]
+        public void ThePlainApproveId_ApprovesTheLatestPausedCall()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = StartWithPowerShellOnPrompt())
+            {
+                AskAndFindChip(addIn, ".approve:");
+                addIn.Send("addin://run-suggested-action?actionId=host.script-approval.approve");
+
+                Assert.Contains(addIn.Posted("append-message"), message => message.ToString().Contains("run_powershell returned: PowerShell command completed: 42"));
+            }
+        }
+
+        [Fact]
         public void CancellingAPausedPowerShellCall_RunsNothing_AndMarksTheApprovalCancelled()
         {
             using (new ProviderServerProcess())

@@ -619,9 +619,10 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
         API.Logger?.Info(
             "Pane run-suggested-action command received. ActionId={0}.",
             string.IsNullOrWhiteSpace(actionId) ? "<empty>" : actionId);
-        // The approve and cancel IDs that carry an approval ID are handled outside the exclusive
-        // operation. An approval can therefore be answered while the pane lock state is in any
-        // condition; the handlers take the lock themselves where they run work.
+        // The approve and cancel IDs that carry an approval ID, and the bare approve ID, are
+        // handled outside the exclusive operation. An approval can therefore be answered while
+        // the pane lock state is in any condition; the handlers take the lock themselves where
+        // they run work.
         if (await TryHandlePendingScriptApprovalActionAsync(source, wrapper, actionId).ConfigureAwait(false))
         {
             return;
@@ -652,19 +653,9 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
                     return;
                 }
 
-                // These bare IDs carry no approval ID. They act on the most recent pending
+                // The bare cancel ID carries no approval ID. It acts on the most recent pending
                 // approval in the dictionary's enumeration order. When none is pending, the null
                 // ID makes the handler return without doing anything.
-                if (string.Equals(actionId, "host.script-approval.approve", StringComparison.Ordinal))
-                {
-                    var fallbackPendingApproval = wrapper.PendingScriptApprovals.Values.LastOrDefault();
-                    await HandleApprovePendingScriptAsync(
-                        source,
-                        wrapper,
-                        fallbackPendingApproval?.ApprovalId).ConfigureAwait(false);
-                    return;
-                }
-
                 if (string.Equals(actionId, "host.script-approval.cancel", StringComparison.Ordinal))
                 {
                     var fallbackPendingApproval = wrapper.PendingScriptApprovals.Values.LastOrDefault();
@@ -1002,6 +993,14 @@ internal sealed partial class WindowTaskPaneManager : IDisposable
         {
             var approvalId = actionId.Substring("host.script-approval.approve:".Length);
             await HandleApprovePendingScriptAsync(source, wrapper, approvalId).ConfigureAwait(false);
+            return true;
+        }
+
+        // The bare approve ID approves the most recent pending approval. Like the IDs above it
+        // runs outside the suggested-action run, because its handler takes the pane run itself.
+        if (string.Equals(actionId, "host.script-approval.approve", StringComparison.Ordinal))
+        {
+            await HandleApprovePendingScriptAsync(source, wrapper, wrapper.PendingScriptApprovals.Values.LastOrDefault()?.ApprovalId).ConfigureAwait(false);
             return true;
         }
 
