@@ -769,8 +769,8 @@ namespace Skipper.Agent.DataAccess
         }
 
         /// <summary>
-        /// The query goes to MATCH unchanged, so FTS5 query syntax in the user's text applies.
-        /// Results are ordered by bm25, where lower is better, and then by newest date.
+        /// Each term of the query goes to MATCH as a quoted phrase, so all terms must match as
+        /// text. Results are ordered by bm25, where lower is better, and then by newest date.
         /// </summary>
         private static string BuildFtsSearchSql(string storeFilterSql, string folderFilterSql, string folderPathFilterSql)
         {
@@ -819,7 +819,8 @@ namespace Skipper.Agent.DataAccess
                 command.CommandText = supportsFts
                     ? BuildFtsSearchSql(storeFilter, folderFilter, folderPathFilter)
                     : BuildFallbackSearchSql(storeFilter, folderFilter, folderPathFilter);
-                AddSearchParameters(command, query, origin, limit, dateFromUtc, dateToUtc);
+                // Terms are quoted as in BuildFtsOrQuery, so characters such as . @ - are text.
+                AddSearchParameters(command, supportsFts ? string.Join(" ", query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(term => "\"" + term.Replace("\"", "\"\"") + "\"")) : query, origin, limit, dateFromUtc, dateToUtc);
 
                 using (var reader = command.ExecuteReader())
                 {

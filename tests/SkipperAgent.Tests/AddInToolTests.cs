@@ -213,6 +213,7 @@ namespace SkipperAgent.Tests
                     "call upsert_learning {\"name\":\"tone\",\"display_name\":\"Tone\",\"summary_text\":\"Short replies.\",\"detail_text\":\"Keep replies under five lines.\",\"scope_type\":\"global\",\"learning_kind\":\"writing_style\"}",
                     "call read_learning {\"name\":\"tone\"}",
                     "call search_memory_text {\"query\":\"budget\"}",
+                    "call search_emails {\"from\":\"priya.shah@example.com\"}",
                     "call search_memory_semantic {\"query\":\"budget\"}",
                     "call search_memory_hybrid {\"query\":\"budget\"}",
                     "call read_mail_memory {\"mail_memory_id\":" + memoryId + "}",
@@ -222,6 +223,7 @@ namespace SkipperAgent.Tests
                 Assert.Contains("read_tool_definitions returned: Loaded 2 tool definitions.", answer);
                 Assert.Contains("read_learning returned: Loaded learning tone.", answer);
                 Assert.Contains("search_memory_text returned: Found 2 memory result(s).", answer);
+                Assert.Contains("search_emails returned: Returned 1 matching local mail-cache email.", answer);
                 Assert.Contains("search_memory_semantic returned: Found", answer);
                 Assert.Contains("search_memory_hybrid returned: Found", answer);
                 Assert.Contains("read_mail_memory returned: Loaded mail memory " + memoryId + ".", answer);
