@@ -178,6 +178,11 @@ namespace SkipperAgent.Tests
                     "call search_emails {\"subject_contains\":\"Office\"}",
                     "then call create_inline_reply_draft {\"body_markdown\":\"Noted, thanks.\"}"));
                 Assert.StartsWith("Noted, thanks.", Item<MailItem>(addIn, "RE: Office closed on Monday").Body);
+
+                addIn.Explorer.CommandBars.ExecuteMso("Reply");
+                var inlineReply = (MailItem)addIn.Explorer.ActiveInlineResponse;
+                Call(addIn, "call send_current_draft {}");
+                Assert.True(inlineReply.Sent);
             }
         }
 

@@ -404,7 +404,8 @@ namespace Skipper.Agent.AddIn.Outlook
 
         /// <summary>
         /// An omitted target, "current" or "selection" reads the workflow trigger item, else the
-        /// pane window's item, else the active inspector's item or the active explorer's selection.
+        /// pane window's item, else the active inspector's item or the active explorer's inline
+        /// reply or selection.
         /// </summary>
         private static List<object> ResolveTargetItems(Outlook.Application application, string target, BatchTargetCache batch)
         {
@@ -437,7 +438,8 @@ namespace Skipper.Agent.AddIn.Outlook
                 }
                 else if (window is Outlook.Explorer explorer)
                 {
-                    items.AddRange(explorer.Selection.Cast<object>());
+                    object inlineResponse = explorer.ActiveInlineResponse;
+                    items.AddRange(inlineResponse != null ? new[] { inlineResponse } : explorer.Selection.Cast<object>());
                 }
             }
 
