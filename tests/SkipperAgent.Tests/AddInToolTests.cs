@@ -257,9 +257,13 @@ namespace SkipperAgent.Tests
                 string answer = Call(addIn,
                     "call run_csharp_script " + Script("var mail = (MailItem)CurrentItem; mail.Subject = \"Scripted\"; mail.Save(); return mail.Subject;"),
                     "call run_csharp_script " + Script("((MailItem)CurrentItem).Delete(); return 1;"),
-                    "call run_powershell {\"command\":\"Write-Output ('ps-' + (2 + 3))\"}");
+                    "call run_powershell {\"command\":\"Write-Output ('ps-' + (2 + 3))\"}",
+                    "call run_csharp_script " + Script("int count = \"three\"; return count;"),
+                    "call run_csharp_script " + Script("return 1;\nSystem.Threading.Tasks.Task.Delay(1).Wait();"));
 
                 Assert.Contains("run_csharp_script returned: Script execution completed successfully.", answer);
+                Assert.Contains("run_csharp_script failed: Script execution failed: CS0029 at line 1, column 13:", answer);
+                Assert.Contains("run_csharp_script failed: Script execution failed: SKP003 at line 2, column 1:", answer);
                 Assert.Contains("run_csharp_script failed: Script execution failed: SKP500: Delete is blocked by the current permission settings.", answer);
                 Assert.Contains("run_powershell returned: PowerShell command completed: ps-5", answer);
                 Assert.Equal("Scripted", budget.Subject);

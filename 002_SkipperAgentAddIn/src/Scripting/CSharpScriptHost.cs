@@ -740,7 +740,7 @@ internal sealed class CSharpScriptHost
     /// </summary>
     private static ScriptDiagnosticInfo ToDiagnosticInfo(Diagnostic diagnostic)
     {
-        var lineSpan = diagnostic.Location.GetLineSpan();
+        var lineSpan = diagnostic.Location.GetMappedLineSpan();
         return new ScriptDiagnosticInfo
         {
             Id = diagnostic.Id,

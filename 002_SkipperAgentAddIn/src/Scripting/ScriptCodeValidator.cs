@@ -110,7 +110,7 @@ namespace Skipper.Agent.AddIn.Scripting
 
     private static ScriptDiagnosticInfo Create(string id, string severity, string message, Location location)
     {
-      var lineSpan = location.GetLineSpan();
+      var lineSpan = location.GetMappedLineSpan();
       return new ScriptDiagnosticInfo
       {
         Id = id,
