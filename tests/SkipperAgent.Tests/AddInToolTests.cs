@@ -178,6 +178,11 @@ namespace SkipperAgent.Tests
                     "call search_emails {\"subject_contains\":\"Office\"}",
                     "then call create_inline_reply_draft {\"body_markdown\":\"Noted, thanks.\"}"));
                 Assert.StartsWith("Noted, thanks.", Item<MailItem>(addIn, "RE: Office closed on Monday").Body);
+
+                addIn.Explorer.CommandBars.ExecuteMso("Reply");
+                var inlineReply = (MailItem)addIn.Explorer.ActiveInlineResponse;
+                Call(addIn, "call send_current_draft {}");
+                Assert.True(inlineReply.Sent);
             }
         }
 
@@ -213,6 +218,7 @@ namespace SkipperAgent.Tests
                     "call upsert_learning {\"name\":\"tone\",\"display_name\":\"Tone\",\"summary_text\":\"Short replies.\",\"detail_text\":\"Keep replies under five lines.\",\"scope_type\":\"global\",\"learning_kind\":\"writing_style\"}",
                     "call read_learning {\"name\":\"tone\"}",
                     "call search_memory_text {\"query\":\"budget\"}",
+                    "call search_emails {\"from\":\"priya.shah@example.com\"}",
                     "call search_memory_semantic {\"query\":\"budget\"}",
                     "call search_memory_hybrid {\"query\":\"budget\"}",
                     "call read_mail_memory {\"mail_memory_id\":" + memoryId + "}",
@@ -222,6 +228,7 @@ namespace SkipperAgent.Tests
                 Assert.Contains("read_tool_definitions returned: Loaded 2 tool definitions.", answer);
                 Assert.Contains("read_learning returned: Loaded learning tone.", answer);
                 Assert.Contains("search_memory_text returned: Found 2 memory result(s).", answer);
+                Assert.Contains("search_emails returned: Returned 1 matching local mail-cache email.", answer);
                 Assert.Contains("search_memory_semantic returned: Found", answer);
                 Assert.Contains("search_memory_hybrid returned: Found", answer);
                 Assert.Contains("read_mail_memory returned: Loaded mail memory " + memoryId + ".", answer);
@@ -250,9 +257,13 @@ namespace SkipperAgent.Tests
                 string answer = Call(addIn,
                     "call run_csharp_script " + Script("var mail = (MailItem)CurrentItem; mail.Subject = \"Scripted\"; mail.Save(); return mail.Subject;"),
                     "call run_csharp_script " + Script("((MailItem)CurrentItem).Delete(); return 1;"),
-                    "call run_powershell {\"command\":\"Write-Output ('ps-' + (2 + 3))\"}");
+                    "call run_powershell {\"command\":\"Write-Output ('ps-' + (2 + 3))\"}",
+                    "call run_csharp_script " + Script("int count = \"three\"; return count;"),
+                    "call run_csharp_script " + Script("return 1;\nSystem.Threading.Tasks.Task.Delay(1).Wait();"));
 
                 Assert.Contains("run_csharp_script returned: Script execution completed successfully.", answer);
+                Assert.Contains("run_csharp_script failed: Script execution failed: CS0029 at line 1, column 13:", answer);
+                Assert.Contains("run_csharp_script failed: Script execution failed: SKP003 at line 2, column 1:", answer);
                 Assert.Contains("run_csharp_script failed: Script execution failed: SKP500: Delete is blocked by the current permission settings.", answer);
                 Assert.Contains("run_powershell returned: PowerShell command completed: ps-5", answer);
                 Assert.Equal("Scripted", budget.Subject);
