@@ -80,7 +80,7 @@ namespace Skipper.Agent.Core
             {
                 return CreateFailure(request, ProviderFailureKind.RequestFailed, 0, "The Gemini request timed out.");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException) || !cancellationToken.IsCancellationRequested)
             {
                 return CreateFailure(request, ProviderFailureKind.RequestFailed, 0, ex.Message);
             }

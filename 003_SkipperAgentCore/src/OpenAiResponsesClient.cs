@@ -86,7 +86,7 @@ namespace Skipper.Agent.Core
             {
                 return CreateFailure(request, ProviderFailureKind.RequestFailed, 0, "The OpenAI request timed out.");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException) || !cancellationToken.IsCancellationRequested)
             {
                 return CreateFailure(request, ProviderFailureKind.RequestFailed, 0, ex.Message);
             }
@@ -372,7 +372,7 @@ namespace Skipper.Agent.Core
             {
                 return CreateFailure(request, ProviderFailureKind.RequestFailed, 0, "The OpenAI streaming request timed out.");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException) || !cancellationToken.IsCancellationRequested)
             {
                 return CreateFailure(request, ProviderFailureKind.RequestFailed, 0, ex.Message);
             }

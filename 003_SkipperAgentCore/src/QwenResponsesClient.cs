@@ -187,7 +187,7 @@ namespace Skipper.Agent.Core
             return lastFailure;
           }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!(ex is OperationCanceledException) || !cancellationToken.IsCancellationRequested)
         {
           lastFailure = CreateFailure(
             request,

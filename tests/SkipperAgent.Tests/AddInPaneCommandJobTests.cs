@@ -99,6 +99,7 @@ namespace SkipperAgent.Tests
 
                 Assert.Equal("Stopping...", (string)addIn.Posted("show-transient-status").Last()["title"]);
                 Assert.Equal("send", (string)addIn.Posted("set-action-mode").Last());
+                Assert.Contains("Cancelled.", (string)addIn.Posted("append-message").Last()["Html"]);
             }
         }
 
