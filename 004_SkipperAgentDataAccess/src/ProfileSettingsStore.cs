@@ -13,6 +13,9 @@ namespace Skipper.Agent.DataAccess
     public static class ProfileSettingsStore
     {
         private static readonly object _cacheLock = new object();
+        // Save checks for each learning row before inserting it, so two saves at once (workflow
+        // runs seeding known facts, the Sent Items import) must not interleave.
+        private static readonly object _saveLock = new object();
         /// <summary>
         /// Keys are full paths compared case-insensitively, so two spellings of the same database
         /// file share one entry. Every value going in or out is cloned, so callers never hold the
@@ -76,6 +79,7 @@ namespace Skipper.Agent.DataAccess
         {
             string cacheKey = GetCacheKey(databasePath);
             ProfileSettings coherentSettings;
+            lock (_saveLock)
             using (SQLiteConnection connection = DatabaseBootstrapper.OpenConnection(databasePath))
             {
                 // Reloading on the same connection after saving caches what the database actually

@@ -132,5 +132,16 @@ namespace SkipperAgent.Tests
             Assert.Equal(id, Assert.Single(repository.Search("invoice", 10)).TranscriptEventId);
             Assert.Equal(id, Assert.Single(repository.Search("supplier", 10)).TranscriptEventId);
         }
+
+        [Fact]
+        public void ProfileSettingsStore_SavesAtOnceFromManyThreads_OnAFreshProfile()
+        {
+            // As the first workflow runs of a new profile each seed the known facts at once.
+            string databasePath = TestDatabase.CreateFresh();
+            System.Threading.Tasks.Parallel.For(0, 8, i =>
+                ProfileSettingsStore.Save(databasePath, new ProfileSettings { KnownFactsSummary = "Name: Test User", WritingProfile = "Short replies." }));
+
+            Assert.Equal("Short replies.", ProfileSettingsStore.Load(databasePath).WritingProfile);
+        }
     }
 }
