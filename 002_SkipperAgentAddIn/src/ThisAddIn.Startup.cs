@@ -101,6 +101,23 @@ namespace Skipper.Agent.AddIn
             API.RefreshPermissionMode();
             API.RefreshReasoningProfile();
 
+            // With "Start each Outlook session fresh", a chat left by the last session is closed
+            // by a clear boundary, as the pane's Clear command writes one, before any pane loads it.
+            var transcriptEvents = new TranscriptEventRepository();
+            var lastChatEvent = transcriptEvents.ListRecentVisibleConversation(TranscriptSurfaceKind.Explorer, 1);
+            if (ProfileSettingsStore.Load(databasePath).StartEachOutlookSessionWithFreshChat
+                && lastChatEvent.Count > 0 && lastChatEvent[0].EventKind != TranscriptEventKind.Clear)
+            {
+                transcriptEvents.Append(new TranscriptEventRecord
+                {
+                    EventKind = TranscriptEventKind.Clear,
+                    SurfaceKind = TranscriptSurfaceKind.Explorer,
+                    Visibility = "Visible",
+                    DisplayText = localizationCatalog.GetString(ResolveCurrentLocale(), "Pane.ClearBoundary.Title"),
+                    ContentText = localizationCatalog.GetString(ResolveCurrentLocale(), "Pane.ClearBoundary.Body")
+                });
+            }
+
             mainPaneHtmlProvider = new MainPaneHtmlProvider(localizationCatalog, ResolveCurrentLocale);
             taskPaneManager = new WindowTaskPaneManager(this, localizationCatalog, mainPaneHtmlProvider);
             outlookEventTracker = new OutlookEventTracker(Application, Logger);

@@ -130,6 +130,30 @@ namespace SkipperAgent.Tests
         }
 
         [Fact]
+        public void Restart_StartsAFreshChatOnlyWhileTheOptionIsOn()
+        {
+            using (new ProviderServerProcess())
+            using (var addIn = RunningAddIn.StartWithProvider())
+            {
+                // A restarted pane gets its thread in the replay state it is sent once the page loads.
+                JArray Thread() => (JArray)JObject.Parse(addIn.Page.PostedWebMessages.Last(message => message.StartsWith("{\"type\":\"replay-state\"")))["ReplaceThreadMessages"];
+                addIn.Send(AskSum, "addin://send-message");
+                addIn.Restart(() => { });
+
+                Assert.Equal("boundary", (string)Assert.Single(Thread())["Variant"]);
+                addIn.Send("addin://composer-text-changed?text=What%20is%201%20%2B%201", "addin://send-message");
+                addIn.Restart(() =>
+                {
+                    ProfileSettings profile = ProfileSettingsStore.Load(addIn.DatabasePath);
+                    profile.StartEachOutlookSessionWithFreshChat = false;
+                    ProfileSettingsStore.Save(addIn.DatabasePath, profile);
+                });
+
+                Assert.Contains(Thread(), message => (string)message["Text"] == "What is 1 + 1");
+            }
+        }
+
+        [Fact]
         public void CopyMessage_PutsTheBubbleTextAndHtmlOnTheClipboard()
         {
             using (new ProviderServerProcess())
