@@ -429,7 +429,7 @@ namespace Skipper.Agent.AddIn
                     API.RefreshReasoningProfile();
                     Logger.Info("Saved settings from the settings dialog.");
 
-                    if (originalProfileSettings.MailMemoryCapturePaused && !form.ProfileSettings.MailMemoryCapturePaused)
+                    if ((originalProfileSettings.MailMemoryCapturePaused || form.MailMemoryCaptureStopped) && !form.ProfileSettings.MailMemoryCapturePaused)
                     {
                         workflowCoordinator?.ResumeMailMemoryCapture();
                     }

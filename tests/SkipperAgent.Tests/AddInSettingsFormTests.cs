@@ -208,6 +208,29 @@ namespace SkipperAgent.Tests
         }
 
         [Fact]
+        public void Learnings_TickingCaptureAfterAPausedStart_ResumesItWithStatusInThePane()
+        {
+            using (var addIn = RunningAddIn.Start(databasePath =>
+            {
+                ProfileSettings profile = ProfileSettingsStore.Load(databasePath);
+                profile.MailMemoryCapturePaused = true;
+                ProfileSettingsStore.Save(databasePath, profile);
+            }))
+            {
+                When<SettingsForm>(form =>
+                {
+                    Field<CheckBox>(form, "chkMailboxCaptureEnabled").Checked = true;
+                    Field<Button>(form, "btnOk").PerformClick();
+                });
+
+                Open(addIn, "learnings");
+
+                Assert.True(RunningAddIn.Pump(() => new MailMemoryRepository().ListRecentByOrigin("received", 100).Count == 4, 30));
+                Assert.Contains(addIn.Posted("set-mail-memory-capture-status"), status => (bool)status["IsRunning"]);
+            }
+        }
+
+        [Fact]
         public void GeneralLoggingAbout_SaveFreshChatAndLevels_AndNLogUsesTheLevelsAtOnce()
         {
             using (new ProviderServerProcess())

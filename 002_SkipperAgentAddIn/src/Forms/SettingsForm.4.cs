@@ -744,11 +744,9 @@ namespace Skipper.Agent.AddIn.Forms
                 };
             mailMemoryCaptureInProgress = normalizedState.StateKind == Utils.MailMemoryCaptureStateKind.Running;
             mailMemoryCaptureCancellationRequested = normalizedState.IsCancellationRequested;
-            // The box shows unchecked if either the runtime state or the saved settings say
-            // capture is paused.
-            SetMailboxCaptureEnabledChecked(
-                normalizedState.StateKind != Utils.MailMemoryCaptureStateKind.Paused
-                && ProfileSettings?.MailMemoryCapturePaused != true);
+            // The box and the paused status follow the dialog's own setting, so a tick stays while
+            // the runtime state is still Paused until OK resumes capture.
+            SetMailboxCaptureEnabledChecked(ProfileSettings?.MailMemoryCapturePaused != true);
 
             // While a learning rebuild runs, it owns the progress bar and the status label.
             // Capture state then only updates its flags and the checkbox.
@@ -789,8 +787,7 @@ namespace Skipper.Agent.AddIn.Forms
             else
             {
                 SetLearningsRebuildProgressVisible(false);
-                if (normalizedState.StateKind == Utils.MailMemoryCaptureStateKind.Paused
-                    || ProfileSettings?.MailMemoryCapturePaused == true)
+                if (ProfileSettings?.MailMemoryCapturePaused == true)
                 {
                     labelLearningsStatus.Text = GetString("Options.Learnings.MailboxCapturePausedStatus");
                     mailMemoryCaptureStatusOwned = true;

@@ -778,7 +778,7 @@ namespace Skipper.Agent.AddIn.Forms
             ProfileSettings.MailMemoryCapturePaused = !chkMailboxCaptureEnabled.Checked;
             if (!chkMailboxCaptureEnabled.Checked && mailMemoryCaptureInProgress)
             {
-                API.CancelMailMemoryCapture();
+                MailMemoryCaptureStopped |= API.CancelMailMemoryCapture();
             }
 
             ApplyMailMemoryCaptureState(API.CurrentMailMemoryCaptureState);

@@ -527,6 +527,9 @@ namespace Skipper.Agent.AddIn.Forms
 
         public ProfileSettings ProfileSettings { get; private set; }
 
+        /// <summary>True once unticking the capture box stopped a running capture.</summary>
+        public bool MailMemoryCaptureStopped { get; private set; }
+
         public ConnectionValidationState SuccessfulConnectionValidation
         {
             get { return successfulConnectionValidation; }
