@@ -5,10 +5,13 @@
 //   quoting each result summary, unless the user text has "then call <tool> {json}" lines: the
 //   n-th of them is called after the n-th round of tool results of that turn; anything else
 //   gives a final_answer built like a plain answer. A workflow run's fixed user text has no call
-//   lines; there the "call" and "then call" lines of the saved machine instructions are taken.
-// - Instructions that ask for JSON with an example object: that object's fields are filled from
-//   "field: value" lines of the conversation, with type defaults ("", 0, false, [], null) otherwise
-//   (a string example listing alternatives, "a|b", gives its first).
+//   lines; there the "call" and "then call" lines of the triggering mail's body (in the
+//   current_outlook_context block) and of the saved machine instructions are taken.
+// - Instructions that ask for JSON with an example object (the reply format: the first after their
+//   last "Reply with", else the last): its fields are filled from "field: value" lines of the
+//   conversation; a field with none keeps its example's string (of alternatives "a|b", the first),
+//   an empty example string gets a short text derived from the latest user text (its field lines
+//   left out), and other types get defaults (0, false, [], null).
 // - An arithmetic expression in the latest user text ("Add 3 + 4."): its value.
 // - Otherwise: a short text derived from the latest user text.
 using System;
@@ -41,6 +44,7 @@ namespace ProviderServer
         private static readonly Regex CallLine = new Regex(@"^[ \t]*call[ \t]+([A-Za-z_][\w.\-]*)[ \t]*(?=\{)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
         private static readonly Regex ThenCallLine = new Regex(@"^[ \t]*then[ \t]+(?=call[ \t]+[A-Za-z_][\w.\-]*[ \t]*\{)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
         private static readonly Regex MachineInstructions = new Regex(@"^Saved machine instructions[ \t]*\r?\n", RegexOptions.Multiline);
+        private static readonly Regex TriggerBody = new Regex(@"<current_outlook_context>.*?^body:[ \t]*(.*?)\s*</current_outlook_context>", RegexOptions.Singleline | RegexOptions.Multiline);
         private static readonly Regex FieldLine = new Regex(@"^[ \t]*[-*]?[ \t]*""?([A-Za-z][\w .\-]{0,60}?)""?[ \t]*:[ \t]*(.+?)[ \t]*,?[ \t]*$", RegexOptions.Multiline);
         private static readonly Regex Expression = new Regex(@"-?\d+(?:\.\d+)?(?:\s+[-+*/×]\s+-?\d+(?:\.\d+)?)+");
         private static readonly JsonSerializerSettings NoDates = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
@@ -92,7 +96,7 @@ namespace ProviderServer
                 ?? FindJsonTemplate(string.Join("\n", turns.Where(t => t.Role == "developer").Select(t => t.Text)));
             if (template != null)
             {
-                return Fill(template, ReadFields(turns)).ToString(Formatting.None);
+                return Fill(template, ReadFields(turns), DeriveText(FieldLine.Replace(userText, string.Empty))).ToString(Formatting.None);
             }
 
             return Calculate(userText) ?? DeriveText(userText);
@@ -168,8 +172,8 @@ namespace ProviderServer
 
         /// <summary>
         /// After the n-th round of tool results since the latest user message, that message's (or,
-        /// when it has none, the workflow's machine instructions') n-th "then call" line (without
-        /// "then"), or null when there is none.
+        /// when it has none, the workflow run's trigger body and machine instructions') n-th "then
+        /// call" line (without "then"), or null when there is none.
         /// </summary>
         private static string FindThenCallStep(IReadOnlyList<Turn> turns)
         {
@@ -192,8 +196,8 @@ namespace ProviderServer
         }
 
         /// <summary>
-        /// When the user text has no call lines, the saved machine instructions of a workflow run
-        /// if they have any; else null.
+        /// When the user text has no call lines, a workflow run's trigger body and saved machine
+        /// instructions if they have any; else null.
         /// </summary>
         private static string FindWorkflowCalls(IReadOnlyList<Turn> turns, string userText)
         {
@@ -201,7 +205,11 @@ namespace ProviderServer
             return instructions != null && CallLine.IsMatch(instructions) ? instructions : null;
         }
 
-        /// <summary>The text after the "Saved machine instructions" heading of a workflow run's host instructions, or null.</summary>
+        /// <summary>
+        /// In a workflow run's host instructions, the triggering mail's body (the body of their
+        /// current_outlook_context block) and then the text after the "Saved machine instructions"
+        /// heading; null when there is no such heading.
+        /// </summary>
         private static string FindMachineInstructions(IReadOnlyList<Turn> turns)
         {
             foreach (Turn turn in turns.Where(t => t.Role != "user"))
@@ -209,7 +217,7 @@ namespace ProviderServer
                 Match heading = MachineInstructions.Match(turn.Text);
                 if (heading.Success)
                 {
-                    return turn.Text.Substring(heading.Index + heading.Length);
+                    return TriggerBody.Match(turn.Text).Groups[1].Value + "\n" + turn.Text.Substring(heading.Index + heading.Length);
                 }
             }
 
@@ -254,8 +262,9 @@ namespace ProviderServer
         }
 
         /// <summary>
-        /// The last {...} block of the instructions that parses as a JSON object with fields, when
-        /// the instructions mention JSON at all.
+        /// The reply format: the first {...} block after the instructions' last "Reply with" (else
+        /// their last block) that parses as a JSON object with fields, when the instructions
+        /// mention JSON at all.
         /// </summary>
         private static JObject FindJsonTemplate(string instructions)
         {
@@ -265,13 +274,19 @@ namespace ProviderServer
             }
 
             JObject template = null;
-            for (int index = instructions.IndexOf('{'); index >= 0; index = instructions.IndexOf('{', index + 1))
+            int replyWith = instructions.LastIndexOf("Reply with", StringComparison.Ordinal);
+            for (int index = instructions.IndexOf('{', Math.Max(0, replyWith)); index >= 0; index = instructions.IndexOf('{', index + 1))
             {
                 JObject candidate = ReadJsonObjectAt(instructions, index, out int end);
                 if (candidate != null && candidate.Count > 0)
                 {
                     // Blocks nested in a found template are not templates of their own.
                     template = candidate;
+                    if (replyWith >= 0)
+                    {
+                        break;
+                    }
+
                     index = end;
                 }
             }
@@ -343,25 +358,26 @@ namespace ProviderServer
             return fields;
         }
 
-        private static JObject Fill(JObject template, Dictionary<string, string> fields)
+        private static JObject Fill(JObject template, Dictionary<string, string> fields, string derived)
         {
             var result = new JObject();
             foreach (JProperty property in template.Properties())
             {
                 result[property.Name] = fields.TryGetValue(NormalizeName(property.Name), out string value)
                     ? Convert(value, property.Value)
-                    : Default(property.Value, fields);
+                    : Default(property.Value, fields, derived);
             }
 
             return result;
         }
 
-        private static JToken Default(JToken example, Dictionary<string, string> fields)
+        private static JToken Default(JToken example, Dictionary<string, string> fields, string derived)
         {
             switch (example.Type)
             {
                 case JTokenType.String:
-                    return Regex.IsMatch((string)example, @"^\w+(\|\w+)+$") ? ((string)example).Split('|')[0] : string.Empty;
+                    string text = (string)example;
+                    return text.Length == 0 ? derived : Regex.IsMatch(text, @"^\w+(\|\w+)+$") ? text.Split('|')[0] : text;
                 case JTokenType.Integer:
                     return 0;
                 case JTokenType.Float:
@@ -371,7 +387,7 @@ namespace ProviderServer
                 case JTokenType.Array:
                     return new JArray();
                 case JTokenType.Object:
-                    return Fill((JObject)example, fields);
+                    return Fill((JObject)example, fields, derived);
                 default:
                     return JValue.CreateNull();
             }

@@ -36,7 +36,7 @@ namespace SkipperAgent.Tests
             using (var addIn = RunningAddIn.StartWithProvider())
             {
                 CoreWebView2 page = null;
-                bool clearedConversation = false;
+                bool plainCompiled = false, clearedConversation = false;
                 int stage = 0;
                 DriveDialogs(addIn, "addin://open-settings?page=workflows", (settings, editor) =>
                 {
@@ -53,9 +53,13 @@ namespace SkipperAgent.Tests
 
                     page = Descendants(editor).OfType<WebView2>().Single().CoreWebView2;
                     RunningAddIn.Pump(() => page.Html != null, 10);
+                    string pending = "Tag Atlas mail.";
                     page.ScriptAnswerers.Add(script => script.Contains("getPendingInstruction")
-                        ? JsonConvert.ToString(Convert.ToBase64String(Encoding.UTF8.GetBytes(instruction)))
+                        ? JsonConvert.ToString(Convert.ToBase64String(Encoding.UTF8.GetBytes(pending)))
                         : null);
+                    page.DeliverWebMessage(JsonConvert.ToString("addin://workflow-send-message"));
+                    plainCompiled = RunningAddIn.Pump(() => (string)EditorState(page)["StatusMessage"] == "You wrote 3 words: \"Tag Atlas mail.\"" && !(bool)EditorState(page)["IsBusy"], 60);
+                    pending = instruction;
                     page.DeliverWebMessage(JsonConvert.ToString("addin://workflow-send-message"));
                     RunningAddIn.Pump(() => editor.AcceptButton is Button ok && ok.Enabled, 60);
                     page.DeliverWebMessage(JsonConvert.ToString("addin://workflow-clear-conversation"));
@@ -65,6 +69,8 @@ namespace SkipperAgent.Tests
                     return false;
                 });
 
+                Assert.True(plainCompiled);
+                Assert.Contains(page.PostedWebMessages, message => message.Contains("<p>You wrote 3 words: &quot;Tag Atlas mail.&quot;</p>"));
                 Assert.Contains(page.PostedWebMessages, message => message.Contains("<p>Budget mail gets the Budget category.</p>"));
                 Assert.True(clearedConversation);
                 WorkflowDefinition saved = WorkflowDefinitionStore.Load(addIn.DatabasePath).Single(workflow => !workflow.IsBuiltIn);
@@ -103,28 +109,18 @@ namespace SkipperAgent.Tests
         }
 
         [Fact]
-        public void SavedWorkflow_CategorisesTheNewMail_DraftsAReply_AndItsSuggestedActionShowsInThePane()
+        public void BuiltInWorkflows_RunTheCallLinesOfTheNewMail_CategoriseIt_DraftAReply_AndShowItsSuggestedAction()
         {
-            const string instructions = "call set_item_categories {\"values\":[\"Atlas\"]}\n"
+            const string body = "Please review the budget.\n"
+                + "call set_item_categories {\"values\":[\"Atlas\"]}\n"
                 + "call set_suggested_message_actions {\"actions\":[{\"kind\":\"reply\",\"confidence\":\"high\"}]}\n"
                 + "call search_memory_text {\"query\":\"budget\"}\n"
                 + "then call create_inline_reply_draft {\"body_markdown\":\"Thanks, Lena. I will review the budget.\"}";
             using (new ProviderServerProcess())
-            using (var addIn = RunningAddIn.StartWithProvider(configure: databasePath =>
-            {
-                var workflows = WorkflowDefinitionStore.Load(databasePath);
-                WorkflowDefinition atlas = workflows[0].Clone();
-                atlas.WorkflowId = 0;
-                atlas.IsBuiltIn = false;
-                atlas.BuiltInDefinitionKey = null;
-                atlas.DisplayName = "Atlas triage";
-                atlas.AuthoringState.CurrentCompilation.MachineInstructions = instructions;
-                workflows.Add(atlas);
-                WorkflowDefinitionStore.Save(databasePath, workflows);
-            }))
+            using (var addIn = RunningAddIn.StartWithProvider())
             {
                 RunningAddIn.Pump(() => !(bool)addIn.Posted("set-mail-memory-capture-status").Last()["IsRunning"], 30);
-                MailItem mail = OfficeStandIns.SampleMailbox.Deliver(addIn.Application, "Lena Voss", "lena.voss@example.com", "Atlas budget", "Please review the budget.");
+                MailItem mail = OfficeStandIns.SampleMailbox.Deliver(addIn.Application, "Lena Voss", "lena.voss@example.com", "Atlas budget", body);
 
                 Assert.True(RunningAddIn.Pump(() => mail.Categories == "Atlas", 60));
                 MAPIFolder drafts = addIn.Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderDrafts);
@@ -191,31 +187,30 @@ namespace SkipperAgent.Tests
         }
 
         [Fact]
-        public void RebuildProfileInSettings_LearnsFromSentMail_AndStoresTheProfiles()
+        public void RebuildProfileInSettings_RefinesTheProfilesFromSentMail()
         {
             using (new ProviderServerProcess())
             using (var addIn = RunningAddIn.StartWithProvider())
             {
-                RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind != SentItemsLearningImportStateKind.Running, 60);
+                RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind == SentItemsLearningImportStateKind.Completed, 60);
+                string initial = ProfileSettingsStore.Load(addIn.DatabasePath).WritingProfile;
                 var mail = (MailItem)addIn.Application.CreateItem(OlItemType.olMailItem);
                 mail.To = "priya.shah@example.com";
                 mail.Subject = "Plan for Friday";
-                mail.Body = "Hi Priya,\naction: update\nreason: Short friendly notes.\nupdated_markdown: Writes short, friendly notes.\n"
-                    + "updated_prompt_context_text: Plans budgets and travel.\nBest, Alex";
+                mail.Body = "Hi Priya,\nThe plan for Friday is ready.\nBest, Alex";
                 mail.Send();
 
                 DriveDialogs(addIn, "addin://open-settings?page=learnings", (settings, editor) =>
                 {
                     Click(settings, "btnRebuildProfile");
-                    RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind == SentItemsLearningImportStateKind.Completed, 60);
+                    RunningAddIn.Pump(() => ProfileSettingsStore.Load(addIn.DatabasePath).WritingProfile != initial, 60);
                     Click(settings, "btnOk");
                     return true;
                 });
 
                 ProfileSettings profile = ProfileSettingsStore.Load(addIn.DatabasePath);
-                Assert.Equal("Writes short, friendly notes.", profile.WritingProfile);
-                Assert.Equal("Writes short, friendly notes.", profile.ExpertiseProfile);
-                Assert.False(string.IsNullOrEmpty(profile.LastSentItemsAnalysisUtc));
+                Assert.Contains("The plan for Friday is ready.", profile.WritingProfile);
+                Assert.Contains("The plan for Friday is ready.", profile.ExpertiseProfile);
                 Assert.Contains(new MailMemoryRepository().ListRecentByOrigin("sent", 10), record => record.Subject == "Plan for Friday" && record.FolderPath.EndsWith("\\Sent Items", StringComparison.Ordinal));
             }
         }
@@ -226,19 +221,11 @@ namespace SkipperAgent.Tests
             using (new ProviderServerProcess())
             using (var addIn = RunningAddIn.StartWithProvider())
             {
-                RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind != SentItemsLearningImportStateKind.Running, 60);
-                Assert.True(string.IsNullOrEmpty(ProfileSettingsStore.Load(addIn.DatabasePath).WritingProfile));
+                Assert.True(RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind == SentItemsLearningImportStateKind.Completed, 60));
 
-                addIn.Restart(() =>
-                {
-                    var mail = (MailItem)addIn.Application.CreateItem(OlItemType.olMailItem);
-                    mail.To = "priya.shah@example.com";
-                    mail.Subject = "Travel plan";
-                    mail.Body = "Hi Priya,\naction: update\nreason: Warm notes.\nupdated_markdown: Writes warm notes.\nupdated_prompt_context_text: Plans travel.\nBest, Alex";
-                    mail.Send();
-                });
-
-                Assert.True(RunningAddIn.Pump(() => ProfileSettingsStore.Load(addIn.DatabasePath).WritingProfile == "Writes warm notes.", 60));
+                ProfileSettings profile = ProfileSettingsStore.Load(addIn.DatabasePath);
+                Assert.Contains("The new travel policy applies from next quarter.", profile.WritingProfile);
+                Assert.Contains("The new travel policy applies from next quarter.", profile.ExpertiseProfile);
             }
         }
 

@@ -103,9 +103,8 @@ namespace SkipperAgent.Tests
         public CoreWebView2 Page =>
             AddIn.CustomTaskPanes.FirstOrDefault(pane => pane.Window == (Window ?? Explorer))?.Control.Controls.OfType<WebView2>().FirstOrDefault()?.CoreWebView2;
 
-        /// <summary>Starts the add-in with OpenAI configured (key "test-key") and validated, after
-        /// the optional configure step on the database.</summary>
-        public static RunningAddIn StartWithProvider(ConnectionProvider provider = ConnectionProvider.OpenAI, Action<string> configure = null)
+        /// <summary>Starts the add-in with OpenAI configured (key "test-key") and validated.</summary>
+        public static RunningAddIn StartWithProvider(ConnectionProvider provider = ConnectionProvider.OpenAI)
         {
             return new RunningAddIn(databasePath =>
             {
@@ -114,7 +113,6 @@ namespace SkipperAgent.Tests
                 settings.OpenAiApiKey = settings.AnthropicApiKey = settings.GeminiApiKey = settings.QwenApiKey = "test-key";
                 ConnectionSettingsStore.Save(databasePath, settings);
                 ConnectionValidationStateStore.MarkCurrentConfigurationValidated(databasePath, settings);
-                configure?.Invoke(databasePath);
             });
         }
 
