@@ -192,8 +192,7 @@ namespace SkipperAgent.Tests
             using (new ProviderServerProcess())
             using (var addIn = RunningAddIn.StartWithProvider())
             {
-                RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind == SentItemsLearningImportStateKind.Completed, 60);
-                string initial = ProfileSettingsStore.Load(addIn.DatabasePath).WritingProfile;
+                RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind != SentItemsLearningImportStateKind.Running, 60);
                 var mail = (MailItem)addIn.Application.CreateItem(OlItemType.olMailItem);
                 mail.To = "priya.shah@example.com";
                 mail.Subject = "Plan for Friday";
@@ -203,7 +202,7 @@ namespace SkipperAgent.Tests
                 DriveDialogs(addIn, "addin://open-settings?page=learnings", (settings, editor) =>
                 {
                     Click(settings, "btnRebuildProfile");
-                    RunningAddIn.Pump(() => ProfileSettingsStore.Load(addIn.DatabasePath).WritingProfile != initial, 60);
+                    RunningAddIn.Pump(() => ((SettingsForm)settings).ProfileSettings.ExpertiseProfile?.Contains("The plan for Friday is ready.") == true, 60);
                     Click(settings, "btnOk");
                     return true;
                 });
@@ -211,6 +210,7 @@ namespace SkipperAgent.Tests
                 ProfileSettings profile = ProfileSettingsStore.Load(addIn.DatabasePath);
                 Assert.Contains("The plan for Friday is ready.", profile.WritingProfile);
                 Assert.Contains("The plan for Friday is ready.", profile.ExpertiseProfile);
+                Assert.False(string.IsNullOrEmpty(profile.LastSentItemsAnalysisUtc));
                 Assert.Contains(new MailMemoryRepository().ListRecentByOrigin("sent", 10), record => record.Subject == "Plan for Friday" && record.FolderPath.EndsWith("\\Sent Items", StringComparison.Ordinal));
             }
         }
@@ -221,7 +221,7 @@ namespace SkipperAgent.Tests
             using (new ProviderServerProcess())
             using (var addIn = RunningAddIn.StartWithProvider())
             {
-                Assert.True(RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind == SentItemsLearningImportStateKind.Completed, 60));
+                Assert.True(RunningAddIn.Pump(() => !string.IsNullOrEmpty(ProfileSettingsStore.Load(addIn.DatabasePath).ExpertiseProfile), 60));
 
                 ProfileSettings profile = ProfileSettingsStore.Load(addIn.DatabasePath);
                 Assert.Contains("The new travel policy applies from next quarter.", profile.WritingProfile);

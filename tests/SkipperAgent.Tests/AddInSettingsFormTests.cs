@@ -279,7 +279,8 @@ namespace SkipperAgent.Tests
                 ProfileSettingsStore.Save(databasePath, profile);
             }))
             {
-                OfficeStandIns.SampleMailbox.Deliver(addIn.Application, "Me", "me@example.com", "Style notes", "action: update\nreason: Sent mail shows the style.\nupdated_markdown: Writes short, friendly notes.\nupdated_prompt_context_text: Short and friendly.")
+                RunningAddIn.Pump(() => API.CurrentSentItemsLearningImportState?.StateKind != SentItemsLearningImportStateKind.Running, 60);
+                OfficeStandIns.SampleMailbox.Deliver(addIn.Application, "Me", "me@example.com", "Style notes", "Short, friendly notes are my style.")
                     .Move(addIn.Application.Session.GetDefaultFolder(OlDefaultFolders.olFolderSentMail));
                 var progressSeen = new List<string>();
                 EventHandler<SentItemsLearningImportStateChangedEventArgs> watch = null;
@@ -312,7 +313,7 @@ namespace SkipperAgent.Tests
 
                 Assert.Contains(progressSeen, status => status.StartsWith("Analyzing sent messages 1") && status.EndsWith(Text("Options.Learnings.CancelRebuildProfile")));
                 ProfileSettings saved = ProfileSettingsStore.Load(addIn.DatabasePath);
-                Assert.Equal("Writes short, friendly notes.", saved.WritingProfile);
+                Assert.Contains("Short, friendly notes are my style.", saved.WritingProfile);
                 Assert.NotEqual("2026-01-01T00:00:00.0000000Z", saved.LastSentItemsAnalysisUtc);
             }
         }
