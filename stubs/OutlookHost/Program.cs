@@ -11,7 +11,8 @@
 //   --messages  one page message a line (e.g. addin://send-message), each sent when the previous
 //               turn has settled: no new posted message for 1.5 s and the page not busy (the pane
 //               in "stop" mode, the editor's state busy), or --wait seconds (default 60) have passed
-//   then lines typed on stdin are sent the same way as they come; a line that is not an addin://
+//   then lines typed on stdin are sent the same way as they come (addin://stop-run at once, as the
+//   page's Stop button sends it while a turn runs); a line that is not an addin://
 //   message is text typed into the page's text box (the pane's composer, the editor's instruction)
 //   --exit-after-messages  close the explorer (and so shut the add-in down) after the messages
 //               (the file's, else stdin's up to its end)
@@ -137,15 +138,30 @@ namespace OutlookHost
                 await SettledAsync(pane, wait);
             }
 
+            Task settling = Task.CompletedTask;
             foreach (string line in messages == null ? new string[0] : File.ReadAllLines(messages))
             {
-                await SendAsync(form, pane, line, wait);
+                settling = await SendWhenSettledAsync(settling, form, pane, line, wait);
             }
 
             for (string line; (messages == null || !exitAfterMessages) && (line = await Task.Run(() => Console.In.ReadLine())) != null;)
             {
-                await SendAsync(form, pane, line, wait);
+                settling = await SendWhenSettledAsync(settling, form, pane, line, wait);
             }
+
+            await settling;
+        }
+
+        /// <summary>Sends the line once the previous one has settled; Stop, which the page's button
+        /// sends while a turn runs, goes at once.</summary>
+        private static async Task<Task> SendWhenSettledAsync(Task previous, Form form, CoreWebView2 pane, string line, double wait)
+        {
+            if (!line.Trim().StartsWith("addin://stop-run", StringComparison.OrdinalIgnoreCase))
+            {
+                await previous;
+            }
+
+            return SendAsync(form, pane, line, wait);
         }
 
         /// <summary>Sends a page message, or types the text into the page's text box, and waits until
