@@ -819,8 +819,8 @@ namespace Skipper.Agent.DataAccess
                 command.CommandText = supportsFts
                     ? BuildFtsSearchSql(storeFilter, folderFilter, folderPathFilter)
                     : BuildFallbackSearchSql(storeFilter, folderFilter, folderPathFilter);
-                // Terms are quoted as in BuildFtsOrQuery, so characters such as . @ - are text.
-                AddSearchParameters(command, supportsFts ? string.Join(" ", query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(term => "\"" + term.Replace("\"", "\"\"") + "\"")) : query, origin, limit, dateFromUtc, dateToUtc);
+                // Each term is quoted, as BuildFtsOrQuery does, so characters such as . @ - are text.
+                AddSearchParameters(command, supportsFts ? string.Join(" ", query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(QuoteFtsTerm)) : query, origin, limit, dateFromUtc, dateToUtc);
 
                 using (var reader = command.ExecuteReader())
                 {
@@ -1615,10 +1615,15 @@ namespace Skipper.Agent.DataAccess
             var parts = new List<string>();
             for (var index = 0; index < terms.Count; index++)
             {
-                parts.Add("\"" + terms[index].Replace("\"", "\"\"") + "\"");
+                parts.Add(QuoteFtsTerm(terms[index]));
             }
 
             return string.Join(" OR ", parts.ToArray());
+        }
+
+        private static string QuoteFtsTerm(string term)
+        {
+            return "\"" + term.Replace("\"", "\"\"") + "\"";
         }
 
         private static string? NormalizeEmbeddingToken(string? token)
