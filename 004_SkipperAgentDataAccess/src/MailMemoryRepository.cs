@@ -1621,7 +1621,7 @@ namespace Skipper.Agent.DataAccess
             return string.Join(" OR ", parts.ToArray());
         }
 
-        private static string QuoteFtsTerm(string term)
+        internal static string QuoteFtsTerm(string term)
         {
             return "\"" + term.Replace("\"", "\"\"") + "\"";
         }

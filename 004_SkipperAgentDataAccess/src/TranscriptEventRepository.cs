@@ -132,11 +132,11 @@ namespace Skipper.Agent.DataAccess
                     // A missing property is treated like false, so searching falls back to
                     // substring matching until FTS5 support is recorded.
                     var supportsFts = PropertyStore.GetBoolean(connection, "Database.SupportsFts5") == true;
-                    // Under FTS5 the query is passed straight to MATCH, so FTS query syntax
-                    // applies and malformed syntax makes SQLite throw. The fallback treats the
-                    // query as a plain case-insensitive substring.
+                    // Under FTS5 each term goes to MATCH quoted, as the mail-memory search does, so
+                    // characters such as . @ - are text. The fallback treats the query as a plain
+                    // case-insensitive substring.
                     command.CommandText = supportsFts ? GetFtsSearchSql() : GetFallbackSearchSql();
-                    command.Parameters.AddWithValue("@Query", query);
+                    command.Parameters.AddWithValue("@Query", supportsFts ? string.Join(" ", query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(MailMemoryRepository.QuoteFtsTerm)) : query);
                     // The limit is not clamped here. In SQLite a negative LIMIT means no limit.
                     command.Parameters.AddWithValue("@Limit", limit);
 

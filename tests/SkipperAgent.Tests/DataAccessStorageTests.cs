@@ -124,13 +124,14 @@ namespace SkipperAgent.Tests
             {
                 EventKind = TranscriptEventKind.User,
                 SurfaceKind = TranscriptSurfaceKind.Explorer,
-                DisplayText = "Find the invoice from Contoso"
+                DisplayText = "Find the invoice from ap@contoso.example"
             });
 
             repository.SetMemorySummaryText(id, "User asked about a supplier payment", AgentTurnScope.Global);
 
             Assert.Equal(id, Assert.Single(repository.Search("invoice", 10)).TranscriptEventId);
             Assert.Equal(id, Assert.Single(repository.Search("supplier", 10)).TranscriptEventId);
+            Assert.Equal(id, Assert.Single(repository.Search("ap@contoso.example", 10)).TranscriptEventId);
         }
 
         [Fact]
