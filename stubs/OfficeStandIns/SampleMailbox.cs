@@ -11,8 +11,8 @@ namespace OfficeStandIns
     public static class SampleMailbox
     {
         /// <summary>Reads folder/mailbox.json into a new Outlook application with one store.
-        /// Dates are ISO text or "today[+-]N HH:mm" relative to the current day; a mail entry with
-        /// "meeting" is an invitation.</summary>
+        /// Dates are ISO text or "today[+-]N HH:mm" relative to the current day (no mail is dated
+        /// later than the moment of loading); a mail entry with "meeting" is an invitation.</summary>
         public static Application Load(string folder)
         {
             JObject data = JObject.Parse(File.ReadAllText(Path.Combine(folder, "mailbox.json")));
@@ -71,6 +71,13 @@ namespace OfficeStandIns
                 item.Importance = (OlImportance)Enum.Parse(typeof(OlImportance), "olImportance" + ((string)task["importance"] ?? "normal"), true);
                 Place(item, store.GetDefaultFolder(OlDefaultFolders.olFolderTasks));
             }
+
+            // Outlook holds no mail from the future: times that the data puts later today than the
+            // moment of loading move to just before it, a second apart and in their order.
+            DateTime loaded = DateTime.Now;
+            List<MessageItem> ahead = store.root.SelfAndDescendants().SelectMany(f => f.items).OfType<MessageItem>()
+                .Where(m => m.Sent && m.ReceivedTime > loaded).OrderBy(m => m.ReceivedTime).ToList();
+            for (int i = 0; i < ahead.Count; i++) ahead[i].ReceivedTime = ahead[i].SentOn = loaded.AddSeconds(i - ahead.Count);
 
             // What comes from the data folder keeps its IDs from run to run, as a real store's do.
             store.StoreID = StableId("store|" + store.DisplayName);
