@@ -3,8 +3,9 @@
 // it are recorded; script results come from answer functions a caller registers, else the page's
 // own skipperHost functions answer: getPendingInstruction() the text typed into the page's text
 // box, getMessageCopyPayload(id) the bubble of that id in the thread the posted messages built.
-// A caller can deliver a message as the page's script would. PrintToPdfAsync hands the HTML to
-// Debian's headless chromium.
+// A posted set-composer-text or clear-composer fills or clears that box and, as the pane's page
+// does, reports it back with composer-text-changed. A caller can deliver a message as the page's
+// script would. PrintToPdfAsync hands the HTML to Debian's headless chromium.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -166,8 +167,9 @@ namespace Microsoft.Web.WebView2.Core
         /// </summary>
         public List<Func<string, string>> ScriptAnswerers { get; } = new List<Func<string, string>>();
 
-        /// <summary>Stand-in: the text in the page's text box (the workflow editor's instruction), as
-        /// the user typed it; a posted state that clears or replaces the box does so.</summary>
+        /// <summary>Stand-in: the text in the page's text box (the workflow editor's instruction or the
+        /// pane's composer), as the user typed it; a posted state or composer text that clears or
+        /// replaces the box does so.</summary>
         public string InputText { get; set; } = string.Empty;
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
@@ -191,10 +193,18 @@ namespace Microsoft.Web.WebView2.Core
         public void PostWebMessageAsJson(string webMessageAsJson)
         {
             this.PostedWebMessages.Add(webMessageAsJson);
-            JToken state = JToken.Parse(webMessageAsJson) is JObject message && (string)message["type"] == "set-state" ? message["payload"] : null;
+            var message = JToken.Parse(webMessageAsJson) as JObject;
+            string type = (string)message?["type"];
+            JToken state = type == "set-state" ? message["payload"] : null;
             if (state is JObject && ((bool?)state["ClearPendingInstruction"] == true || (bool?)state["ReplacePendingInstructionText"] == true))
             {
                 this.InputText = (bool?)state["ReplacePendingInstructionText"] == true ? (string)state["PendingInstructionText"] ?? string.Empty : string.Empty;
+            }
+
+            if (type == "set-composer-text" || type == "clear-composer")
+            {
+                this.InputText = type == "set-composer-text" ? (string)message["payload"] ?? string.Empty : string.Empty;
+                this.DeliverWebMessage(JsonConvert.ToString("addin://composer-text-changed?text=" + Uri.EscapeDataString(this.InputText)));
             }
         }
 
