@@ -65,6 +65,7 @@ namespace Microsoft.Office.Interop.Outlook
         {
             if (SaveMode == OlInspectorClose.olSave) Save();
             inspector?.Close(OlInspectorClose.olDiscard);
+            foreach (Explorer explorer in Application.Explorers) if (explorer.ActiveInlineResponse == this) explorer.ActiveInlineResponse = null;
         }
 
         /// <summary>A new item goes to the folder it was added to, else its type's default folder.</summary>
@@ -190,7 +191,7 @@ namespace Microsoft.Office.Interop.Outlook
             SenderName = session.CurrentUser.Name;
             SenderEmailAddress = session.CurrentUser.Address;
             if (string.IsNullOrEmpty(InternetMessageID)) InternetMessageID = "<" + Guid.NewGuid().ToString("N") + "@localhost>";
-            inspector?.Close(OlInspectorClose.olDiscard);
+            Close(OlInspectorClose.olDiscard);
             Move(session.GetDefaultFolder(OlDefaultFolders.olFolderSentMail));
             Saved = true;
         }

@@ -1,7 +1,8 @@
 // Stand-in for Outlook's windows (Microsoft.Office.Interop.Outlook Explorer, Inspector, Explorers,
 // Inspectors, Selection): each window is a real WinForms form (made when first displayed) so task
 // panes can be docked in it, with the selection, folder, search and window events Outlook raises.
-// The explorer's list follows its folder's changes; its Reply button opens an inline reply.
+// The explorer's list follows its folder's changes; its Reply button opens an inline reply, which
+// sending or closing the reply ends.
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Forms = System.Windows.Forms;
@@ -122,7 +123,7 @@ namespace Microsoft.Office.Interop.Outlook
         public string Caption => (currentFolder?.Name ?? string.Empty) + " - Outlook";
         public object CurrentView => currentFolder?.CurrentView;
         public Selection Selection => new Selection(selected);
-        public object ActiveInlineResponse { get; private set; }
+        public object ActiveInlineResponse { get; internal set; }
         public object ActiveInlineResponseWordEditor => ActiveInlineResponse is MailItem mail ? WordDocument.For(mail) : null;
 
         /// <summary>Switching folders ends a search and clears the selection.</summary>
