@@ -72,12 +72,14 @@ namespace OfficeStandIns
                 Place(item, store.GetDefaultFolder(OlDefaultFolders.olFolderTasks));
             }
 
-            // Outlook holds no mail from the future: times that the data puts later today than the
-            // moment of loading move to just before it, a second apart and in their order.
+            // Outlook holds no mail from the future: times that the data puts later than the moment of
+            // loading move to just after today's last earlier mail (or midnight), a second apart and in
+            // their order, so they stay the same from load to load during the day.
             DateTime loaded = DateTime.Now;
-            List<MessageItem> ahead = store.root.SelfAndDescendants().SelectMany(f => f.items).OfType<MessageItem>()
-                .Where(m => m.Sent && m.ReceivedTime > loaded).OrderBy(m => m.ReceivedTime).ToList();
-            for (int i = 0; i < ahead.Count; i++) ahead[i].ReceivedTime = ahead[i].SentOn = loaded.AddSeconds(i - ahead.Count);
+            List<MessageItem> sent = store.root.SelfAndDescendants().SelectMany(f => f.items).OfType<MessageItem>().Where(m => m.Sent).ToList();
+            DateTime after = sent.Select(m => m.ReceivedTime).Where(t => t <= loaded).Concat(new[] { DateTime.Today }).Max();
+            List<MessageItem> ahead = sent.Where(m => m.ReceivedTime > loaded).OrderBy(m => m.ReceivedTime).ToList();
+            for (int i = 0; i < ahead.Count; i++) ahead[i].ReceivedTime = ahead[i].SentOn = new[] { after.AddSeconds(i + 1), loaded }.Min();
 
             // What comes from the data folder keeps its IDs from run to run, as a real store's do.
             store.StoreID = StableId("store|" + store.DisplayName);
