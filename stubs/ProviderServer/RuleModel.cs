@@ -1,5 +1,8 @@
 // Stand-in for the language model behind the LLM provider APIs (OpenAI, Anthropic, Gemini, Qwen),
 // which are not reachable here: a plain rule-based model that answers from the request alone.
+// A user message laid out as a whole conversation (the one prompt the Codex CLI is given:
+// "# Instructions", "# Conversation so far" with a "## <role>" section per message, "# Request") is
+// read as the system, role and user messages it stands for.
 // - The agent-turn contract (instructions naming "tool_calls" and "final_answer"): a user line
 //   "call <tool> {json arguments}" gives kind=tool_calls; a tool result gives kind=final_answer
 //   quoting each result summary, unless the user text has "then call <tool> {json}" lines: the
@@ -46,18 +49,20 @@ namespace ProviderServer
         private static readonly Regex MachineInstructions = new Regex(@"^Saved machine instructions[ \t]*\r?\n", RegexOptions.Multiline);
         private static readonly Regex TriggerBody = new Regex(@"<current_outlook_context>.*?^body:[ \t]*(.*?)\s*</current_outlook_context>", RegexOptions.Singleline | RegexOptions.Multiline);
         private static readonly Regex FieldLine = new Regex(@"^[ \t]*[-*]?[ \t]*""?([A-Za-z][\w .\-]{0,60}?)""?[ \t]*:[ \t]*(.+?)[ \t]*,?[ \t]*$", RegexOptions.Multiline);
+        private static readonly Regex PromptHeading = new Regex(@"^(?:# (Instructions|Conversation so far|Request)|## (user|assistant|developer))[ \t]*\r?\n", RegexOptions.Multiline);
         private static readonly Regex Expression = new Regex(@"-?\d+(?:\.\d+)?(?:\s+[-+*/×]\s+-?\d+(?:\.\d+)?)+");
         private static readonly JsonSerializerSettings NoDates = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
 
         /// <summary>
         /// Splits hidden host instructions out of every message into developer turns of their own,
         /// so all providers' message layouts read the same (Anthropic and Gemini carry them inside
-        /// user messages).
+        /// user messages), after reading a user message laid out as a whole conversation (the one
+        /// prompt the Codex CLI is given) as the messages it stands for.
         /// </summary>
         public static List<Turn> Normalize(IEnumerable<Turn> turns)
         {
             var result = new List<Turn>();
-            foreach (Turn turn in turns)
+            foreach (Turn turn in turns.SelectMany(ReadPrompt))
             {
                 int position = 0;
                 foreach (Match match in HiddenBlock.Matches(turn.Text ?? string.Empty))
@@ -71,6 +76,28 @@ namespace ProviderServer
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// A user message that starts with a "# Instructions", "# Conversation so far" or "# Request"
+        /// heading: the instructions as a system turn, each "## role" section of the conversation
+        /// as that role's turn and the request as a user turn; any other message as it is.
+        /// </summary>
+        private static IEnumerable<Turn> ReadPrompt(Turn turn)
+        {
+            MatchCollection headings = PromptHeading.Matches(turn.Text ?? string.Empty);
+            if (turn.Role != "user" || headings.Count == 0 || headings[0].Index != 0)
+            {
+                return new[] { turn };
+            }
+
+            return headings.Cast<Match>().Select((heading, index) =>
+            {
+                int start = heading.Index + heading.Length;
+                int end = index + 1 < headings.Count ? headings[index + 1].Index : turn.Text.Length;
+                string role = heading.Groups[2].Success ? heading.Groups[2].Value : heading.Groups[1].Value == "Instructions" ? "system" : "user";
+                return new Turn(role, turn.Text.Substring(start, end - start));
+            });
         }
 
         public static string Answer(IReadOnlyList<Turn> turns)
