@@ -12,9 +12,10 @@
 //   current_outlook_context block) and of the saved machine instructions are taken.
 // - Instructions that ask for JSON with an example object (the reply format: the first after their
 //   last "Reply with", else the last): its fields are filled from "field: value" lines of the
-//   conversation; a field with none keeps its example's string (of alternatives "a|b", the first),
-//   an empty example string gets a short text derived from the latest user text (its field lines
-//   left out), and other types get defaults (0, false, [], null).
+//   conversation (a value that is a JSON string read as one); a field with none keeps its
+//   example's string (of alternatives "a|b", the first), an empty example string gets a short text
+//   derived from the latest user text (its field lines left out), and other types get defaults
+//   (0, false, [], null).
 // - An arithmetic expression in the latest user text ("Add 3 + 4."): its value.
 // - Otherwise: a short text derived from the latest user text.
 using System;
@@ -370,7 +371,10 @@ namespace ProviderServer
             return null;
         }
 
-        /// <summary>"field: value" lines of the non-system messages; a later line wins.</summary>
+        /// <summary>
+        /// "field: value" lines of the non-system messages; a later line wins. A value that is a
+        /// JSON string (a line of JSON the app sent) is read as one, so it comes back as it went in.
+        /// </summary>
         private static Dictionary<string, string> ReadFields(IReadOnlyList<Turn> turns)
         {
             var fields = new Dictionary<string, string>();
@@ -378,7 +382,9 @@ namespace ProviderServer
             {
                 foreach (Match match in FieldLine.Matches(turn.Text))
                 {
-                    fields[NormalizeName(match.Groups[1].Value)] = match.Groups[2].Value.Trim().Trim('"');
+                    string value = match.Groups[2].Value.Trim();
+                    JToken json = value.StartsWith("\"", StringComparison.Ordinal) ? ParseJson(value) : null;
+                    fields[NormalizeName(match.Groups[1].Value)] = json?.Type == JTokenType.String ? (string)json : value.Trim('"');
                 }
             }
 
