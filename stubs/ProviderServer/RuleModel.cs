@@ -1,5 +1,8 @@
 // Stand-in for the language model behind the LLM provider APIs (OpenAI, Anthropic, Gemini, Qwen),
 // which are not reachable here: a plain rule-based model that answers from the request alone.
+// A user message laid out as a whole conversation (the one prompt the Codex CLI is given:
+// "# Instructions", "# Conversation so far" with a "## <role>" section per message, "# Request") is
+// read as the system, role and user messages it stands for.
 // - The agent-turn contract (instructions naming "tool_calls" and "final_answer"): a user line
 //   "call <tool> {json arguments}" gives kind=tool_calls; a tool result gives kind=final_answer
 //   quoting each result summary, unless the user text has "then call <tool> {json}" lines: the
@@ -9,9 +12,10 @@
 //   current_outlook_context block) and of the saved machine instructions are taken.
 // - Instructions that ask for JSON with an example object (the reply format: the first after their
 //   last "Reply with", else the last): its fields are filled from "field: value" lines of the
-//   conversation; a field with none keeps its example's string (of alternatives "a|b", the first),
-//   an empty example string gets a short text derived from the latest user text (its field lines
-//   left out), and other types get defaults (0, false, [], null).
+//   conversation (a value that is a JSON string read as one); a field with none keeps its
+//   example's string (of alternatives "a|b", the first), an empty example string gets a short text
+//   derived from the latest user text (its field lines left out), and other types get defaults
+//   (0, false, [], null).
 // - An arithmetic expression in the latest user text ("Add 3 + 4."): its value.
 // - Otherwise: a short text derived from the latest user text.
 using System;
@@ -46,18 +50,20 @@ namespace ProviderServer
         private static readonly Regex MachineInstructions = new Regex(@"^Saved machine instructions[ \t]*\r?\n", RegexOptions.Multiline);
         private static readonly Regex TriggerBody = new Regex(@"<current_outlook_context>.*?^body:[ \t]*(.*?)\s*</current_outlook_context>", RegexOptions.Singleline | RegexOptions.Multiline);
         private static readonly Regex FieldLine = new Regex(@"^[ \t]*[-*]?[ \t]*""?([A-Za-z][\w .\-]{0,60}?)""?[ \t]*:[ \t]*(.+?)[ \t]*,?[ \t]*$", RegexOptions.Multiline);
+        private static readonly Regex PromptHeading = new Regex(@"^(?:# (Instructions|Conversation so far|Request)|## (user|assistant|developer))[ \t]*\r?\n", RegexOptions.Multiline);
         private static readonly Regex Expression = new Regex(@"-?\d+(?:\.\d+)?(?:\s+[-+*/×]\s+-?\d+(?:\.\d+)?)+");
         private static readonly JsonSerializerSettings NoDates = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
 
         /// <summary>
         /// Splits hidden host instructions out of every message into developer turns of their own,
         /// so all providers' message layouts read the same (Anthropic and Gemini carry them inside
-        /// user messages).
+        /// user messages), after reading a user message laid out as a whole conversation (the one
+        /// prompt the Codex CLI is given) as the messages it stands for.
         /// </summary>
         public static List<Turn> Normalize(IEnumerable<Turn> turns)
         {
             var result = new List<Turn>();
-            foreach (Turn turn in turns)
+            foreach (Turn turn in turns.SelectMany(ReadPrompt))
             {
                 int position = 0;
                 foreach (Match match in HiddenBlock.Matches(turn.Text ?? string.Empty))
@@ -71,6 +77,28 @@ namespace ProviderServer
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// A user message that starts with a "# Instructions", "# Conversation so far" or "# Request"
+        /// heading: the instructions as a system turn, each "## role" section of the conversation
+        /// as that role's turn and the request as a user turn; any other message as it is.
+        /// </summary>
+        private static IEnumerable<Turn> ReadPrompt(Turn turn)
+        {
+            MatchCollection headings = PromptHeading.Matches(turn.Text ?? string.Empty);
+            if (turn.Role != "user" || headings.Count == 0 || headings[0].Index != 0)
+            {
+                return new[] { turn };
+            }
+
+            return headings.Cast<Match>().Select((heading, index) =>
+            {
+                int start = heading.Index + heading.Length;
+                int end = index + 1 < headings.Count ? headings[index + 1].Index : turn.Text.Length;
+                string role = heading.Groups[2].Success ? heading.Groups[2].Value : heading.Groups[1].Value == "Instructions" ? "system" : "user";
+                return new Turn(role, turn.Text.Substring(start, end - start));
+            });
         }
 
         public static string Answer(IReadOnlyList<Turn> turns)
@@ -343,7 +371,10 @@ namespace ProviderServer
             return null;
         }
 
-        /// <summary>"field: value" lines of the non-system messages; a later line wins.</summary>
+        /// <summary>
+        /// "field: value" lines of the non-system messages; a later line wins. A value that is a
+        /// JSON string (a line of JSON the app sent) is read as one, so it comes back as it went in.
+        /// </summary>
         private static Dictionary<string, string> ReadFields(IReadOnlyList<Turn> turns)
         {
             var fields = new Dictionary<string, string>();
@@ -351,7 +382,9 @@ namespace ProviderServer
             {
                 foreach (Match match in FieldLine.Matches(turn.Text))
                 {
-                    fields[NormalizeName(match.Groups[1].Value)] = match.Groups[2].Value.Trim().Trim('"');
+                    string value = match.Groups[2].Value.Trim();
+                    JToken json = value.StartsWith("\"", StringComparison.Ordinal) ? ParseJson(value) : null;
+                    fields[NormalizeName(match.Groups[1].Value)] = json?.Type == JTokenType.String ? (string)json : value.Trim('"');
                 }
             }
 
