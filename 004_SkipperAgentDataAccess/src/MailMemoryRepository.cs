@@ -820,7 +820,7 @@ namespace Skipper.Agent.DataAccess
                     ? BuildFtsSearchSql(storeFilter, folderFilter, folderPathFilter)
                     : BuildFallbackSearchSql(storeFilter, folderFilter, folderPathFilter);
                 // Each term is quoted, as BuildFtsOrQuery does, so characters such as . @ - are text.
-                AddSearchParameters(command, supportsFts ? string.Join(" ", query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(QuoteFtsTerm)) : query, origin, limit, dateFromUtc, dateToUtc);
+                AddSearchParameters(command, supportsFts ? QuoteFtsTerms(query) : query, origin, limit, dateFromUtc, dateToUtc);
 
                 using (var reader = command.ExecuteReader())
                 {
@@ -1621,9 +1621,15 @@ namespace Skipper.Agent.DataAccess
             return string.Join(" OR ", parts.ToArray());
         }
 
-        internal static string QuoteFtsTerm(string term)
+        private static string QuoteFtsTerm(string term)
         {
             return "\"" + term.Replace("\"", "\"\"") + "\"";
+        }
+
+        /// <summary>Each whitespace-separated term of the query quoted, so all must match as text.</summary>
+        internal static string QuoteFtsTerms(string query)
+        {
+            return string.Join(" ", query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(QuoteFtsTerm));
         }
 
         private static string? NormalizeEmbeddingToken(string? token)

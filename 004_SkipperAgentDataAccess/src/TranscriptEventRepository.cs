@@ -136,7 +136,7 @@ namespace Skipper.Agent.DataAccess
                     // characters such as . @ - are text. The fallback treats the query as a plain
                     // case-insensitive substring.
                     command.CommandText = supportsFts ? GetFtsSearchSql() : GetFallbackSearchSql();
-                    command.Parameters.AddWithValue("@Query", supportsFts ? string.Join(" ", query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(MailMemoryRepository.QuoteFtsTerm)) : query);
+                    command.Parameters.AddWithValue("@Query", supportsFts ? MailMemoryRepository.QuoteFtsTerms(query) : query);
                     // The limit is not clamped here. In SQLite a negative LIMIT means no limit.
                     command.Parameters.AddWithValue("@Limit", limit);
 
