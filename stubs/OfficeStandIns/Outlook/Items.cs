@@ -68,12 +68,18 @@ namespace Microsoft.Office.Interop.Outlook
             foreach (Explorer explorer in Application.Explorers) if (explorer.ActiveInlineResponse == this) explorer.ActiveInlineResponse = null;
         }
 
-        /// <summary>A new item goes to the folder it was added to, else its type's default folder.</summary>
+        /// <summary>A new item goes to the folder it was added to, else its type's default folder;
+        /// a saved change to a filed item shows in the lists of its folder.</summary>
         public void Save()
         {
             LastModificationTime = DateTime.Now;
             Saved = true;
-            if (folder != null) return;
+            if (folder != null)
+            {
+                Application.Explorers.FolderChanged(folder);
+                return;
+            }
+
             MAPIFolder target = pendingFolder ?? session.GetDefaultFolder(DefaultFolderKind);
             EntryID = session.NewId();
             target.Insert(this);

@@ -1,8 +1,8 @@
 // Stand-in for Outlook's windows (Microsoft.Office.Interop.Outlook Explorer, Inspector, Explorers,
 // Inspectors, Selection): each window is a real WinForms form (made when first displayed) so task
 // panes can be docked in it, with the selection, folder, search and window events Outlook raises.
-// The explorer's list follows its folder's changes; its Reply button opens an inline reply, which
-// sending or closing the reply ends.
+// The explorer's list follows its folder's changes and the changes saved on its items; its Reply
+// button opens an inline reply, which sending or closing the reply ends.
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Forms = System.Windows.Forms;
@@ -210,7 +210,7 @@ namespace Microsoft.Office.Interop.Outlook
             return items.ToList();
         }
 
-        /// <summary>An item came into or left a folder: the list shows the change if it shows that folder.</summary>
+        /// <summary>An item came into, left or changed in a folder: the list shows the change if it shows that folder.</summary>
         internal void FolderChanged(MAPIFolder folder)
         {
             if (folder == currentFolder && searchResults == null && list != null && list.IsHandleCreated) list.BeginInvoke(new Action(RefreshList));
@@ -274,7 +274,7 @@ namespace Microsoft.Office.Interop.Outlook
                 {
                     string[] cells = columns.Select(c => Convert.ToString(item.GetField(c.Item2), CultureInfo.CurrentCulture) ?? string.Empty).ToArray();
                     var row = new Forms.ListViewItem(cells) { Tag = item, Selected = selected.Contains(item) };
-                    if (item is MailItem mail && mail.UnRead) row.Font = new System.Drawing.Font(list.Font, System.Drawing.FontStyle.Bold);
+                    if (item is MessageItem message && message.UnRead) row.Font = new System.Drawing.Font(list.Font, System.Drawing.FontStyle.Bold);
                     list.Items.Add(row);
                 }
 

@@ -110,12 +110,13 @@ namespace Microsoft.Office.Interop.Word
 
         public void SetRange(int Start, int End) => Move(Start, End);
 
-        /// <summary>Replaces the range with the file's text (HTML is converted to text).</summary>
+        /// <summary>Replaces the range with the file's text; HTML is converted to text that ends,
+        /// as in Word, with its last paragraph's mark.</summary>
         public void InsertFile(string FileName, object Range = null, object ConfirmConversions = null, object Link = null, object Attachment = null)
         {
             string content = File.ReadAllText(FileName);
             bool html = Regex.IsMatch(Path.GetExtension(FileName) ?? string.Empty, @"^\.html?$", RegexOptions.IgnoreCase) || Regex.IsMatch(content, @"<html", RegexOptions.IgnoreCase);
-            Text = html ? MailText.HtmlToText(content) : content;
+            Text = html ? MailText.HtmlToText(content) + "\r" : content;
         }
 
         internal void Move(int newStart, int newEnd)
