@@ -12,8 +12,8 @@
 //               turn has settled: no new posted message for 1.5 s and the page not busy (the pane
 //               in "stop" mode, the editor's state busy), or --wait seconds (default 60) have passed
 //   then lines typed on stdin are sent the same way as they come (addin://stop-run at once, as the
-//   page's Stop button sends it while a turn runs); a line that is not an addin://
-//   message is text typed into the page's text box (the pane's composer, the editor's instruction)
+//   page's Stop button sends it while a turn runs); a line that is not an addin:// message is
+//   text typed into the page's text box (the pane's composer, the editor's instruction)
 //   --exit-after-messages  close the explorer (and so shut the add-in down) after the messages
 //               (the file's, else stdin's up to its end)
 // Closing the window, or Ctrl+C in a terminal, ends the program through the add-in's shutdown.
