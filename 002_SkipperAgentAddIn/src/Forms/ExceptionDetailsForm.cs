@@ -135,10 +135,10 @@ namespace Skipper.Agent.AddIn.Forms
 
             if (expanded)
             {
-                detailsTextBox.Height = ExpandedDetailsHeight;
                 // Client height becomes Top 152 + 300 + 12 = 464, in design units before font
                 // scaling.
-                ClientSize = new Size(ClientSize.Width, detailsTextBox.Top + detailsTextBox.Height + 12);
+                ClientSize = new Size(ClientSize.Width, detailsTextBox.Top + ExpandedDetailsHeight + 12);
+                detailsTextBox.Height = ExpandedDetailsHeight;
             }
             else
             {
