@@ -257,18 +257,19 @@ namespace Skipper.Agent.AddIn.Forms
         return;
       }
 
+      // The busy flag is set before the instruction is read, so a send that arrives meanwhile is
+      // ignored, and OK and restore are disabled while the request runs.
+      this.isApplyingInstruction = true;
       var pendingInstruction = await this.browserControl.GetPendingInstructionAsync()
         .ConfigureAwait(true);
       var instruction = this.NormalizeText(pendingInstruction);
       // Blank or whitespace-only input sends nothing and changes no state.
       if (string.IsNullOrWhiteSpace(instruction))
       {
+        this.isApplyingInstruction = false;
         return;
       }
 
-      // The busy flag is set before the refresh below, so OK and restore are disabled while the
-      // request runs.
-      this.isApplyingInstruction = true;
       this.ClearTransientAssistantMessage();
       // The user message is stored and the input box is cleared before the request, so the message
       // shows while waiting. It stays in history even if the request fails.
