@@ -154,21 +154,36 @@ namespace Skipper.Agent.AddIn.Images
 		/// </summary>
 		private static Bitmap LoadAndScalePngBitmap(string resourceName, int size)
 		{
-			// Disposing the source here is fine because its pixels are already drawn into the new
-			// bitmap before the method returns.
-			using (Image source = ResourceUtils.LoadPngFromResource(resourceName))
+			try
 			{
-				Bitmap bitmap = new Bitmap(size, size);
-				using (Graphics graphics = Graphics.FromImage(bitmap))
+				// Disposing the source here is fine because its pixels are already drawn into the new
+				// bitmap before the method returns.
+				using (Image source = ResourceUtils.LoadPngFromResource(resourceName))
 				{
-					graphics.Clear(Color.Transparent);
-					graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-					graphics.SmoothingMode = SmoothingMode.HighQuality;
-					graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
-					graphics.DrawImage(source, new Rectangle(0, 0, size, size));
-				}
+					Bitmap bitmap = new Bitmap(size, size);
+					try
+					{
+						using (Graphics graphics = Graphics.FromImage(bitmap))
+						{
+							graphics.Clear(Color.Transparent);
+							graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+							graphics.SmoothingMode = SmoothingMode.HighQuality;
+							graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
+							graphics.DrawImage(source, new Rectangle(0, 0, size, size));
+						}
+					}
+					catch
+					{
+						bitmap.Dispose();
+						throw;
+					}
 
-				return bitmap;
+					return bitmap;
+				}
+			}
+			catch
+			{
+				return null;
 			}
 		}
 
