@@ -409,9 +409,9 @@ namespace Skipper.Agent.AddIn.Outlook
                 // In bookmark mode the end is read again on every pass, because replacing text
                 // inside the generated range moves the end bookmark.
                 var currentRangeEnd = plan.Mode == DraftExactReplaceRangeMode.GeneratedRange ? GetGeneratedContentEnd(document) : searchRangeEnd;
-                // When the start passes the end, the scope is used up. A zero-length range is
-                // still searched once when the two are equal.
-                if (searchStart > currentRangeEnd)
+                // When the start reaches the end, the scope is used up. A zero-length range is
+                // never searched, because Find on a collapsed range would run past the scope.
+                if (searchStart >= currentRangeEnd)
                 {
                     break;
                 }
