@@ -107,9 +107,9 @@ namespace Skipper.Agent.AddIn.Outlook
                     throw new InvalidOperationException("Outlook did not return free/busy data for the current user.");
                 }
 
-                // Midnight of the request date in the request's own offset; for a start of 14:30
+                // Local midnight of the start date, as Outlook uses; for a start of 14:30
                 // with 60-minute intervals, slot 14 covers 14:00 to 15:00.
-                DateTimeOffset scheduleBase = new DateTimeOffset(request.Start.Year, request.Start.Month, request.Start.Day, 0, 0, 0, request.Start.Offset);
+                DateTimeOffset scheduleBase = new DateTimeOffset(request.Start.LocalDateTime.Date);
                 // The builder clips slots to the requested range and reports how far the returned
                 // data reached through CoveredEnd.
                 FreeBusyBuildResult buildResult = FreeBusyBlockBuilder.Build(scheduleBase, request.Start, request.End, request.IntervalMinutes, rawFreeBusy);
