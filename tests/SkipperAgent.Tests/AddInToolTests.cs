@@ -219,6 +219,7 @@ namespace SkipperAgent.Tests
                     "call read_learning {\"name\":\"tone\"}",
                     "call search_memory_text {\"query\":\"budget\"}",
                     "call search_emails {\"from\":\"priya.shah@example.com\"}",
+                    "call search_emails {\"has_attachments\":true}",
                     "call search_memory_semantic {\"query\":\"budget\"}",
                     "call search_memory_hybrid {\"query\":\"budget\"}",
                     "call read_mail_memory {\"mail_memory_id\":" + memoryId + "}",
@@ -229,6 +230,7 @@ namespace SkipperAgent.Tests
                 Assert.Contains("read_learning returned: Loaded learning tone.", answer);
                 Assert.Contains("search_memory_text returned: Found 2 memory result(s).", answer);
                 Assert.Contains("search_emails returned: Returned 1 matching local mail-cache email.", answer);
+                Assert.Contains("search_emails returned: Found 2 matching Outlook emails.", answer);
                 Assert.Contains("search_memory_semantic returned: Found", answer);
                 Assert.Contains("search_memory_hybrid returned: Found", answer);
                 Assert.Contains("read_mail_memory returned: Loaded mail memory " + memoryId + ".", answer);

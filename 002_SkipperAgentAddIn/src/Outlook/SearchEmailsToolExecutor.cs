@@ -284,9 +284,15 @@ namespace Skipper.Agent.AddIn.Outlook
                 return false;
             }
 
+            // A request with no keyword, such as has_attachments alone, goes to Outlook.
+            if (string.IsNullOrWhiteSpace(BuildMailMemorySearchQuery(request)))
+            {
+                return false;
+            }
+
             int mailMemoryCount = mailMemoryRepository.CountAll();
-            // The Outlook and Redemption paths run only when the cache table is empty. A cache
-            // that is populated but stale still wins.
+            // Otherwise the Outlook and Redemption paths run only when the cache table is empty.
+            // A cache that is populated but stale still wins.
             if (mailMemoryCount <= 0)
             {
                 API.Logger?.Info("SearchEmails using Outlook fallback because MailMemory is empty.");
@@ -307,8 +313,8 @@ namespace Skipper.Agent.AddIn.Outlook
             string query = BuildMailMemorySearchQuery(request);
             if (string.IsNullOrWhiteSpace(query))
             {
-                // A request that asks only for has_attachments passes validation but has no
-                // keyword to search with. It fails here instead of falling back to Outlook.
+                // A request without a keyword is sent to Outlook before this point, so this is
+                // not expected to be reached.
                 throw new InvalidOperationException("The local mail-cache search requires text, from, subject_contains, or natural_language_query when the mail table is populated.");
             }
 
