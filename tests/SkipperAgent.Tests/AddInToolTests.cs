@@ -261,12 +261,14 @@ namespace SkipperAgent.Tests
                     "call run_csharp_script " + Script("((MailItem)CurrentItem).Delete(); return 1;"),
                     "call run_powershell {\"command\":\"Write-Output ('ps-' + (2 + 3))\"}",
                     "call run_csharp_script " + Script("int count = \"three\"; return count;"),
-                    "call run_csharp_script " + Script("return 1;\nSystem.Threading.Tasks.Task.Delay(1).Wait();"));
+                    "call run_csharp_script " + Script("return 1;\nSystem.Threading.Tasks.Task.Delay(1).Wait();"),
+                    "call run_csharp_script " + Script("new List<MailItem> { (MailItem)CurrentItem }.ForEach(mail => mail.Delete()); return 1;"));
 
                 Assert.Contains("run_csharp_script returned: Script execution completed successfully.", answer);
                 Assert.Contains("run_csharp_script failed: Script execution failed: CS0029 at line 1, column 13:", answer);
                 Assert.Contains("run_csharp_script failed: Script execution failed: SKP003 at line 2, column 1:", answer);
                 Assert.Contains("run_csharp_script failed: Script execution failed: SKP500: Delete is blocked by the current permission settings.", answer);
+                Assert.Equal(2, answer.Split(new[] { "SKP500: Delete is blocked by the current permission settings." }, StringSplitOptions.None).Length - 1);
                 Assert.Contains("run_powershell returned: PowerShell command completed: ps-5", answer);
                 Assert.Equal("Scripted", budget.Subject);
                 Assert.Equal("Inbox", ((MAPIFolder)budget.Parent).Name);

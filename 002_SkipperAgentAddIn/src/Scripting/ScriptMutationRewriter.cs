@@ -24,7 +24,7 @@ internal sealed class ScriptMutationRewriter : CSharpSyntaxRewriter
     // Delete are rewritten before this node is examined.
     var invocation = (InvocationExpressionSyntax)base.VisitInvocationExpression(node);
 
-    if (!TryGetGuardedName(invocation, out string guardedName))
+    if (!TryGetGuardedName(node, out string guardedName))
     {
       return invocation;
     }
