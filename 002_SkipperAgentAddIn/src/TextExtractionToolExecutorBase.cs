@@ -228,7 +228,8 @@ namespace Skipper.Agent.AddIn
                 return string.IsNullOrWhiteSpace(stringValue) ? null : stringValue.Trim();
             }
 
-            return Convert.ToString(((JValue)value).Value, CultureInfo.InvariantCulture)?.Trim();
+            JValue scalar = value as JValue;
+            return scalar == null ? null : Convert.ToString(scalar.Value, CultureInfo.InvariantCulture)?.Trim();
         }
 
         private static bool TryReadOptionalNonNegativeInt(JObject arguments, string propertyName, out int value, out string validationMessage)
