@@ -133,7 +133,6 @@ namespace Skipper.Agent.AddIn.Utils
                 builder.Add(current);
 
                 T item = current as T;
-                builder.Add(item);
                 yield return item;
             }
         }
