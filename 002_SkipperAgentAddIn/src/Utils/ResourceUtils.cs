@@ -31,10 +31,11 @@ namespace Skipper.Agent.AddIn.Utils
             var assembly = typeof(ResourceUtils).Assembly;
             var resourceFullyQualifiedName = assembly.GetManifestResourceNames().Single(name => name.EndsWith(resourceName, StringComparison.OrdinalIgnoreCase));
             // GDI+ needs the stream of a Bitmap to stay open for the bitmap's lifetime; disposing
-            // it here relies on the image being read fully at construction.
+            // it here is safe because the returned bitmap is an independent copy.
             using (var resourceStream = assembly.GetManifestResourceStream(resourceFullyQualifiedName))
+            using (var streamBitmap = new Bitmap(resourceStream))
             {
-                return new Bitmap(resourceStream);
+                return new Bitmap(streamBitmap);
             }
         }
 
