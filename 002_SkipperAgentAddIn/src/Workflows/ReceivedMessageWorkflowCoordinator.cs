@@ -1060,6 +1060,7 @@ namespace Skipper.Agent.AddIn.Workflows
             CancellationToken cancellationToken)
         {
             var mailMemoryWatermarkSaved = false;
+            string claimedDuplicateSuppressionKey = null;
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -1126,6 +1127,7 @@ namespace Skipper.Agent.AddIn.Workflows
                         item,
                         workItem,
                         builder);
+                    claimedDuplicateSuppressionKey = duplicateDisposition.ClaimedSuppressionKey;
                     if (duplicateDisposition.WasHandled)
                     {
                         logger?.Info(
@@ -1240,6 +1242,18 @@ namespace Skipper.Agent.AddIn.Workflows
             }
             finally
             {
+                // A cancelled startup item that did not save its mail-memory watermark gives back
+                // its duplicate-suppression claim, so a requeue of the same message is not seen as
+                // its own duplicate.
+                if (claimedDuplicateSuppressionKey != null
+                    && persistMailMemoryWatermark
+                    && !mailMemoryWatermarkSaved
+                    && cancellationToken.IsCancellationRequested
+                    && string.Equals(discoverySource, "startup_scan", StringComparison.OrdinalIgnoreCase))
+                {
+                    sessionFolderInternetMessageIds.TryRemove(claimedDuplicateSuppressionKey, out _);
+                }
+
                 // This finally block runs on every exit path, including the early returns and
                 // cancellation. It keeps startupOutstandingWorkCount matched to the one increment
                 // made at dispatch.
@@ -1615,6 +1629,7 @@ namespace Skipper.Agent.AddIn.Workflows
                 MessageClass = OutlookItemIdentityReader.TryGetMessageClass(item),
                 IsUnread = OutlookItemIdentityReader.TryGetUnread(item),
                 Subject = OutlookItemIdentityReader.TryGetSubject(item),
+                SourceSearchKey = OutlookItemIdentityReader.TryGetSearchKeyHex(item),
                 StoreDisplayName = folder.StoreDisplayName
             };
         }
@@ -2217,7 +2232,7 @@ namespace Skipper.Agent.AddIn.Workflows
             // seen again wins.
             if (sessionFolderInternetMessageIds.TryAdd(duplicateSuppressionKey, 0))
             {
-                return DuplicateMessageDisposition.NotHandled();
+                return DuplicateMessageDisposition.Claimed(duplicateSuppressionKey);
             }
 
             try
@@ -2807,9 +2822,19 @@ namespace Skipper.Agent.AddIn.Workflows
 
             public string InternetMessageId { get; private set; }
 
+            public string ClaimedSuppressionKey { get; private set; }
+
             public static DuplicateMessageDisposition NotHandled()
             {
                 return new DuplicateMessageDisposition();
+            }
+
+            public static DuplicateMessageDisposition Claimed(string suppressionKey)
+            {
+                return new DuplicateMessageDisposition
+                {
+                    ClaimedSuppressionKey = suppressionKey
+                };
             }
 
             public static DuplicateMessageDisposition Handled(string internetMessageId)
