@@ -29,8 +29,8 @@ namespace Skipper.Agent.Core
                 return false;
             }
 
-            // Retries at most once per visible user message: after any script or shell call since
-            // that message, an Error turn is accepted as final.
+            // Retries at most once per visible user message: after a repair turn or any script or
+            // shell call since that message, an Error turn is accepted as final.
             return !HasAttemptedScriptOrShellSinceLatestVisibleUserMessage(conversation);
         }
 
@@ -71,6 +71,12 @@ namespace Skipper.Agent.Core
             for (var i = startIndex + 1; i < conversation.Count; i++)
             {
                 var item = conversation[i];
+                if (item?.Kind == AgentConversationItemKind.DeveloperMessage &&
+                    item.UserHiddenInstruction?.StartsWith("You returned `error` before attempting", StringComparison.Ordinal) == true)
+                {
+                    return true;
+                }
+
                 // Only assistant responses carry tool calls; null items and other kinds are
                 // skipped.
                 if (item?.Kind != AgentConversationItemKind.AssistantResponse || item.ToolCalls == null)

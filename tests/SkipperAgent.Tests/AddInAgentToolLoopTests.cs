@@ -80,6 +80,18 @@ namespace SkipperAgent.Tests
             Assert.Contains(result.Conversation, item => item.Kind == AgentConversationItemKind.DeveloperMessage && item.UserHiddenInstruction.Contains("not finalized"));
         }
 
+        [Fact]
+        public async Task ErrorTurn_GetsOneRepairTurn_AndASecondErrorIsFinal()
+        {
+            const string error = "{\"kind\":\"error\",\"message\":\"Cannot do that.\"}";
+
+            var result = await RunAsync(new FakeExecutor(), new AgentLoopRequest { CanAttemptRunGeneratedScripts = true }, null, error, error, Done);
+
+            Assert.True(result.IsSuccess, result.ErrorMessage);
+            Assert.Equal(AgentTurnKind.Error, result.Value.AssistantKind);
+            Assert.Single(result.Conversation, item => item.Kind == AgentConversationItemKind.DeveloperMessage);
+        }
+
         private static readonly AgentConversationItemKind[] AgentToolCallsThenResults =
         {
             AgentConversationItemKind.AssistantResponse,
