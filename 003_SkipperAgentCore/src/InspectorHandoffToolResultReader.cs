@@ -90,7 +90,7 @@ namespace Skipper.Agent.Core
 
                 // A displayed_ property holding a non-object value yields no token here, so it is
                 // skipped instead of throwing.
-                var nested = property.Value?["inspector_handle"];
+                var nested = (property.Value as JObject)?["inspector_handle"];
                 if (nested?.Type == JTokenType.Integer)
                 {
                     return (long)nested;
