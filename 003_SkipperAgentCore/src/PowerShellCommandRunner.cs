@@ -162,9 +162,9 @@ namespace Skipper.Agent.Core
                 else
                 {
                     await processExited.Task.ConfigureAwait(false);
-                    // The parameterless WaitForExit also waits for redirected output to drain,
-                    // unlike the timed overload.
-                    process.WaitForExit();
+                    // The timed overload does not wait for redirected output to drain; the stream
+                    // wait below covers that, bounded by the timeout and cancellation.
+                    TryWaitForExit(process, 5000);
                 }
 
                 if (timedOut)
@@ -174,7 +174,12 @@ namespace Skipper.Agent.Core
                 }
                 else
                 {
-                    await Task.WhenAll(stdoutClosed.Task, stderrClosed.Task).ConfigureAwait(false);
+                    Task streamsClosed = Task.WhenAll(stdoutClosed.Task, stderrClosed.Task);
+                    Task drained = await Task.WhenAny(streamsClosed, timeoutTask, cancellationTask).ConfigureAwait(false);
+                    if (ReferenceEquals(drained, cancellationTask))
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                    }
                 }
 
                 stopwatch.Stop();
