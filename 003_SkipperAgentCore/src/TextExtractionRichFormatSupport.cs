@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Presentation;
@@ -465,9 +466,9 @@ namespace Skipper.Agent.Core
                 }
             }
 
-            for (uint styleIndex = 0; styleIndex < styles.Stylesheet.CellFormats.Count; styleIndex++)
+            for (uint styleIndex = 0; styleIndex < styles.Stylesheet.CellFormats.ChildElements.Count; styleIndex++)
             {
-                CellFormat cellFormat = styles.Stylesheet.CellFormats.ElementAt((int)styleIndex) as CellFormat;
+                CellFormat cellFormat = styles.Stylesheet.CellFormats.ChildElements[(int)styleIndex] as CellFormat;
                 if (cellFormat?.NumberFormatId == null)
                 {
                     continue;
@@ -636,8 +637,8 @@ namespace Skipper.Agent.Core
         }
 
         /// <summary>
-        /// Any of the letters y, m, d, h or s anywhere in the code, in any case, makes the format
-        /// count as a date.
+        /// Any of the letters y, m, d, h or s in the code, in any case, outside bracketed tags and
+        /// quoted text, makes the format count as a date. Elapsed-time tags such as [h] are kept.
         /// </summary>
         private static bool LooksLikeDateFormat(string formatCode)
         {
@@ -646,7 +647,7 @@ namespace Skipper.Agent.Core
                 return false;
             }
 
-            string normalized = formatCode.ToLowerInvariant();
+            string normalized = Regex.Replace(formatCode, "\\[(?![hHmMsS]+\\])[^\\]]*\\]|\"[^\"]*\"", string.Empty).ToLowerInvariant();
             return normalized.Contains("y") || normalized.Contains("m") || normalized.Contains("d") || normalized.Contains("h") || normalized.Contains("s");
         }
 
@@ -855,9 +856,9 @@ namespace Skipper.Agent.Core
         }
 
         /// <summary>
-        /// Control characters below 0x20 are removed, except tab. Any run of whitespace becomes one
-        /// space, and the result is trimmed. Null or whitespace input returns an empty string,
-        /// never null.
+        /// Control characters below 0x20 are removed, except whitespace such as tab and line
+        /// breaks. Any run of whitespace becomes one space, and the result is trimmed. Null or
+        /// whitespace input returns an empty string, never null.
         /// </summary>
         private static string NormalizeReadableLine(string text)
         {
@@ -870,7 +871,7 @@ namespace Skipper.Agent.Core
             bool lastWasSpace = false;
             foreach (char ch in text)
             {
-                if (ch < 0x20 && ch != '\t')
+                if (ch < 0x20 && !char.IsWhiteSpace(ch))
                 {
                     continue;
                 }
