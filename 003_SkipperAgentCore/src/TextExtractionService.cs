@@ -481,8 +481,8 @@ namespace Skipper.Agent.Core
 
         /// <summary>
         /// Empty input counts as successfully decoded empty text. Without a byte order mark,
-        /// candidates are tried in order: strict UTF-8, UTF-16 LE, UTF-16 BE, then the system
-        /// default code page, and the first that decodes and looks like text wins.
+        /// candidates are tried in order: strict UTF-8, the system default code page, UTF-16 LE,
+        /// then UTF-16 BE, and the first that decodes and looks like text wins.
         /// </summary>
         private static bool TryDecodeText(byte[] bytes, out string decodedText)
         {
@@ -500,9 +500,9 @@ namespace Skipper.Agent.Core
             var encodings = new[]
             {
                 new UTF8Encoding(false, true),
+                Encoding.GetEncoding(0, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback),
                 new UnicodeEncoding(false, true, true),
-                new UnicodeEncoding(true, true, true),
-                Encoding.GetEncoding(0, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback)
+                new UnicodeEncoding(true, true, true)
             };
 
             for (var i = 0; i < encodings.Length; i++)
