@@ -449,7 +449,9 @@ namespace Skipper.Agent.DataAccess
                 // Reading fails on a new database with no property table, which yields null here.
                 return PropertyStore.GetInt32(connection, DatabaseVersionPropertyName);
             }
-            catch (SQLiteException)
+            catch (SQLiteException exception) when (exception.ResultCode == SQLiteErrorCode.Error
+                && exception.Message != null
+                && exception.Message.IndexOf("no such table", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return null;
             }
