@@ -465,7 +465,7 @@ namespace Skipper.Agent.DataAccess
             for (int index = 0; index < values.Count; index++)
             {
                 string normalized = NormalizeOptionalText(values[index]);
-                if (normalized == null || !seen.Add(normalized))
+                if (string.IsNullOrEmpty(normalized) || !seen.Add(normalized))
                 {
                     continue;
                 }
