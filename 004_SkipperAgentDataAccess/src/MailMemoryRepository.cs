@@ -1953,11 +1953,18 @@ namespace Skipper.Agent.DataAccess
                     continue;
                 }
 
-                // A stored index that begins with the whole incoming index is deleted. When both
-                // indexes are equal, both prefix tests hold, and this branch runs first, so the
-                // stored row is deleted rather than kept.
+                // A stored index that begins with the whole incoming index is deleted, unless it
+                // is longer and the incoming message is not newer; then the stored record is
+                // returned. When both indexes are equal, both prefix tests hold, and this branch
+                // runs first, so the stored row is deleted rather than kept.
                 if (HasPrefix(existingValue, incomingValue))
                 {
+                    if (existingValue.Length > incomingValue.Length &&
+                        normalized.MessageDateUtc <= existing.MessageDateUtc)
+                    {
+                        return existing;
+                    }
+
                     DeleteById(connection, transaction, existing.MailMemoryId);
                     continue;
                 }

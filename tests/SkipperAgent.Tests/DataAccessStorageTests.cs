@@ -113,6 +113,20 @@ namespace SkipperAgent.Tests
             Assert.Equal(2, repository.CountAll());
             Assert.Equal("Budget review", Assert.Single(keywordHits).Subject);
             Assert.Equal("e1", semanticHits.First().EntryId);
+
+            // An older message of a thread arriving after its stored reply keeps the reply.
+            string thread = new string('A', 44);
+            repository.Upsert(new MailMemoryRecord
+            {
+                Origin = "received", StoreId = "store", EntryId = "reply", Subject = "RE: Plan", Body = "Agreed.",
+                ConversationIndex = thread + "0102030405", MessageDateUtc = DateTime.UtcNow
+            });
+            repository.Upsert(new MailMemoryRecord
+            {
+                Origin = "received", StoreId = "store", EntryId = "original", Subject = "Plan", Body = "Here is the plan.",
+                ConversationIndex = thread, MessageDateUtc = DateTime.UtcNow.AddDays(-1)
+            });
+            Assert.Contains(repository.ListRecentByOrigin("received", 10), record => record.EntryId == "reply");
         }
 
         [Fact]
