@@ -484,7 +484,7 @@ namespace Skipper.Agent.DataAccess
             for (int i = transcriptEvents.Count - 1; i >= 0; i--)
             {
                 TranscriptEventRecord record = transcriptEvents[i];
-                if (ShouldExcludeCrossItemScopedRecord(record, latestCurrentItemIdentityKey, effectiveItemKeys[i]))
+                if (record == null || ShouldExcludeCrossItemScopedRecord(record, latestCurrentItemIdentityKey, effectiveItemKeys[i]))
                 {
                     continue;
                 }
@@ -750,11 +750,17 @@ namespace Skipper.Agent.DataAccess
             List<PromptMessageCandidate> selected = new List<PromptMessageCandidate>();
 
             // Walks newest to oldest so the most recent turns are the ones kept; the first
-            // unpinned candidate that pushes the estimate over MaxInputTokens stops the walk, and
-            // every older candidate is dropped even if it would fit.
+            // unpinned candidate that pushes the estimate over MaxInputTokens is dropped, and
+            // every older unpinned candidate is dropped even if it would fit.
+            bool budgetExceeded = false;
             for (int i = promptableCandidates.Count - 1; i >= 0; i--)
             {
                 PromptMessageCandidate candidate = promptableCandidates[i];
+                if (budgetExceeded && !candidate.IsPinned)
+                {
+                    continue;
+                }
+
                 selected.Insert(0, candidate);
                 // Pinned candidates are kept even when they overflow the budget, so the result can
                 // still exceed MaxInputTokens when the pinned items alone are too large.
@@ -764,7 +770,7 @@ namespace Skipper.Agent.DataAccess
                         formatter) > options.MaxInputTokens.Value && !candidate.IsPinned)
                 {
                     selected.RemoveAt(0);
-                    break;
+                    budgetExceeded = true;
                 }
             }
 
