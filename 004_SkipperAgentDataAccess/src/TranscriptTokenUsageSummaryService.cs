@@ -75,7 +75,15 @@ namespace Skipper.Agent.DataAccess
         /// </summary>
         private static DateTime ToUtc(DateTime localValue, TimeZoneInfo localTimeZone)
         {
-            return TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(localValue, DateTimeKind.Unspecified), localTimeZone);
+            var unspecifiedValue = DateTime.SpecifyKind(localValue, DateTimeKind.Unspecified);
+            if (localTimeZone.IsInvalidTime(unspecifiedValue))
+            {
+                // A skipped local time maps to the transition instant, using the offset in force
+                // just before it.
+                return DateTime.SpecifyKind(unspecifiedValue - localTimeZone.GetUtcOffset(unspecifiedValue.AddTicks(-1)), DateTimeKind.Utc);
+            }
+
+            return TimeZoneInfo.ConvertTimeToUtc(unspecifiedValue, localTimeZone);
         }
     }
 
