@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.SQLite;
 using System.Globalization;
+using System.Linq;
 
 namespace Skipper.Agent.DataAccess
 {
@@ -126,6 +127,11 @@ namespace Skipper.Agent.DataAccess
             // Normalized clones are written, so the caller's list is left alone and new ids land
             // only on the clones.
             var normalizedRows = NormalizeRows(rows);
+            // Rows that carry an id are written before new rows, so an id assigned to a new row
+            // cannot match an id listed later.
+            normalizedRows = normalizedRows.Where(r => r.WorkflowId > 0)
+                .Concat(normalizedRows.Where(r => r.WorkflowId <= 0))
+                .ToList();
             // Read before the transaction opens so that a rewritten row keeps its first
             // CreatedAtUtc.
             var existingCreatedAtByWorkflowId = ReadCreatedAtByWorkflowId(connection);
