@@ -45,7 +45,14 @@ namespace Skipper.Agent.Localization
             // "de-DE" and then resolves to "de".
             if (int.TryParse(trimmed, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var numericLcid))
             {
-                trimmed = System.Globalization.CultureInfo.GetCultureInfo(numericLcid).Name;
+                try
+                {
+                    trimmed = System.Globalization.CultureInfo.GetCultureInfo(numericLcid).Name;
+                }
+                catch (ArgumentException)
+                {
+                    return null;
+                }
             }
 
             // Underscores are mapped to hyphens so that "en_US" and "en-US" both match "en-us".
@@ -124,7 +131,7 @@ namespace Skipper.Agent.Localization
                             return "zh-TW";
                         }
 
-                        if (lowered.Contains("hans") || lowered == "zh-cn" || lowered == "zh-sg" || lowered == "zh")
+                        if (lowered.Contains("hans") || lowered == "zh-chs" || lowered == "zh-cn" || lowered == "zh-sg" || lowered == "zh")
                         {
                             return "zh-CN";
                         }
