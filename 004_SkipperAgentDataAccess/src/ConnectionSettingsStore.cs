@@ -132,108 +132,108 @@ namespace Skipper.Agent.DataAccess
                 connection,
                 CurrentProviderPropertyName,
                 ToStorageValue(settings.CurrentProvider),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 ReasoningProfilePropertyName,
                 ReasoningProfilePolicy.ToStorageValue(settings.DefaultReasoningProfile),
-                indexText: false);
-            // API keys pass indexText true while every other property passes false.
+                isEncrypted: false);
+            // API keys pass isEncrypted true while every other property passes false.
             PropertyStore.SetString(
                 connection,
                 GetApiKeyPropertyName(ConnectionProvider.OpenAI),
                 NormalizeSecret(settings.OpenAiApiKey),
-                indexText: true);
+                isEncrypted: true);
             PropertyStore.SetString(
                 connection,
                 GetApiKeyPropertyName(ConnectionProvider.Anthropic),
                 NormalizeSecret(settings.AnthropicApiKey),
-                indexText: true);
+                isEncrypted: true);
             PropertyStore.SetString(
                 connection,
                 GetApiKeyPropertyName(ConnectionProvider.Gemini),
                 NormalizeSecret(settings.GeminiApiKey),
-                indexText: true);
+                isEncrypted: true);
             PropertyStore.SetString(
                 connection,
                 GetApiKeyPropertyName(ConnectionProvider.Qwen),
                 NormalizeSecret(settings.QwenApiKey),
-                indexText: true);
+                isEncrypted: true);
             PropertyStore.SetString(
                 connection,
                 GetModelPropertyName(ConnectionProvider.OpenAI),
                 NormalizeModel(settings.OpenAiModel, ConnectionProvider.OpenAI),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetModelPropertyName(ConnectionProvider.OpenAiCodexLocal),
                 NormalizeModel(settings.OpenAiCodexLocalModel, ConnectionProvider.OpenAiCodexLocal),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetModelPropertyName(ConnectionProvider.Anthropic),
                 NormalizeModel(settings.AnthropicModel, ConnectionProvider.Anthropic),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetModelPropertyName(ConnectionProvider.Gemini),
                 NormalizeModel(settings.GeminiModel, ConnectionProvider.Gemini),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetModelPropertyName(ConnectionProvider.Qwen),
                 NormalizeModel(settings.QwenModel, ConnectionProvider.Qwen),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetSpeechModelPropertyName(ConnectionProvider.OpenAI),
                 NormalizeSpeechModel(settings.OpenAiSpeechModel, ConnectionProvider.OpenAI),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetSpeechModelPropertyName(ConnectionProvider.OpenAiCodexLocal),
                 NormalizeSpeechModel(settings.OpenAiCodexLocalSpeechModel, ConnectionProvider.OpenAiCodexLocal),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetSpeechModelPropertyName(ConnectionProvider.Anthropic),
                 NormalizeSpeechModel(settings.AnthropicSpeechModel, ConnectionProvider.Anthropic),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetSpeechModelPropertyName(ConnectionProvider.Gemini),
                 NormalizeSpeechModel(settings.GeminiSpeechModel, ConnectionProvider.Gemini),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetSpeechModelPropertyName(ConnectionProvider.Qwen),
                 NormalizeSpeechModel(settings.QwenSpeechModel, ConnectionProvider.Qwen),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetSpeechProviderPropertyName(ConnectionProvider.OpenAI),
                 ToStorageValue(settings.GetSpeechProvider(ConnectionProvider.OpenAI)),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetSpeechProviderPropertyName(ConnectionProvider.OpenAiCodexLocal),
                 ToStorageValue(settings.GetSpeechProvider(ConnectionProvider.OpenAiCodexLocal)),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetSpeechProviderPropertyName(ConnectionProvider.Anthropic),
                 ToStorageValue(settings.GetSpeechProvider(ConnectionProvider.Anthropic)),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetSpeechProviderPropertyName(ConnectionProvider.Gemini),
                 ToStorageValue(settings.GetSpeechProvider(ConnectionProvider.Gemini)),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetString(
                 connection,
                 GetSpeechProviderPropertyName(ConnectionProvider.Qwen),
                 ToStorageValue(settings.GetSpeechProvider(ConnectionProvider.Qwen)),
-                indexText: false);
+                isEncrypted: false);
             // A null limits object is saved as the provider's general defaults rather than
             // skipped, so earlier stored limits are overwritten.
             SaveAdvancedLimits(connection, ConnectionProvider.OpenAI, settings.GetAdvancedLimits(ConnectionProvider.OpenAI));
@@ -450,17 +450,17 @@ namespace Skipper.Agent.DataAccess
                 connection,
                 GetContextWindowTokensPropertyName(provider),
                 NormalizePositiveInt(normalized.ContextWindowTokens, 0),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetInt32(
                 connection,
                 GetReservedOutputTokensPropertyName(provider),
                 NormalizePositiveInt(normalized.ReservedOutputTokens, 0),
-                indexText: false);
+                isEncrypted: false);
             PropertyStore.SetInt32(
                 connection,
                 GetMaxSingleRequestTokensPropertyName(provider),
                 NormalizePositiveInt(normalized.MaxSingleRequestTokens, 0),
-                indexText: false);
+                isEncrypted: false);
             // Empty per-minute limits are written as a null string, so the row is cleared and the
             // next load falls back to the default again.
             SetOptionalInt32(connection, GetTokensPerMinutePropertyName(provider), NormalizeOptionalPositiveInt(normalized.TokensPerMinute, null));
@@ -494,11 +494,11 @@ namespace Skipper.Agent.DataAccess
         {
             if (value.HasValue && value.Value > 0)
             {
-                PropertyStore.SetInt32(connection, propertyName, value.Value, indexText: false);
+                PropertyStore.SetInt32(connection, propertyName, value.Value, isEncrypted: false);
                 return;
             }
 
-            PropertyStore.SetString(connection, propertyName, null, indexText: false);
+            PropertyStore.SetString(connection, propertyName, null, isEncrypted: false);
         }
     }
 }

@@ -119,24 +119,24 @@ namespace Skipper.Agent.DataAccess
             }
 
             var provider = validationState.Provider;
-            PropertyStore.SetString(connection, ProviderPropertyName, ToStorageValue(provider), indexText: false);
-            PropertyStore.SetString(connection, ModelPropertyName, NormalizeProviderModel(provider, validationState.Model), indexText: false);
-            PropertyStore.SetString(connection, SpeechProviderPropertyName, ToStorageValue(validationState.SpeechProvider), indexText: false);
-            PropertyStore.SetString(connection, SpeechModelPropertyName, NormalizeText(validationState.SpeechModel), indexText: false);
-            PropertyStore.SetString(connection, SpeechApiKeyFingerprintPropertyName, NormalizeText(validationState.SpeechApiKeyFingerprint), indexText: false);
-            PropertyStore.SetString(connection, ApiKeyFingerprintPropertyName, NormalizeText(validationState.ApiKeyFingerprint), indexText: false);
-            PropertyStore.SetString(connection, ValidatedUtcPropertyName, NormalizeText(validationState.ValidatedUtc), indexText: false);
+            PropertyStore.SetString(connection, ProviderPropertyName, ToStorageValue(provider), isEncrypted: false);
+            PropertyStore.SetString(connection, ModelPropertyName, NormalizeProviderModel(provider, validationState.Model), isEncrypted: false);
+            PropertyStore.SetString(connection, SpeechProviderPropertyName, ToStorageValue(validationState.SpeechProvider), isEncrypted: false);
+            PropertyStore.SetString(connection, SpeechModelPropertyName, NormalizeText(validationState.SpeechModel), isEncrypted: false);
+            PropertyStore.SetString(connection, SpeechApiKeyFingerprintPropertyName, NormalizeText(validationState.SpeechApiKeyFingerprint), isEncrypted: false);
+            PropertyStore.SetString(connection, ApiKeyFingerprintPropertyName, NormalizeText(validationState.ApiKeyFingerprint), isEncrypted: false);
+            PropertyStore.SetString(connection, ValidatedUtcPropertyName, NormalizeText(validationState.ValidatedUtc), isEncrypted: false);
         }
 
         internal static void Clear(System.Data.SQLite.SQLiteConnection connection)
         {
-            PropertyStore.SetString(connection, ProviderPropertyName, null, indexText: false);
-            PropertyStore.SetString(connection, ModelPropertyName, null, indexText: false);
-            PropertyStore.SetString(connection, SpeechProviderPropertyName, null, indexText: false);
-            PropertyStore.SetString(connection, SpeechModelPropertyName, null, indexText: false);
-            PropertyStore.SetString(connection, SpeechApiKeyFingerprintPropertyName, null, indexText: false);
-            PropertyStore.SetString(connection, ApiKeyFingerprintPropertyName, null, indexText: false);
-            PropertyStore.SetString(connection, ValidatedUtcPropertyName, null, indexText: false);
+            PropertyStore.SetString(connection, ProviderPropertyName, null, isEncrypted: false);
+            PropertyStore.SetString(connection, ModelPropertyName, null, isEncrypted: false);
+            PropertyStore.SetString(connection, SpeechProviderPropertyName, null, isEncrypted: false);
+            PropertyStore.SetString(connection, SpeechModelPropertyName, null, isEncrypted: false);
+            PropertyStore.SetString(connection, SpeechApiKeyFingerprintPropertyName, null, isEncrypted: false);
+            PropertyStore.SetString(connection, ApiKeyFingerprintPropertyName, null, isEncrypted: false);
+            PropertyStore.SetString(connection, ValidatedUtcPropertyName, null, isEncrypted: false);
         }
 
         /// <summary>

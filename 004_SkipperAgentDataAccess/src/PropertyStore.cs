@@ -33,10 +33,10 @@ public static class PropertyStore
         return GetInt32(connection, name);
     }
 
-    public static void SetString(string databasePath, string name, string? value, bool indexText = false)
+    public static void SetString(string databasePath, string name, string? value, bool isEncrypted = false)
     {
         using var connection = DatabaseBootstrapper.OpenConnection(databasePath);
-        SetString(connection, name, value, indexText);
+        SetString(connection, name, value, isEncrypted);
     }
 
     public static void SetBoolean(string databasePath, string name, bool value)
@@ -45,10 +45,10 @@ public static class PropertyStore
         SetBoolean(connection, name, value);
     }
 
-    public static void SetInt32(string databasePath, string name, int value, bool indexText = false)
+    public static void SetInt32(string databasePath, string name, int value, bool isEncrypted = false)
     {
         using var connection = DatabaseBootstrapper.OpenConnection(databasePath);
-        SetInt32(connection, name, value, indexText);
+        SetInt32(connection, name, value, isEncrypted);
     }
 
     internal static string? GetString(SQLiteConnection connection, string name)
@@ -88,9 +88,9 @@ public static class PropertyStore
         return value is null ? null : int.Parse(value, CultureInfo.InvariantCulture);
     }
 
-    internal static void SetString(SQLiteConnection connection, string name, string? value, bool indexText = false)
+    internal static void SetString(SQLiteConnection connection, string name, string? value, bool isEncrypted = false)
     {
-        Upsert(connection, name, value, PropertyDataType.String, indexText);
+        Upsert(connection, name, value, PropertyDataType.String, isEncrypted);
     }
 
     internal static void SetBoolean(SQLiteConnection connection, string name, bool value)
@@ -99,9 +99,9 @@ public static class PropertyStore
         Upsert(connection, name, value ? "1" : "0", PropertyDataType.Boolean, false);
     }
 
-    internal static void SetInt32(SQLiteConnection connection, string name, int value, bool indexText = false)
+    internal static void SetInt32(SQLiteConnection connection, string name, int value, bool isEncrypted = false)
     {
-        Upsert(connection, name, value.ToString(CultureInfo.InvariantCulture), PropertyDataType.Int32, indexText);
+        Upsert(connection, name, value.ToString(CultureInfo.InvariantCulture), PropertyDataType.Int32, isEncrypted);
     }
 
     private static void Upsert(

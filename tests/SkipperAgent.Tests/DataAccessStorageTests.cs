@@ -55,7 +55,7 @@ namespace SkipperAgent.Tests
             string databasePath = TestDatabase.CreateFresh();
 
             PropertyStore.SetString(databasePath, "plain", "visible text");
-            PropertyStore.SetString(databasePath, "secret", "sk-123", indexText: true);
+            PropertyStore.SetString(databasePath, "secret", "sk-123", isEncrypted: true);
 
             Assert.Equal("visible text", PropertyStore.GetString(databasePath, "plain"));
             Assert.Equal("sk-123", PropertyStore.GetString(databasePath, "secret"));
