@@ -17,21 +17,21 @@ namespace Skipper.Agent.AddIn.TaskPane
 		/// </summary>
 		private void OnPaneVisibilityChanged(global::System.Object window, global::System.Boolean visible)
 		{
-			string text = ((window is MSOutlook.Inspector) ? "Ui.InspectorPaneVisible" : "Ui.ExplorerPaneVisible");
+			string key = ((window is MSOutlook.Inspector) ? "Ui.InspectorPaneVisible" : "Ui.ExplorerPaneVisible");
 			// The ribbon is refreshed after the new value is stored, so any toggle state it reads
 			// from the store matches the pane.
-			global::Skipper.Agent.DataAccess.PropertyStore.SetBoolean(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, text, visible);
+			global::Skipper.Agent.DataAccess.PropertyStore.SetBoolean(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, key, visible);
 			addin.InvalidateRibbon();
 			if (visible)
 			{
 				if (window != null)
 				{
 					global::System.IntPtr windowHandle = GetWindowHandle(window);
-					if (windowHandle != global::System.IntPtr.Zero && wrappers.TryGetValue(windowHandle, out var value))
+					if (windowHandle != global::System.IntPtr.Zero && wrappers.TryGetValue(windowHandle, out var wrapper))
 					{
 						// Only a pane that has just become visible and whose window handle maps to
 						// a known wrapper is scrolled to the bottom, using the 1400 argument.
-						value.TaskPaneControl.ForceScrollToBottomAsync(1400);
+						wrapper.TaskPaneControl.ForceScrollToBottomAsync(1400);
 					}
 				}
 			}
@@ -44,8 +44,8 @@ namespace Skipper.Agent.AddIn.TaskPane
 		private bool ReadPaneVisibility(global::System.Object window)
 		{
 			string key = ((window is MSOutlook.Inspector) ? "Ui.InspectorPaneVisible" : "Ui.ExplorerPaneVisible");
-			global::System.Boolean? num = global::Skipper.Agent.DataAccess.PropertyStore.GetBoolean(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, key);
-			return num == null || num.Value;
+			global::System.Boolean? storedVisible = global::Skipper.Agent.DataAccess.PropertyStore.GetBoolean(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, key);
+			return storedVisible == null || storedVisible.Value;
 		}
 
 		private void OnPaneWidthChanged(int width)
@@ -53,11 +53,11 @@ namespace Skipper.Agent.AddIn.TaskPane
 			// The width is clamped before it is compared, so any value outside 280..720 is treated
 			// as its bound. For example, 900 becomes 720 and is not saved again if 720 is already
 			// stored.
-			int num = ClampTaskPaneWidth(width);
-			if (ReadTaskPaneWidth() != num)
+			int clampedWidth = ClampTaskPaneWidth(width);
+			if (ReadTaskPaneWidth() != clampedWidth)
 			{
-				global::Skipper.Agent.DataAccess.PropertyStore.SetInt32(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, "Ui.TaskPaneWidth", num, false);
-				global::Skipper.Agent.AddIn.Utils.API.Logger?.Info("Saved task-pane width: " + num.ToString() + ".");
+				global::Skipper.Agent.DataAccess.PropertyStore.SetInt32(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, "Ui.TaskPaneWidth", clampedWidth, false);
+				global::Skipper.Agent.AddIn.Utils.API.Logger?.Info("Saved task-pane width: " + clampedWidth.ToString() + ".");
 			}
 		}
 
@@ -77,9 +77,9 @@ namespace Skipper.Agent.AddIn.TaskPane
 				MSOutlook.Application application = addin.Application;
 				return (application != null) ? application.ActiveWindow() : null;
 			}
-			catch (global::System.Exception value)
+			catch (global::System.Exception ex)
 			{
-				global::Skipper.Agent.AddIn.Utils.API.Logger?.Error(value, "Failed to resolve the active Outlook window for the task pane.");
+				global::Skipper.Agent.AddIn.Utils.API.Logger?.Error(ex, "Failed to resolve the active Outlook window for the task pane.");
 				return null;
 			}
 		}
@@ -91,24 +91,24 @@ namespace Skipper.Agent.AddIn.TaskPane
 
 		private void HandlePermissionModeCommand(global::Skipper.Agent.Core.AddinCommand command)
 		{
-			string source;
-			global::Skipper.Agent.Core.PermissionMode source2;
+			string rawMode;
+			global::Skipper.Agent.Core.PermissionMode permissionMode;
 			// A null command, a missing "value" parameter or an unknown mode are all logged and
 			// ignored, so the stored setting is left unchanged.
-			if (command == null || !command.Parameters.TryGetValue("value", out source) || !TryParsePermissionMode(source, out source2))
+			if (command == null || !command.Parameters.TryGetValue("value", out rawMode) || !TryParsePermissionMode(rawMode, out permissionMode))
 			{
 				global::Skipper.Agent.AddIn.Utils.API.Logger?.Warn("Ignoring task-pane permission mode command because the value was invalid.");
 				return;
 			}
 			// The stored settings are saved before the in-memory mode changes, and only when the
 			// mode really differs. This avoids a database write for a repeated selection.
-			if (source2 != global::Skipper.Agent.AddIn.Utils.API.CurrentPermissionMode)
+			if (permissionMode != global::Skipper.Agent.AddIn.Utils.API.CurrentPermissionMode)
 			{
-				global::Skipper.Agent.DataAccess.PermissionSettings permissionSettings2 = global::Skipper.Agent.DataAccess.PermissionSettingsStore.Load(global::Skipper.Agent.AddIn.Utils.API.DatabasePath);
-				permissionSettings2.DefaultMode = source2;
-				global::Skipper.Agent.DataAccess.PermissionSettingsStore.Save(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, permissionSettings2);
-				global::Skipper.Agent.AddIn.Utils.API.SetPermissionMode(source2);
-				global::Skipper.Agent.AddIn.Utils.API.Logger?.Info("Saved task-pane permission mode selection: " + source2.ToString() + ".");
+				global::Skipper.Agent.DataAccess.PermissionSettings permissionSettings = global::Skipper.Agent.DataAccess.PermissionSettingsStore.Load(global::Skipper.Agent.AddIn.Utils.API.DatabasePath);
+				permissionSettings.DefaultMode = permissionMode;
+				global::Skipper.Agent.DataAccess.PermissionSettingsStore.Save(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, permissionSettings);
+				global::Skipper.Agent.AddIn.Utils.API.SetPermissionMode(permissionMode);
+				global::Skipper.Agent.AddIn.Utils.API.Logger?.Info("Saved task-pane permission mode selection: " + permissionMode.ToString() + ".");
 			}
 		}
 
@@ -132,20 +132,20 @@ namespace Skipper.Agent.AddIn.TaskPane
 
 		private void HandleReasoningProfileCommand(global::Skipper.Agent.Core.AddinCommand command)
 		{
-			string source;
-			global::Skipper.Agent.Core.ReasoningProfile source2;
-			if (command == null || !command.Parameters.TryGetValue("value", out source) || !TryParseReasoningProfile(source, out source2))
+			string rawProfile;
+			global::Skipper.Agent.Core.ReasoningProfile reasoningProfile;
+			if (command == null || !command.Parameters.TryGetValue("value", out rawProfile) || !TryParseReasoningProfile(rawProfile, out reasoningProfile))
 			{
 				global::Skipper.Agent.AddIn.Utils.API.Logger?.Warn("Ignoring task-pane reasoning profile command because the value was invalid.");
 				return;
 			}
-			if (source2 != global::Skipper.Agent.AddIn.Utils.API.CurrentReasoningProfile)
+			if (reasoningProfile != global::Skipper.Agent.AddIn.Utils.API.CurrentReasoningProfile)
 			{
-				global::Skipper.Agent.DataAccess.ConnectionSettings connectionSettings2 = global::Skipper.Agent.DataAccess.ConnectionSettingsStore.Load(global::Skipper.Agent.AddIn.Utils.API.DatabasePath);
-				connectionSettings2.DefaultReasoningProfile = source2;
-				global::Skipper.Agent.DataAccess.ConnectionSettingsStore.Save(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, connectionSettings2);
-				global::Skipper.Agent.AddIn.Utils.API.SetReasoningProfile(source2);
-				global::Skipper.Agent.AddIn.Utils.API.Logger?.Info("Saved task-pane reasoning profile selection: " + source2.ToString() + ".");
+				global::Skipper.Agent.DataAccess.ConnectionSettings connectionSettings = global::Skipper.Agent.DataAccess.ConnectionSettingsStore.Load(global::Skipper.Agent.AddIn.Utils.API.DatabasePath);
+				connectionSettings.DefaultReasoningProfile = reasoningProfile;
+				global::Skipper.Agent.DataAccess.ConnectionSettingsStore.Save(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, connectionSettings);
+				global::Skipper.Agent.AddIn.Utils.API.SetReasoningProfile(reasoningProfile);
+				global::Skipper.Agent.AddIn.Utils.API.Logger?.Info("Saved task-pane reasoning profile selection: " + reasoningProfile.ToString() + ".");
 			}
 		}
 
@@ -201,25 +201,25 @@ namespace Skipper.Agent.AddIn.TaskPane
 
 		private void HandleComposerHeightCommand(global::Skipper.Agent.Core.AddinCommand command)
 		{
-			string source;
-			global::System.Int32 num;
+			string rawHeight;
+			global::System.Int32 requestedHeight;
 			// Non-numeric values are ignored. A numeric value is clamped later, so 1000 is stored
 			// as 320.
-			if (command == null || !command.Parameters.TryGetValue("value", out source) || !global::System.Int32.TryParse(source, out num))
+			if (command == null || !command.Parameters.TryGetValue("value", out rawHeight) || !global::System.Int32.TryParse(rawHeight, out requestedHeight))
 			{
 				global::Skipper.Agent.AddIn.Utils.API.Logger?.Warn("Ignoring task-pane composer height command because the value was invalid.");
 				return;
 			}
-			int num3 = ClampComposerHeight(num);
-			if (ReadComposerHeight() != num3)
+			int clampedHeight = ClampComposerHeight(requestedHeight);
+			if (ReadComposerHeight() != clampedHeight)
 			{
-				global::Skipper.Agent.DataAccess.PropertyStore.SetInt32(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, "Ui.ComposerHeight", num3, false);
-				global::Skipper.Agent.AddIn.Utils.API.Logger?.Info("Saved task-pane composer height: " + num3.ToString() + ".");
+				global::Skipper.Agent.DataAccess.PropertyStore.SetInt32(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, "Ui.ComposerHeight", clampedHeight, false);
+				global::Skipper.Agent.AddIn.Utils.API.Logger?.Info("Saved task-pane composer height: " + clampedHeight.ToString() + ".");
 				// A new height is pushed to every open pane, not only the one that sent it, so all
 				// windows share a single composer height.
 				foreach (WindowTaskPaneWrapper wrapper in wrappers.Values)
 				{
-					wrapper.TaskPaneControl.SetComposerHeightAsync(num3, false);
+					wrapper.TaskPaneControl.SetComposerHeightAsync(clampedHeight, false);
 				}
 			}
 		}
@@ -238,12 +238,12 @@ namespace Skipper.Agent.AddIn.TaskPane
 					else
 					{
 						WindowTaskPaneWrapper wrapper = FindWrapper(source);
-						string text = GetCommandParameter(command, "caption");
-						if (string.IsNullOrWhiteSpace(text))
+						string caption = GetCommandParameter(command, "caption");
+						if (string.IsNullOrWhiteSpace(caption))
 						{
 							// With no caption or a blank caption, the localized pane title is used
 							// for the current locale.
-							text = localizationCatalog.GetString(addin.ResolveCurrentLocale(), "Pane.Title");
+							caption = localizationCatalog.GetString(addin.ResolveCurrentLocale(), "Pane.Title");
 						}
 						string callbackName = GetCommandParameter(command, "callback");
 						// Each option falls back to a plain default when it is missing or not
@@ -258,7 +258,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 						// "cancel".
 						addin.PostToUiThread(delegate
 						{
-							DialogResult dialogResult = ShowPromptMessageBox(wrapper, promptText, text, buttons, icon, defaultButton, options);
+							DialogResult dialogResult = ShowPromptMessageBox(wrapper, promptText, caption, buttons, icon, defaultButton, options);
 							if (!string.IsNullOrWhiteSpace(callbackName))
 							{
 								source.InvokeCallbackScriptAsync(callbackName, ToClientDialogResult(dialogResult));
@@ -304,18 +304,18 @@ namespace Skipper.Agent.AddIn.TaskPane
 
 		private static void ShowExportMessage(WindowTaskPaneWrapper wrapper, string text, string caption, MessageBoxIcon icon)
 		{
-			string text2 = text ?? string.Empty;
-			string text3 = caption ?? string.Empty;
+			string messageText = text ?? string.Empty;
+			string captionText = caption ?? string.Empty;
 			// The box is tied to the Outlook window when a handle is known. Otherwise it opens
 			// without an owner.
 			if (wrapper != null && wrapper.WindowHandle != IntPtr.Zero)
 			{
 				using NativeWindowWrapper owner = new NativeWindowWrapper(wrapper.WindowHandle);
-				MessageBox.Show(owner, text2, text3, MessageBoxButtons.OK, icon);
+				MessageBox.Show(owner, messageText, captionText, MessageBoxButtons.OK, icon);
 			}
 			else
 			{
-				MessageBox.Show(text2, text3, MessageBoxButtons.OK, icon);
+				MessageBox.Show(messageText, captionText, MessageBoxButtons.OK, icon);
 			}
 		}
 
@@ -371,10 +371,10 @@ namespace Skipper.Agent.AddIn.TaskPane
 						Skipper.Agent.AddIn.Utils.API.Logger?.Warn("Ignoring append-transcript-marker because the pane wrapper could not be resolved.");
 						return;
 					}
-					string commandParameter = GetCommandParameter(command, "kind");
-					if (!string.Equals(commandParameter, "clear", StringComparison.OrdinalIgnoreCase))
+					string markerKind = GetCommandParameter(command, "kind");
+					if (!string.Equals(markerKind, "clear", StringComparison.OrdinalIgnoreCase))
 					{
-						Skipper.Agent.AddIn.Utils.API.Logger?.Warn("Ignoring append-transcript-marker because the marker kind was invalid: " + (commandParameter ?? "<null>") + ".");
+						Skipper.Agent.AddIn.Utils.API.Logger?.Warn("Ignoring append-transcript-marker because the marker kind was invalid: " + (markerKind ?? "<null>") + ".");
 						return;
 					}
 					// Compose inspectors do not append a clear marker. Their conversation is reset
@@ -419,7 +419,7 @@ namespace Skipper.Agent.AddIn.TaskPane
 					// The pane reloads the whole history, which now holds only the boundary item,
 					// or nothing if both of its texts were blank.
 					ObserveBackgroundTask(source.LoadConversationAsync(wrapper.ConversationHistory), "ReloadPaneConversationAfterClearBoundary");
-					Skipper.Agent.AddIn.Utils.API.Logger?.Info<long, string, Skipper.Agent.Core.TranscriptSurfaceKind>("Task-pane clear-current-context boundary appended. TranscriptEventId={0}, MarkerKind={1}, SurfaceKind={2}.", transcriptEventId, commandParameter, wrapper.SurfaceKind);
+					Skipper.Agent.AddIn.Utils.API.Logger?.Info<long, string, Skipper.Agent.Core.TranscriptSurfaceKind>("Task-pane clear-current-context boundary appended. TranscriptEventId={0}, MarkerKind={1}, SurfaceKind={2}.", transcriptEventId, markerKind, wrapper.SurfaceKind);
 				}
 			}
 		}
@@ -558,9 +558,9 @@ namespace Skipper.Agent.AddIn.TaskPane
 						};
 					}
 				}
-				catch (Exception value)
+				catch (Exception ex)
 				{
-					global::Skipper.Agent.AddIn.Utils.API.Logger?.Error(value, "Failed to parse persisted tool payload for transcript replay.");
+					global::Skipper.Agent.AddIn.Utils.API.Logger?.Error(ex, "Failed to parse persisted tool payload for transcript replay.");
 				}
 			}
 			// The text fallback shows a tool record as a single successful result with the visible
@@ -646,17 +646,17 @@ namespace Skipper.Agent.AddIn.TaskPane
 			// Title and body are trimmed and joined by a blank line. A body that equals the title
 			// is dropped. For example, "Cleared"/"Cleared" gives "Cleared", and a blank title
 			// gives only the body.
-			string text = (string.IsNullOrWhiteSpace(title) ? null : title.Trim());
-			string text2 = (string.IsNullOrWhiteSpace(body) ? null : body.Trim());
-			if (string.IsNullOrWhiteSpace(text))
+			string trimmedTitle = (string.IsNullOrWhiteSpace(title) ? null : title.Trim());
+			string trimmedBody = (string.IsNullOrWhiteSpace(body) ? null : body.Trim());
+			if (string.IsNullOrWhiteSpace(trimmedTitle))
 			{
-				return text2;
+				return trimmedBody;
 			}
-			if (!string.IsNullOrWhiteSpace(text2) && !string.Equals(text, text2, StringComparison.Ordinal))
+			if (!string.IsNullOrWhiteSpace(trimmedBody) && !string.Equals(trimmedTitle, trimmedBody, StringComparison.Ordinal))
 			{
-				return text + Environment.NewLine + Environment.NewLine + text2;
+				return trimmedTitle + Environment.NewLine + Environment.NewLine + trimmedBody;
 			}
-			return text;
+			return trimmedTitle;
 		}
 
 		private static string GetCommandParameter(global::Skipper.Agent.Core.AddinCommand command, string key)
@@ -737,10 +737,10 @@ namespace Skipper.Agent.AddIn.TaskPane
 			}
 			// Flags may be separated by ',', '|' or ';'. Unknown names are skipped, so
 			// "rightalign|bogus" gives RightAlign alone.
-			string[] array = value.Split(new char[3] { ',', '|', ';' }, StringSplitOptions.RemoveEmptyEntries);
-			foreach (string text in array)
+			string[] flagNames = value.Split(new char[3] { ',', '|', ';' }, StringSplitOptions.RemoveEmptyEntries);
+			foreach (string flagName in flagNames)
 			{
-				switch (text.Trim().ToLowerInvariant())
+				switch (flagName.Trim().ToLowerInvariant())
 				{
 				case "defaultdesktoponly":
 					result |= MessageBoxOptions.DefaultDesktopOnly;
@@ -784,24 +784,24 @@ namespace Skipper.Agent.AddIn.TaskPane
 
 		private static DialogResult ShowPromptMessageBox(WindowTaskPaneWrapper wrapper, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton, MessageBoxOptions options)
 		{
-			string text2 = text ?? string.Empty;
-			string text3 = caption ?? string.Empty;
+			string messageText = text ?? string.Empty;
+			string captionText = caption ?? string.Empty;
 			// DefaultDesktopOnly and ServiceNotification cannot be combined with an owner window
 			// in WinForms, so those options, or a missing handle, force the ownerless overload.
 			if (wrapper == null || !(wrapper.WindowHandle != IntPtr.Zero) || (options & MessageBoxOptions.DefaultDesktopOnly) != 0 || (options & MessageBoxOptions.ServiceNotification) != 0)
 			{
-				return MessageBox.Show(text2, text3, buttons, icon, defaultButton, options);
+				return MessageBox.Show(messageText, captionText, buttons, icon, defaultButton, options);
 			}
 			using NativeWindowWrapper owner = new NativeWindowWrapper(wrapper.WindowHandle);
-			return MessageBox.Show(owner, text2, text3, buttons, icon, defaultButton, options);
+			return MessageBox.Show(owner, messageText, captionText, buttons, icon, defaultButton, options);
 		}
 
 		private int ReadComposerHeight()
 		{
-			int? num = global::Skipper.Agent.DataAccess.PropertyStore.GetInt32(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, "Ui.ComposerHeight");
+			int? storedHeight = global::Skipper.Agent.DataAccess.PropertyStore.GetInt32(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, "Ui.ComposerHeight");
 			// With nothing stored, the height is 68. A stored value is re-clamped, so an
 			// out-of-range value stored earlier is still bounded.
-			return ClampComposerHeight(num ?? 68);
+			return ClampComposerHeight(storedHeight ?? 68);
 		}
 
 		private static int ClampComposerHeight(int composerHeight)
@@ -812,9 +812,9 @@ namespace Skipper.Agent.AddIn.TaskPane
 
 		private int ReadTaskPaneWidth()
 		{
-			int? num = global::Skipper.Agent.DataAccess.PropertyStore.GetInt32(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, "Ui.TaskPaneWidth");
+			int? storedWidth = global::Skipper.Agent.DataAccess.PropertyStore.GetInt32(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, "Ui.TaskPaneWidth");
 			// With nothing stored, the width is 340, clamped like any other value.
-			return ClampTaskPaneWidth(num ?? 340);
+			return ClampTaskPaneWidth(storedWidth ?? 340);
 		}
 
 		private static int ClampTaskPaneWidth(int width)
