@@ -801,26 +801,26 @@ namespace Skipper.Agent.AddIn.TaskPane
 			int? storedHeight = global::Skipper.Agent.DataAccess.PropertyStore.GetInt32(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, "Ui.ComposerHeight");
 			// With nothing stored, the height is 68. A stored value is re-clamped, so an
 			// out-of-range value stored earlier is still bounded.
-			return ClampComposerHeight(storedHeight ?? 68);
+			return ClampComposerHeight(storedHeight ?? DefaultComposerHeight);
 		}
 
 		private static int ClampComposerHeight(int composerHeight)
 		{
 			// The result stays within 68..320. For example, 40 becomes 68 and 500 becomes 320.
-			return Math.Max(68, Math.Min(320, composerHeight));
+			return Math.Max(MinComposerHeight, Math.Min(MaxComposerHeight, composerHeight));
 		}
 
 		private int ReadTaskPaneWidth()
 		{
 			int? storedWidth = global::Skipper.Agent.DataAccess.PropertyStore.GetInt32(global::Skipper.Agent.AddIn.Utils.API.DatabasePath, "Ui.TaskPaneWidth");
 			// With nothing stored, the width is 340, clamped like any other value.
-			return ClampTaskPaneWidth(storedWidth ?? 340);
+			return ClampTaskPaneWidth(storedWidth ?? DefaultTaskPaneWidth);
 		}
 
 		private static int ClampTaskPaneWidth(int width)
 		{
 			// The result stays within 280..720. For example, 200 becomes 280.
-			return Math.Max(280, Math.Min(720, width));
+			return Math.Max(MinTaskPaneWidth, Math.Min(MaxTaskPaneWidth, width));
 		}
 	}
 }
