@@ -114,9 +114,9 @@ namespace Skipper.Agent.AddIn.TaskPane
                 return;
             }
             API.Logger?.Info("Task-pane stop-run requested. Cancellation was signaled for the active pane run.");
-            string text = addin.ResolveCurrentLocale();
+            string locale = addin.ResolveCurrentLocale();
             // The status task is not awaited or observed.
-            source.ShowTransientStatusAsync(localizationCatalog.GetString(text, "Pane.Status.StoppingTitle"), localizationCatalog.GetString(text, "Pane.Status.StoppingBody"), allowThinkingFallback: true);
+            source.ShowTransientStatusAsync(localizationCatalog.GetString(locale, "Pane.Status.StoppingTitle"), localizationCatalog.GetString(locale, "Pane.Status.StoppingBody"), allowThinkingFallback: true);
         }
 
         /// <summary>
@@ -274,7 +274,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             {
                 return Array.Empty<PaneConversationSuggestedAction>();
             }
-            string cuLocale = addin.ResolveCurrentLocale();
+            string locale = addin.ResolveCurrentLocale();
             List<PaneConversationSuggestedAction> actions = new List<PaneConversationSuggestedAction>();
             for (int index = 0; index < descriptors.Count; index++)
             {
@@ -282,7 +282,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                 string normalizedKind = SuggestedMessageActionCatalog.NormalizeKind(descriptor?.Kind);
                 if (normalizedKind != null)
                 {
-                    string label = SuggestedMessageActionLocalization.GetLabel(localizationCatalog, cuLocale, normalizedKind);
+                    string label = SuggestedMessageActionLocalization.GetLabel(localizationCatalog, locale, normalizedKind);
                     if (!string.IsNullOrWhiteSpace(label))
                     {
                         actions.Add(new PaneConversationSuggestedAction
