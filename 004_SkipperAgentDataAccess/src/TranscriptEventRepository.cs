@@ -91,7 +91,7 @@ namespace Skipper.Agent.DataAccess
                     command.Parameters.AddWithValue("@TotalTokenCount", (object)record.TotalTokenCount ?? DBNull.Value);
                     // The search text is always stored non-null, and is built from the record
                     // unless the caller supplied one.
-                    command.Parameters.AddWithValue("@FtsText", (object)BuildStoredFtsText(record));
+                    command.Parameters.AddWithValue("@FtsText", BuildStoredFtsText(record));
                     command.Parameters.AddWithValue("@CreatedAtUtc", record.CreatedAtUtc.ToString("O", CultureInfo.InvariantCulture));
 
                     // The statement batch ends with last_insert_rowid(), so the scalar is the new

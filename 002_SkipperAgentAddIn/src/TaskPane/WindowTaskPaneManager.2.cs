@@ -95,7 +95,7 @@ namespace Skipper.Agent.AddIn.TaskPane
             {
                 return null;
             }
-            return JsonSerialization.Serialize((object)new { kind = "final_answer", visibleText = conversationItem.VisibleText, suggestedActions = conversationItem.SuggestedActions, paneFooterHtml = conversationItem.PaneFooterHtml, approvalState = conversationItem.ApprovalState });
+            return JsonSerialization.Serialize(new { kind = "final_answer", visibleText = conversationItem.VisibleText, suggestedActions = conversationItem.SuggestedActions, paneFooterHtml = conversationItem.PaneFooterHtml, approvalState = conversationItem.ApprovalState });
         }
 
         private void HandleStopRunCommand(BrowserTaskPaneControl source)

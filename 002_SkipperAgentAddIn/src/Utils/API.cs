@@ -573,7 +573,7 @@ namespace Skipper.Agent.AddIn.Utils
                 // always raises it, even for Idle.
                 if (currentDictationState.HasValue &&
                     currentDictationState.Value == dictationState &&
-                    (IntPtr)currentDictationTargetWindowHandle == normalizedTargetWindowHandle)
+                    currentDictationTargetWindowHandle == normalizedTargetWindowHandle)
                 {
                     return;
                 }
