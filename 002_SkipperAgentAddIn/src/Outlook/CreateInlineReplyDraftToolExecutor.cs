@@ -179,8 +179,7 @@ namespace Skipper.Agent.AddIn.Outlook
 		private static string BuildGeneratedFragmentHtml (string bodyMarkdown)
 		{
 			var bodyFragmentHtml = MarkdownHtmlFragmentConverter.Convert (bodyMarkdown);
-			var generatedFragmentHtml = "<div data-skipper-generated=\"inline-reply\">" + bodyFragmentHtml + "</div>";
-			return generatedFragmentHtml;
+			return "<div data-skipper-generated=\"inline-reply\">" + bodyFragmentHtml + "</div>";
 		}
 
 		private static bool TryParseRequest (JObject arguments, out CreateInlineReplyDraftRequest request, out string validationMessage)
