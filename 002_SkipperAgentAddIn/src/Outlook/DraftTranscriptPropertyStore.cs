@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
-using ComObject = System.Runtime.InteropServices.Marshal;
 using OutlookPropertyAccessor = Microsoft.Office.Interop.Outlook.PropertyAccessor;
 using MailItem = Microsoft.Office.Interop.Outlook.MailItem;
 using AppointmentItem = Microsoft.Office.Interop.Outlook.AppointmentItem;
@@ -314,9 +313,9 @@ namespace Skipper.Agent.AddIn.Outlook
                 return;
             }
 
-            if (ComObject.IsComObject(value))
+            if (Marshal.IsComObject(value))
             {
-                ComObject.ReleaseComObject(value);
+                Marshal.ReleaseComObject(value);
             }
         }
     }
