@@ -16,7 +16,6 @@ using Newtonsoft.Json;
 using MessageBox = System.Windows.Forms.MessageBox;
 using MessageBoxIcon = System.Windows.Forms.MessageBoxIcon;
 using Office = Microsoft.Office.Core;
-using Office_Hub = Skipper.Agent.DataAccess;
 using Skipper.Agent.Localization;
 using Skipper.Agent.Core;
 using Skipper.Agent.AddIn.Forms;
