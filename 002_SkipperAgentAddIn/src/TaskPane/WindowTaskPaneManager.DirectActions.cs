@@ -361,7 +361,8 @@ namespace Skipper.Agent.AddIn.TaskPane
         /// <summary>
         /// Clears the item's suggested actions before running the action, so the buttons disappear
         /// while it runs and a second click cannot repeat it. On failure the earlier actions are
-        /// written back and a failure message is appended. On success they stay cleared. When
+        /// written back and a failure message is appended; a stop or an exception before the tool
+        /// returns writes them back too before it propagates. On success they stay cleared. When
         /// grantPermissionOverride is true, the tool runs inside an approval scope for its
         /// permission kind.
         /// </summary>
@@ -371,8 +372,9 @@ namespace Skipper.Agent.AddIn.TaskPane
             object item = null;
             bool releaseItem = false;
             IReadOnlyList<SuggestedMessageActionDescriptor> existingActions = Array.Empty<SuggestedMessageActionDescriptor>();
-            CurrentWindowMessageIdentity identity;
-            AgentToolResult executionResult;
+            CurrentWindowMessageIdentity identity = null;
+            bool actionsCleared = false;
+            AgentToolResult executionResult = null;
             try
             {
                 if (!TryResolveCurrentWindowItem(wrapper, out selection, out item, out releaseItem))
@@ -383,6 +385,7 @@ namespace Skipper.Agent.AddIn.TaskPane
                 // Read the stored actions before clearing them, because this snapshot is the only
                 // copy the restore step has if the action fails.
                 existingActions = SuggestedMessageActionsPropertyStore.ReadSuggestedActions(item);
+                actionsCleared = true;
                 await ClearDirectSuggestedActionsAsync(source, item, identity).ConfigureAwait(false);
                 if (grantPermissionOverride)
                 {
@@ -411,6 +414,11 @@ namespace Skipper.Agent.AddIn.TaskPane
                 // A null result counts as a failure, just like a result with Success false.
                 await RestoreDirectSuggestedActionsAsync(source, item, identity, existingActions).ConfigureAwait(false);
                 await AppendDirectSuggestedActionFailureAsync(wrapper, source, executionResult).ConfigureAwait(false);
+            }
+            catch when (actionsCleared && executionResult == null)
+            {
+                await RestoreDirectSuggestedActionsAsync(source, item, identity, existingActions).ConfigureAwait(false);
+                throw;
             }
             finally
             {
