@@ -76,6 +76,35 @@ namespace SkipperAgent.Tests
             Assert.Equal("{}", Assert.Single(events).Text);
         }
 
+        [Fact]
+        public async Task SentItemsAnalysis_CountsAChunkWhoseOwnRequestTimedOutAsFailed_AndGoesOn()
+        {
+            // The first expertise request times out inside the client while the caller's token
+            // stays live; the other analyzer's result for that chunk and the next chunk still count.
+            int expertiseRequests = 0;
+            var client = new PromptTextClient(request =>
+            {
+                if (request.SystemPrompt.Contains("expertise profile") && Interlocked.Increment(ref expertiseRequests) == 1)
+                {
+                    throw new TaskCanceledException();
+                }
+                return "{\"action\":\"update\",\"reason\":\"r\",\"updated_markdown\":\"Profile\",\"updated_prompt_context_text\":\"Context\"}";
+            });
+            string record = string.Join(" ", Enumerable.Repeat("The Atlas budget review is due.", 150));
+
+            SentItemsLearningsAnalysisResult result = await new SentItemsLearningsAnalyzer(
+                    new SentItemsWritingProfileAnalyzer(client),
+                    new SentItemsExpertiseProfileAnalyzer(client))
+                .AnalyzeAsync(
+                    new SentItemsLearningsAnalysisRequest { Model = "m", MessageRecords = new[] { record, record }, MaxEvidenceTokensPerChunk = 1024 },
+                    CancellationToken.None);
+
+            Assert.Equal(2, result.ChunkCount);
+            Assert.Equal("Profile", result.WritingProfile);
+            Assert.Equal("Profile", result.ExpertiseProfile);
+            Assert.Equal(2, expertiseRequests);
+        }
+
         private static StructuredResponseRequest CreateRequest()
         {
             return new StructuredResponseRequest
@@ -88,6 +117,21 @@ namespace SkipperAgent.Tests
         private static StructuredResponseParseResult<string> ParseNothing(string text)
         {
             return StructuredResponseParseResult<string>.Failed("bad " + text);
+        }
+
+        private sealed class PromptTextClient : IProviderTextClient
+        {
+            private readonly Func<ProviderTextRequest, string> answer;
+
+            public PromptTextClient(Func<ProviderTextRequest, string> answer)
+            {
+                this.answer = answer;
+            }
+
+            public Task<ProviderTextResult> GenerateTextAsync(string apiKey, ProviderTextRequest request, CancellationToken cancellationToken)
+            {
+                return Task.FromResult(new ProviderTextResult { Text = answer(request) });
+            }
         }
 
         private sealed class FakeTextClient : IProviderTextClient, IProviderTextStreamingClient
