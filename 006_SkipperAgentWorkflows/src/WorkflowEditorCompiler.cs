@@ -29,8 +29,8 @@ namespace Skipper.Agent.Workflows
             IncomingMessageWorkflowOptions options = CreateStartingOptions(safeDefinition);
 
             ApplyBuiltInDefaults(safeDefinition, authoringState, options);
-            ApplyAuthoringStateOverrides(authoringState, options);
             ApplyUserMessages(safeDefinition.TriggerKind, authoringState, options);
+            ApplyAuthoringStateOverrides(authoringState, options);
 
             if (authoringState.CreateCategoriesIfNeeded.HasValue)
             {
@@ -278,7 +278,8 @@ namespace Skipper.Agent.Workflows
                         "only one category",
                         "one category",
                         "single category",
-                        "just one category"))
+                        "just one category")
+                    && !ContainsAny(text, "more than one category"))
                 {
                     authoringState.AllowMultipleCategories = false;
                 }

@@ -47,5 +47,22 @@ namespace SkipperAgent.Tests
                 WorkflowDefinitionStore.CreateDefaultDefinitions()[0].AuthoringState.CurrentCompilation.SummaryText,
                 reloaded[0].AuthoringState.CurrentCompilation.SummaryText);
         }
+
+        [Fact]
+        public void EditorCompiler_ReadsTheUsersWords_AndExplicitSettingsWin()
+        {
+            var definition = new WorkflowDefinition { TriggerKind = WorkflowTriggerKind.ReceivedMessage };
+
+            WorkflowEditorCompiler.ApplyUserMessage(definition, "Allow more than one category per message.");
+            Assert.True(definition.AuthoringState.AllowMultipleCategories);
+            WorkflowEditorCompiler.ApplyUserMessage(definition, "Use only one category.");
+            Assert.False(definition.AuthoringState.AllowMultipleCategories);
+
+            definition.AuthoringState.ApplyCategory = false;
+            definition.AuthoringState.SetFollowUpFlag = false;
+            WorkflowEditorCompilation compilation = WorkflowEditorCompiler.ApplyUserMessage(definition, "Categorize and flag for follow up.");
+            Assert.False(compilation.IncomingMessageOptions.ApplyCategory);
+            Assert.False(compilation.IncomingMessageOptions.SetFollowUpFlag);
+        }
     }
 }
